@@ -1,0 +1,1297 @@
+using System.Runtime.InteropServices;
+
+internal partial class Module1
+{
+	internal unsafe static void caj(CDlgFilter* self, int nType)
+	{
+		*((int*)self + 172) = nType;
+	}
+
+	internal unsafe static __POSITION* cap(gy* self, int nIndex)
+	{
+		if (nIndex < *((int*)self + 3) && nIndex >= 0)
+		{
+			gy.CNode* node = (gy.CNode*)*((int*)self + 1);
+			if (nIndex != 0)
+			{
+				do
+				{
+					nIndex--;
+					node = (gy.CNode*)*(int*)node;
+				}
+				while (nIndex != 0);
+			}
+			return (__POSITION*)node;
+		}
+		return null;
+	}
+
+	internal unsafe static CBCGPWinUITileExFilter** caq(gy* self, __POSITION* position)
+	{
+		return (CBCGPWinUITileExFilter**)((byte*)position + 8);
+	}
+
+	internal static int bcg_round(double val)
+	{
+		double rounded;
+		var lower = val - 0.5;
+		if (val - (int)lower >= 0.5)
+		{
+			rounded = val + 0.5;
+		}
+		else
+		{
+			rounded = lower;
+		}
+		return (int)rounded;
+	}
+
+	internal unsafe static void cat(CWnd* self, int bErase)
+	{
+		InvalidateRect(*((int*)self + 8), null, bErase);
+	}
+
+	internal unsafe static void cay(ATL.CComBSTR* self)
+	{
+		SysFreeString(*(int*)self);
+	}
+
+	internal unsafe static void cbb(CArchive* ar, bool* pElements, int nCount)
+	{
+		if (nCount != 0 && pElements == null)
+		{
+			AfxThrowInvalidArgException();
+		}
+		uint nMaxSize;
+		if ((*((int*)ar + 6) & 1) == 0)
+		{
+			var remaining = (uint)nCount;
+			var cursor = pElements;
+			if (remaining > 0u)
+			{
+				do
+				{
+					uint chunk;
+					if (remaining < 2147483647u)
+					{
+						chunk = remaining;
+					}
+					else
+					{
+						chunk = 2147483647u;
+					}
+					cyy(ar, cursor, chunk);
+					remaining -= chunk;
+					cursor = (bool*)(chunk + cursor);
+				}
+				while (remaining > 0u);
+			}
+		}
+		else
+		{
+			nMaxSize = (uint)nCount;
+			var cursor = pElements;
+			if (nMaxSize > 0u)
+			{
+				do
+				{
+					uint chunk;
+					if (nMaxSize < 2147483647u)
+					{
+						chunk = nMaxSize;
+					}
+					else
+					{
+						chunk = 2147483647u;
+					}
+					if (cyx(ar, cursor, chunk) != chunk)
+					{
+						AfxThrowArchiveException(3, 0);
+						break;
+					}
+					nMaxSize -= chunk;
+					cursor = (bool*)(chunk + cursor);
+				}
+				while (nMaxSize > 0u);
+			}
+		}
+	}
+
+	internal unsafe static void cbg(CBCGPChartVisualObjectEx* self)
+	{
+		dgl((CBCGPChartVisualObject*)self);
+	}
+
+	internal unsafe static void cbm(CBCGPChartVisualObjectEx* self, CBCGPGraphicsManager* pGM, CBCGPPoint* ptStart, CBCGPPoint* ptEnd, CBCGPChartSeries* pSeries, int nDataPointIndex)
+	{
+	}
+
+	internal unsafe static int cbz(CWnd* self)
+	{
+		return (IsWindowVisible(*((int*)self + 8)));
+	}
+
+	internal unsafe static void cca(CBCGPGridCtrlEx1EXT* self)
+	{
+		var toolTip = (CBCGPGridCtrlEx1EXT*)((byte*)self + 312);
+		if (toolTip != null && *((int*)toolTip + 8) != 0 && IsWindowVisible(*((int*)self + 86)) != 0)
+		{
+			dhx((CBCGPInplaceToolTipCtrl*)toolTip);
+		}
+	}
+
+	internal unsafe static __POSITION* cce(fn* self, int searchValue, __POSITION* startAfter)
+	{
+		fn.CNode* node;
+		if (startAfter == null)
+		{
+			node = (fn.CNode*)*((int*)self + 1);
+		}
+		else
+		{
+			node = (fn.CNode*)*(int*)startAfter;
+		}
+		if (node != null)
+		{
+			while (true)
+			{
+				var value = (int*)node + 2;
+				if (value == null)
+				{
+					AfxThrowInvalidArgException();
+					return (__POSITION*)node;
+				}
+				if (*value == searchValue)
+				{
+					return (__POSITION*)node;
+				}
+				node = (fn.CNode*)*(int*)node;
+				if (node == null)
+				{
+					break;
+				}
+			}
+		}
+		return null;
+	}
+
+	internal unsafe static int ccl(CRect* self)
+	{
+		return *((int*)self + 2) - *(int*)self;
+	}
+
+	internal unsafe static void ccn(CBCGPWinUITileExFilter* self, CBCGPRect* rectOld)
+	{
+		dki((CBCGPWinUIBaseObject*)self, rectOld);
+	}
+
+	internal unsafe static void ccp(CArchive* ar, ATL.COleDateTime* pElements, int nCount)
+	{
+		if (nCount != 0 && pElements == null)
+		{
+			AfxThrowInvalidArgException();
+		}
+		uint nMaxSize;
+		if ((*((int*)ar + 6) & 1) == 0)
+		{
+			var remaining = (uint)nCount;
+			var cursor = pElements;
+			if (remaining > 0u)
+			{
+				do
+				{
+					uint chunk;
+					if (remaining < 178956970u)
+					{
+						chunk = remaining;
+					}
+					else
+					{
+						chunk = 178956970u;
+					}
+					var byteCount = chunk * 12u;
+					cyy(ar, cursor, byteCount);
+					remaining -= chunk;
+					cursor = (ATL.COleDateTime*)((byte*)cursor + byteCount);
+				}
+				while (remaining > 0u);
+			}
+		}
+		else
+		{
+			nMaxSize = (uint)nCount;
+			var cursor = pElements;
+			if (nMaxSize > 0u)
+			{
+				do
+				{
+					uint chunk;
+					if (nMaxSize < 178956970u)
+					{
+						chunk = nMaxSize;
+					}
+					else
+					{
+						chunk = 178956970u;
+					}
+					var byteCount = chunk * 12u;
+					if (cyx(ar, cursor, byteCount) != byteCount)
+					{
+						AfxThrowArchiveException(3, 0);
+						break;
+					}
+					nMaxSize -= chunk;
+					cursor = (ATL.COleDateTime*)((byte*)cursor + byteCount);
+				}
+				while (nMaxSize > 0u);
+			}
+		}
+	}
+
+	internal unsafe static void ccw(CArchive* ar, CBCGPGridRow** pElements, int nCount)
+	{
+		if (nCount != 0 && pElements == null)
+		{
+			AfxThrowInvalidArgException();
+		}
+		uint nMaxSize;
+		if ((*((int*)ar + 6) & 1) == 0)
+		{
+			var remaining = (uint)nCount;
+			var cursor = pElements;
+			if (remaining > 0u)
+			{
+				do
+				{
+					uint chunk;
+					if (remaining < 536870911u)
+					{
+						chunk = remaining;
+					}
+					else
+					{
+						chunk = 536870911u;
+					}
+					cyy(ar, cursor, chunk * 4u);
+					remaining -= chunk;
+					cursor = (CBCGPGridRow**)(chunk * 4u + (uint)cursor);
+				}
+				while (remaining > 0u);
+			}
+		}
+		else
+		{
+			nMaxSize = (uint)nCount;
+			var cursor = pElements;
+			if (nMaxSize > 0u)
+			{
+				do
+				{
+					uint chunk;
+					if (nMaxSize < 536870911u)
+					{
+						chunk = nMaxSize;
+					}
+					else
+					{
+						chunk = 536870911u;
+					}
+					var byteCount = chunk * 4u;
+					if (cyx(ar, cursor, byteCount) != byteCount)
+					{
+						AfxThrowArchiveException(3, 0);
+						break;
+					}
+					nMaxSize -= chunk;
+					cursor = (CBCGPGridRow**)(chunk * 4u + (uint)cursor);
+				}
+				while (nMaxSize > 0u);
+			}
+		}
+	}
+
+	internal unsafe static void cdc(gm.CAssoc* self)
+	{
+		cys((ATL.z*)self);
+	}
+
+	internal unsafe static void cdi(CArchive* ar, CBCGPWinUITileExFilter** pElements, int nCount)
+	{
+		if (nCount != 0 && pElements == null)
+		{
+			AfxThrowInvalidArgException();
+		}
+		uint nMaxSize;
+		if ((*((int*)ar + 6) & 1) == 0)
+		{
+			var remaining = (uint)nCount;
+			var cursor = pElements;
+			if (remaining > 0u)
+			{
+				do
+				{
+					uint chunk;
+					if (remaining < 536870911u)
+					{
+						chunk = remaining;
+					}
+					else
+					{
+						chunk = 536870911u;
+					}
+					cyy(ar, cursor, chunk * 4u);
+					remaining -= chunk;
+					cursor = (CBCGPWinUITileExFilter**)(chunk * 4u + (uint)cursor);
+				}
+				while (remaining > 0u);
+			}
+		}
+		else
+		{
+			nMaxSize = (uint)nCount;
+			var cursor = pElements;
+			if (nMaxSize > 0u)
+			{
+				do
+				{
+					uint chunk;
+					if (nMaxSize < 536870911u)
+					{
+						chunk = nMaxSize;
+					}
+					else
+					{
+						chunk = 536870911u;
+					}
+					var byteCount = chunk * 4u;
+					if (cyx(ar, cursor, byteCount) != byteCount)
+					{
+						AfxThrowArchiveException(3, 0);
+						break;
+					}
+					nMaxSize -= chunk;
+					cursor = (CBCGPWinUITileExFilter**)(chunk * 4u + (uint)cursor);
+				}
+				while (nMaxSize > 0u);
+			}
+		}
+	}
+
+	internal unsafe static void cdl(gy* self)
+	{
+		var node = (gy.CNode*)*((int*)self + 1);
+		if (node != null)
+		{
+			do
+			{
+				node = (gy.CNode*)*(int*)node;
+			}
+			while (node != null);
+		}
+		*((int*)self + 3) = 0;
+		*((int*)self + 4) = 0;
+		*((int*)self + 2) = 0;
+		*((int*)self + 1) = 0;
+		czc(*((int*)self + 5));
+		*((int*)self + 5) = 0;
+	}
+
+	internal unsafe static void cdn(CTileHandler* self)
+	{
+		bvo((aa*)((int*)self + 42));
+		bvo((aa*)((int*)self + 49));
+		bvo((aa*)((int*)self + 56));
+	}
+
+	internal unsafe static CBCGPWinUITiles* cdq(CBCGPWinUITilesCtrlEx* self)
+	{
+		if (*((int*)self + 66) == 0)
+		{
+			CBCGPWinUITilesEx* tiles;
+			var memory = (CBCGPWinUITilesEx*)@new(8528u);
+			var constructed = false;
+			try
+			{
+				if (memory != null)
+				{
+					tiles = cel(memory);
+					constructed = true;
+				}
+				else
+				{
+					tiles = null;
+					constructed = true;
+				}
+			}
+			finally
+			{
+				if (!constructed)
+				{
+					___CxxCallUnwindDelDtor((delegate*<void*, void>)(&bqs), memory);
+				}
+			}
+			*((int*)self + 66) = (int)tiles;
+			*((sbyte*)tiles + 8496) = 1;
+		}
+		return (CBCGPWinUITiles*)*((int*)self + 66);
+	}
+
+	internal unsafe static void cdr(CBCGPWinUITilesCtrlEx* self)
+	{
+		dkl((CBCGPWinUITilesCtrl*)self);
+	}
+
+	internal unsafe static void cdx(CBCGPWinUITilesEx* self, CBCGPGraphicsManager* pGM, CBCGPRect* rectCaption)
+	{
+	}
+
+	internal unsafe static double cdz(CBCGPWinUITilesEx* self, CBCGPGraphicsManager* pGM)
+	{
+		return 0.0;
+	}
+
+	internal unsafe static CBCGPWinUITilesGroupCaptionEx* cee(CBCGPWinUITilesEx* self, int nGroupID)
+	{
+		var memory = (CBCGPWinUITilesGroupCaptionEx*)@new(2344u);
+		var constructed = false;
+		CBCGPWinUITilesGroupCaptionEx* result;
+		try
+		{
+			if (memory != null)
+			{
+				result = ced(memory, nGroupID);
+				constructed = true;
+			}
+			else
+			{
+				result = null;
+				constructed = true;
+			}
+		}
+		finally
+		{
+			if (!constructed)
+			{
+				___CxxCallUnwindDelDtor((delegate*<void*, void>)(&bqs), memory);
+			}
+		}
+		return result;
+	}
+
+	internal unsafe static void ceg(CArchive* ar, CBCGPWinUITilesGroupCaption** pElements, int nCount)
+	{
+		if (nCount != 0 && pElements == null)
+		{
+			AfxThrowInvalidArgException();
+		}
+		uint nMaxSize;
+		if ((*((int*)ar + 6) & 1) == 0)
+		{
+			var remaining = (uint)nCount;
+			var cursor = pElements;
+			if (remaining > 0u)
+			{
+				do
+				{
+					uint chunk;
+					if (remaining < 536870911u)
+					{
+						chunk = remaining;
+					}
+					else
+					{
+						chunk = 536870911u;
+					}
+					cyy(ar, cursor, chunk * 4u);
+					remaining -= chunk;
+					cursor = (CBCGPWinUITilesGroupCaption**)(chunk * 4u + (uint)cursor);
+				}
+				while (remaining > 0u);
+			}
+		}
+		else
+		{
+			nMaxSize = (uint)nCount;
+			var cursor = pElements;
+			if (nMaxSize > 0u)
+			{
+				do
+				{
+					uint chunk;
+					if (nMaxSize < 536870911u)
+					{
+						chunk = nMaxSize;
+					}
+					else
+					{
+						chunk = 536870911u;
+					}
+					var byteCount = chunk * 4u;
+					if (cyx(ar, cursor, byteCount) != byteCount)
+					{
+						AfxThrowArchiveException(3, 0);
+						break;
+					}
+					nMaxSize -= chunk;
+					cursor = (CBCGPWinUITilesGroupCaption**)(chunk * 4u + (uint)cursor);
+				}
+				while (nMaxSize > 0u);
+			}
+		}
+	}
+
+	internal unsafe static CBCGPWinUITiles* cem(CBCGPWinUITilesCtrlBottomEx* self)
+	{
+		if (*((int*)self + 66) == 0)
+		{
+			var memory = (CBCGPWinUITilesEx*)@new(8528u);
+			var constructed = false;
+			CBCGPWinUITilesEx* tiles;
+			try
+			{
+				if (memory != null)
+				{
+					tiles = cel(memory);
+					constructed = true;
+				}
+				else
+				{
+					tiles = null;
+					constructed = true;
+				}
+			}
+			finally
+			{
+				if (!constructed)
+				{
+					___CxxCallUnwindDelDtor((delegate*<void*, void>)(&bqs), memory);
+				}
+			}
+			*((int*)self + 66) = (int)tiles;
+		}
+		return (CBCGPWinUITiles*)*((int*)self + 66);
+	}
+
+	internal unsafe static void cen(CBCGPWinUITilesCtrlBottomEx* self)
+	{
+		dkl((CBCGPWinUITilesCtrl*)self);
+	}
+
+	internal unsafe static CSize* ceq(CSize* self, int initCX, int initCY)
+	{
+		*(int*)self = initCX;
+		*((int*)self + 1) = initCY;
+		return self;
+	}
+
+	internal unsafe static int cer(CBCGPGridCtrlEx1EXT* self)
+	{
+		return 1;
+	}
+
+	internal unsafe static void ces(CBCGPGridCtrlEx1EXT* self)
+	{
+		*((int*)self + 375) = 20;
+		*((int*)self + 376) = 20;
+		*((int*)self + 377) = 20;
+		*((int*)self + 380) = 20;
+	}
+
+	internal unsafe static HINSTANCE__* cet(CDllIsolationWrapperBase* self)
+	{
+		if (*((int*)self + 1) == 0)
+		{
+			var moduleName = (CDllIsolationWrapperBase*)((byte*)self + 12);
+			var moduleHandle = GetModuleHandleW(czw((ATL.dq*)moduleName));
+			*((int*)self + 1) = (int)moduleHandle;
+			if (moduleHandle == null)
+			{
+				var library = LoadLibraryW(czw((ATL.dq*)moduleName));
+				*((int*)self + 1) = (int)library;
+				int loaded;
+				if (library == null)
+				{
+					loaded = 0;
+				}
+				else
+				{
+					loaded = 1;
+				}
+				var isLoaded = loaded;
+				*((sbyte*)self + 8) = (sbyte)isLoaded;
+			}
+		}
+		return (HINSTANCE__*)*((int*)self + 1);
+	}
+
+	internal unsafe static void cfe(CBCGPGridCtrlEx1EXT* self, CDC* pDC)
+	{
+		dli((CBCGPGridCtrl*)self, pDC);
+	}
+
+	internal unsafe static int cff(CBCGPGridCtrlEx1EXT* self, int nColumn, int bSortArrow)
+	{
+		var image = dlj((CBCGPGridCtrl*)self, nColumn, bSortArrow) + 3;
+		if (image == 5)
+		{
+			image = 4;
+		}
+		else if (image == 4)
+		{
+			image = 5;
+		}
+		return image;
+	}
+
+	internal unsafe static void cfl(CArchive* ar, CBCGPColor* pElements, int nCount)
+	{
+		if (nCount != 0 && pElements == null)
+		{
+			AfxThrowInvalidArgException();
+		}
+		uint nMaxSize;
+		if ((*((int*)ar + 6) & 1) == 0)
+		{
+			var remaining = (uint)nCount;
+			var cursor = pElements;
+			if (remaining > 0u)
+			{
+				do
+				{
+					uint chunk;
+					if (remaining < 67108863u)
+					{
+						chunk = remaining;
+					}
+					else
+					{
+						chunk = 67108863u;
+					}
+					var byteCount = chunk * 32u;
+					cyy(ar, cursor, byteCount);
+					remaining -= chunk;
+					cursor = (CBCGPColor*)((byte*)cursor + byteCount);
+				}
+				while (remaining > 0u);
+			}
+		}
+		else
+		{
+			nMaxSize = (uint)nCount;
+			var cursor = pElements;
+			if (nMaxSize > 0u)
+			{
+				do
+				{
+					uint chunk;
+					if (nMaxSize < 67108863u)
+					{
+						chunk = nMaxSize;
+					}
+					else
+					{
+						chunk = 67108863u;
+					}
+					var byteCount = chunk * 32u;
+					if (cyx(ar, cursor, byteCount) != byteCount)
+					{
+						AfxThrowArchiveException(3, 0);
+						break;
+					}
+					nMaxSize -= chunk;
+					cursor = (CBCGPColor*)((byte*)cursor + byteCount);
+				}
+				while (nMaxSize > 0u);
+			}
+		}
+	}
+
+	internal unsafe static void delete(void* pointer, void* placement)
+	{
+	}
+
+	internal unsafe static CRuntimeClass* cft()
+	{
+		return dda();
+	}
+
+	internal unsafe static void cfy(CDlgNextBack* self, CDataExchange* pDX)
+	{
+		DDX_Control(pDX, 1005, (CWnd*)((int*)self + 122));
+		DDX_Control(pDX, 1006, (CWnd*)((int*)self + 610));
+		DDX_Control(pDX, 1007, (CWnd*)((int*)self + 1098));
+		DDX_Control(pDX, 1008, (CWnd*)((int*)self + 1586));
+	}
+
+	internal unsafe static AFX_MSGMAP* cfz(CDlgNextBack* self)
+	{
+		return cga();
+	}
+
+	internal unsafe static int cgb(CDlgNextBack* self, tagMSG* pMsg)
+	{
+		var wParam = *((int*)pMsg + 2);
+		var key = wParam;
+		if (key == 13 || key == 27)
+		{
+			return 1;
+		}
+		return day((CBCGPDialog*)self, pMsg);
+	}
+
+	internal unsafe static void cgh(CDlgNextBack* self)
+	{
+	}
+
+	internal unsafe static CRuntimeClass* cgi()
+	{
+		return dda();
+	}
+
+	internal unsafe static void cgn(CDlgOuter* self, CDataExchange* pDX)
+	{
+	}
+
+	internal unsafe static AFX_MSGMAP* cgo(CDlgOuter* self)
+	{
+		return cgp();
+	}
+
+	internal unsafe static void cgq(CDlgOuter* self, uint nType, int cx, int cy)
+	{
+		daz((CBCGPDialog*)self, nType, cx, cy);
+		var child = (CDlgOuter*)((byte*)self + 480);
+		if (child != null && *((int*)child + 8) != 0)
+		{
+			btu((CWnd*)child, 0, 0, cx, cy, 1);
+		}
+	}
+
+	internal unsafe static int cgr(CDlgOuter* self, tagMSG* pMsg)
+	{
+		var wParam = *((int*)pMsg + 2);
+		var key = wParam;
+		if (key == 13 || key == 27)
+		{
+			return 1;
+		}
+		return day((CBCGPDialog*)self, pMsg);
+	}
+
+	internal unsafe static CRuntimeClass* cgt()
+	{
+		return dda();
+	}
+
+	internal unsafe static void cgy(CDlgPleaseWait* self, CDataExchange* pDX)
+	{
+		DDX_Control(pDX, 1029, (CWnd*)((int*)self + 162));
+		DDX_Control(pDX, 1030, (CWnd*)((int*)self + 222));
+		DDX_Control(pDX, 1005, (CWnd*)((int*)self + 254));
+	}
+
+	internal unsafe static AFX_MSGMAP* cgz(CDlgPleaseWait* self)
+	{
+		return cha();
+	}
+
+	internal unsafe static void chj(std.ac* self)
+	{
+		chn((std.ip*)self);
+	}
+
+	internal unsafe static int chl(CDlgPleaseWait* self, tagMSG* pMsg)
+	{
+		switch (*((int*)pMsg + 2))
+		{
+		case 13:
+		case 27:
+			return 1;
+		}
+		var message = *((int*)pMsg + 1);
+		if (message == 163)
+		{
+			return 1;
+		}
+		if (message == 515)
+		{
+			return 1;
+		}
+		if (message == 260 && *((int*)pMsg + 2) == 115)
+		{
+			return 1;
+		}
+		return day((CBCGPDialog*)self, pMsg);
+	}
+
+	internal unsafe static void chq(std.it* self)
+	{
+		delete((void*)*((int*)self + 1));
+	}
+
+	internal unsafe static void chs(std.iv* self)
+	{
+		delete((void*)*(int*)self);
+	}
+
+	internal unsafe static void chx(std.iy* self, std.ix._Node* _Ptr, uint __unnamed001)
+	{
+		delete(_Ptr);
+	}
+
+	internal unsafe static void chy(std.ip* self, std.iz._Node* _Rootnode)
+	{
+		var node = _Rootnode;
+		while (*((sbyte*)_Rootnode + 21) == 0)
+		{
+			chy(self, (std.iz._Node*)*((int*)node + 2));
+			node = *(std.iz._Node**)node;
+			var value = (std.jc*)((byte*)_Rootnode + 12);
+			cys((ATL.z*)value);
+			delete(_Rootnode);
+			_Rootnode = node;
+		}
+	}
+
+	internal unsafe static void cib(std.iq* _Alval, ATL.z* _Pdest, ATL.z* _Src)
+	{
+		var target = _Pdest;
+		var memory = (void*)_Pdest;
+		var constructed = false;
+		try
+		{
+			if (_Pdest != null)
+			{
+				cyc(_Pdest, _Src);
+				constructed = true;
+			}
+			else
+			{
+				constructed = true;
+			}
+		}
+		finally
+		{
+			if (!constructed)
+			{
+				delete(target, memory);
+			}
+		}
+	}
+
+	internal unsafe static void cic(sbyte* _Left, sbyte* _Right)
+	{
+		var temp = *_Left;
+		*_Left = *_Right;
+		*_Right = temp;
+	}
+
+	internal unsafe static std.iw* cif(std.ip* self, std.iw* result)
+	{
+		*(int*)result = *((int*)self + 1);
+		return result;
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	internal unsafe static bool cig(std.ik* self, std.ik* _Right)
+	{
+		return *(int*)self == *(int*)_Right;
+	}
+
+	internal unsafe static std.iz._Node** cil(std.ip* self)
+	{
+		return (std.iz._Node**)(*((int*)self + 1) + 4);
+	}
+
+	internal unsafe static void cin(std.ir* _Alval, std.jc* _Pdest)
+	{
+		cys((ATL.z*)_Pdest);
+	}
+
+	internal unsafe static std.iz._Node** cis(std.iz._Node* _Pnode)
+	{
+		return (std.iz._Node**)_Pnode;
+	}
+
+	internal unsafe static std.iz._Node** cit(std.iz._Node* _Pnode)
+	{
+		return (std.iz._Node**)_Pnode + 1;
+	}
+
+	internal unsafe static std.iz._Node** ciu(std.iz._Node* _Pnode)
+	{
+		return (std.iz._Node**)_Pnode + 2;
+	}
+
+	internal unsafe static sbyte* civ(std.iz._Node* _Pnode)
+	{
+		return (sbyte*)_Pnode + 20;
+	}
+
+	internal unsafe static sbyte* ciw(std.iz._Node* _Pnode)
+	{
+		return (sbyte*)_Pnode + 21;
+	}
+
+	internal unsafe static std.jc* ciz(std.jc* _Val)
+	{
+		return _Val;
+	}
+
+	internal unsafe static std.jc* cja(std.iz._Node* _Pnode)
+	{
+		return (std.jc*)((byte*)_Pnode + 12);
+	}
+
+	internal unsafe static void cjb(std.jb* self, std.iz._Node* _Ptr, uint __unnamed001)
+	{
+		delete(_Ptr);
+	}
+
+	internal unsafe static std.jd* cjd(std.ip* self, std.jd* result, std.je* _Val)
+	{
+		cio(self, result, cjc((std.it*)self, _Val), false);
+		return result;
+	}
+
+	internal unsafe static void cjf(std.je* self)
+	{
+		cys((ATL.z*)self);
+	}
+
+	internal unsafe static ATL.z* cjg(aa* self)
+	{
+		uint data = (uint)(*((int*)self + 2));
+		if (data == 0u)
+		{
+			AfxThrowInvalidArgException();
+		}
+		return (ATL.z*)(data + 8u);
+	}
+
+	internal unsafe static int cjh(CProgressCtrl* self, int nPos)
+	{
+		return (SendMessageW(*((int*)self + 8), 1026u, (uint)nPos, 0));
+	}
+
+	internal unsafe static void cjj(CBCGPReportCtrlHight* self)
+	{
+		*((int*)self + 375) = 20;
+		*((int*)self + 376) = 20;
+		*((int*)self + 377) = 20;
+		*((int*)self + 380) = 20;
+	}
+
+	internal unsafe static CRuntimeClass* cjk()
+	{
+		return dda();
+	}
+
+	internal unsafe static void cjo(CBCGPReportCtrlHight* self)
+	{
+		dcp((CBCGPReportCtrl*)self);
+	}
+
+	internal unsafe static void cjp(CBCGPButtonCheck* self)
+	{
+		djh((CBCGPButton*)self);
+	}
+
+	internal unsafe static void cjt(CDlgShowhideSeries* self, CDataExchange* pDX)
+	{
+		DDX_Control(pDX, 1003, (CWnd*)((int*)self + 1616));
+		DDX_Control(pDX, 1011, (CWnd*)((int*)self + 2106));
+		DDX_Control(pDX, 1012, (CWnd*)((int*)self + 2596));
+		DDX_Control(pDX, 1013, (CWnd*)((int*)self + 3086));
+		DDX_Control(pDX, 1014, (CWnd*)((int*)self + 3576));
+		DDX_Control(pDX, 1015, (CWnd*)((int*)self + 4066));
+		DDX_Control(pDX, 1016, (CWnd*)((int*)self + 4556));
+		DDX_Control(pDX, 1017, (CWnd*)((int*)self + 5046));
+	}
+
+	internal unsafe static AFX_MSGMAP* cju(CDlgShowhideSeries* self)
+	{
+		return cjv();
+	}
+
+	internal unsafe static void cjy(CDlgShowhideSeries* self)
+	{
+		dac((CBCGPDialog*)self);
+	}
+
+	internal unsafe static void cka(CDlgShowhideSeries* self, CWnd* pNewWnd)
+	{
+		dab((CWnd*)self);
+	}
+
+	internal unsafe static void ckb(CDlgShowhideSeries* self, uint nID, int lParam)
+	{
+		if (nID == 61536u)
+		{
+			djb((CWnd*)self);
+		}
+		dma((CBCGPDialog*)self, nID, lParam);
+	}
+
+	internal unsafe static CRuntimeClass* ckd()
+	{
+		return dda();
+	}
+
+	internal unsafe static void cki(CDlgSqlSettings* self, CDataExchange* pDX)
+	{
+		var firstText = (CDlgSqlSettings*)((byte*)self + 480);
+		DDV_MaxChars(pDX, (ATL.z*)firstText, 3);
+		var secondText = (CDlgSqlSettings*)((byte*)self + 484);
+		DDV_MaxChars(pDX, (ATL.z*)secondText, 3);
+		DDX_Text(pDX, 1000, (ATL.z*)firstText);
+		DDX_Text(pDX, 1001, (ATL.z*)secondText);
+		DDX_Control(pDX, 1000, (CWnd*)((int*)self + 122));
+		DDX_Control(pDX, 1001, (CWnd*)((int*)self + 414));
+	}
+
+	internal unsafe static AFX_MSGMAP* ckj(CDlgSqlSettings* self)
+	{
+		return ckk();
+	}
+
+	internal unsafe static int ckn(CDialog* self, uint nIDTemplate, CWnd* pParentWnd)
+	{
+		return (ckn(self, (ushort)nIDTemplate, pParentWnd));
+	}
+
+	internal unsafe static CRuntimeClass* cko()
+	{
+		return dmi();
+	}
+
+	internal unsafe static CRuntimeClass* ckv()
+	{
+		return dmv();
+	}
+
+	internal unsafe static void cla(CDlgSaveReportPage1* self, CDataExchange* pDX)
+	{
+	}
+
+	internal unsafe static AFX_MSGMAP* clb(CDlgSaveReportPage1* self)
+	{
+		return clc();
+	}
+
+	internal unsafe static int cle(CDlgSaveReportPage1* self)
+	{
+		dmm((CBCGPPropertyPage*)self);
+		return 1;
+	}
+
+	internal unsafe static int clf(CDlgSaveReportPage1* self)
+	{
+		var parent = ddh(GetParent(*((int*)self + 8)));
+		_ = PostMessageW(*((int*)parent + 8), 1136u, 0u, 4);
+		var result = dml((CBCGPPropertyPage*)self);
+		return result;
+	}
+
+	internal unsafe static HDC__* cli(CDC* self)
+	{
+		int m_hDC;
+		if (self == null)
+		{
+			m_hDC = 0;
+		}
+		else
+		{
+			m_hDC = *((int*)self + 1);
+		}
+		return (HDC__*)m_hDC;
+	}
+
+	internal unsafe static int clj(CWnd* self)
+	{
+		return IsIconic(*((int*)self + 8));
+	}
+
+	internal unsafe static void cls(CNorraLioApp* self, CDC* pDCSheet, CRect rectSheetClient, uint refColor)
+	{
+		cts(pDCSheet, rectSheetClient, refColor);
+	}
+
+	internal unsafe static void DLLDocNotify(uint wParam, int lParam, int* pResult)
+	{
+	}
+
+	internal unsafe static uint cmd(CWinApp* self)
+	{
+		return 5000u;
+	}
+
+	internal unsafe static void* cme(CWinApp* self)
+	{
+		return null;
+	}
+
+	internal unsafe static uint cmf(CWinApp* self)
+	{
+		return 0u;
+	}
+
+	internal unsafe static int cmg(CWinApp* self)
+	{
+		return *((int*)self + 43) & 32;
+	}
+
+	internal unsafe static int cmh(CWinApp* self)
+	{
+		return *((int*)self + 43) & 16;
+	}
+
+	internal unsafe static int cmi(CWinApp* self)
+	{
+		return *((int*)self + 43) & 8;
+	}
+
+	internal unsafe static int cmj(CWinApp* self)
+	{
+		return *((int*)self + 43) & 4;
+	}
+
+	internal unsafe static int cmk(CWinApp* self)
+	{
+		return *((int*)self + 43) & 2;
+	}
+
+	internal unsafe static int cml(CWinApp* self)
+	{
+		return *((int*)self + 43) & 1;
+	}
+
+	internal unsafe static void cmm(CArchive* ar, CBCGPChartSeries** pElements, int nCount)
+	{
+		if (nCount != 0 && pElements == null)
+		{
+			AfxThrowInvalidArgException();
+		}
+		uint nMaxSize;
+		if ((*((int*)ar + 6) & 1) == 0)
+		{
+			var remaining = (uint)nCount;
+			var cursor = pElements;
+			if (remaining > 0u)
+			{
+				do
+				{
+					uint chunk;
+					if (remaining < 536870911u)
+					{
+						chunk = remaining;
+					}
+					else
+					{
+						chunk = 536870911u;
+					}
+					cyy(ar, cursor, chunk * 4u);
+					remaining -= chunk;
+					cursor = (CBCGPChartSeries**)(chunk * 4u + (uint)cursor);
+				}
+				while (remaining > 0u);
+			}
+		}
+		else
+		{
+			nMaxSize = (uint)nCount;
+			var cursor = pElements;
+			if (nMaxSize > 0u)
+			{
+				do
+				{
+					uint chunk;
+					if (nMaxSize < 536870911u)
+					{
+						chunk = nMaxSize;
+					}
+					else
+					{
+						chunk = 536870911u;
+					}
+					var byteCount = chunk * 4u;
+					if (cyx(ar, cursor, byteCount) != byteCount)
+					{
+						AfxThrowArchiveException(3, 0);
+						break;
+					}
+					nMaxSize -= chunk;
+					cursor = (CBCGPChartSeries**)(chunk * 4u + (uint)cursor);
+				}
+				while (nMaxSize > 0u);
+			}
+		}
+	}
+
+	internal static int _AfxInitManaged()
+	{
+		return 0;
+	}
+
+	internal unsafe static void cnc(CArchive* ar, uint* pElements, int nCount)
+	{
+		if (nCount != 0 && pElements == null)
+		{
+			AfxThrowInvalidArgException();
+		}
+		uint nMaxSize;
+		if ((*((int*)ar + 6) & 1) == 0)
+		{
+			var remaining = (uint)nCount;
+			var cursor = pElements;
+			if (remaining > 0u)
+			{
+				do
+				{
+					uint chunk;
+					if (remaining < 536870911u)
+					{
+						chunk = remaining;
+					}
+					else
+					{
+						chunk = 536870911u;
+					}
+					cyy(ar, cursor, chunk * 4u);
+					remaining -= chunk;
+					cursor = (uint*)(chunk * 4u + (uint)cursor);
+				}
+				while (remaining > 0u);
+			}
+		}
+		else
+		{
+			nMaxSize = (uint)nCount;
+			var cursor = pElements;
+			if (nMaxSize > 0u)
+			{
+				do
+				{
+					uint chunk;
+					if (nMaxSize < 536870911u)
+					{
+						chunk = nMaxSize;
+					}
+					else
+					{
+						chunk = 536870911u;
+					}
+					var byteCount = chunk * 4u;
+					if (cyx(ar, cursor, byteCount) != byteCount)
+					{
+						AfxThrowArchiveException(3, 0);
+						break;
+					}
+					nMaxSize -= chunk;
+					cursor = (uint*)(chunk * 4u + (uint)cursor);
+				}
+				while (nMaxSize > 0u);
+			}
+		}
+	}
+}
