@@ -1,0 +1,181 @@
+/*
+ * The program's own routines that the other parts call: the module's start, the GIF block reader
+ * of the picture control, the constructors of the tiles, group caption and visual manager
+ * objects, the settings and data lists that are emptied, and the dialogs' message maps.
+ */
+internal partial class Module1
+{
+    /// <summary>
+    /// Runs the start-up chain once, when the module is first used, as a mixed module does when
+    /// it loads.
+    /// </summary>
+    static unsafe Module1()
+    {
+        var languageSupport = default(d.LanguageSupport);
+        LanguageSupportConstruct(&languageSupport);
+        try
+        {
+            Initialize(&languageSupport);
+        }
+        finally
+        {
+            LanguageSupportDestruct(&languageSupport);
+        }
+    }
+
+    internal static double gm_nDataindex;
+
+    /// <summary>
+    /// The type of the GIF block at the current offset (152) of the raw data (144), within the
+    /// size (148).
+    /// </summary>
+    internal static unsafe CPictureEx.GIFBlockTypes coh(CPictureEx* picture)
+    {
+        var data = *(byte**)((nint)picture + 144);
+        var offset = *(int*)((nint)picture + 152);
+        var size = *(int*)((nint)picture + 148);
+        if (offset < 0 || offset >= size)
+        {
+            return CPictureEx.GIFBlockTypes.GIFBT_Unknown;
+        }
+
+        switch (data[offset])
+        {
+            case 0x2C:
+                return CPictureEx.GIFBlockTypes.GIFBT_Image;
+            case 0x3B:
+                return CPictureEx.GIFBlockTypes.GIFBT_Trailer;
+            case 0x21 when offset + 1 < size:
+                switch (data[offset + 1])
+                {
+                    case 0xF9:
+                        return CPictureEx.GIFBlockTypes.GIFBT_ControlExt;
+                    case 0x01:
+                        return CPictureEx.GIFBlockTypes.GIFBT_PlainText;
+                    default:
+                        return CPictureEx.GIFBlockTypes.GIFBT_Extension;
+                }
+            default:
+                return CPictureEx.GIFBlockTypes.GIFBT_Unknown;
+        }
+    }
+
+    /// <summary>
+    /// The length in bytes of the block at the current offset, its sub-blocks and an image's
+    /// local colour table included. 0 for an unknown block, -1 when the block runs past the end.
+    /// </summary>
+    internal static unsafe int coj(CPictureEx* picture)
+    {
+        var data = *(byte**)((nint)picture + 144);
+        var offset = *(int*)((nint)picture + 152);
+        var size = *(int*)((nint)picture + 148);
+        int length;
+        switch (coh(picture))
+        {
+            case CPictureEx.GIFBlockTypes.GIFBT_Trailer:
+                return 1;
+            case CPictureEx.GIFBlockTypes.GIFBT_Image:
+                // The descriptor is 10 bytes; its last byte says whether a local colour table
+                // follows and how large it is. The LZW code size byte comes next.
+                if (offset + 10 > size)
+                {
+                    return -1;
+                }
+                var packed = data[offset + 9];
+                length = 10 + ((packed & 0x80) != 0 ? 3 << ((packed & 7) + 1) : 0) + 1;
+                break;
+            case CPictureEx.GIFBlockTypes.GIFBT_Unknown:
+                return 0;
+            default:
+                length = 2;
+                break;
+        }
+
+        // Data sub-blocks: a length byte and that many bytes, ended by a zero length.
+        while (true)
+        {
+            if (offset + length >= size)
+            {
+                return -1;
+            }
+            var subBlock = data[offset + length];
+            length += subBlock + 1;
+            if (subBlock == 0)
+            {
+                return length;
+            }
+        }
+    }
+
+    /// <summary>The animation loop; nothing is drawn here, so it ends at once.</summary>
+    internal static unsafe void col(CPictureEx* picture)
+    {
+    }
+
+    internal static unsafe AFX_MSGMAP* cob() => (AFX_MSGMAP*)StaticRecord("CPictureEx message map");
+
+    internal static unsafe AFX_MSGMAP* brp() => (AFX_MSGMAP*)StaticRecord("CDlgFilter message map");
+
+    internal static unsafe AFX_MSGMAP* bvx() => (AFX_MSGMAP*)StaticRecord("CDlgGridToolBar message map");
+
+    internal static unsafe AFX_MSGMAP* bwn() => (AFX_MSGMAP*)StaticRecord("CDlgMain message map");
+
+    internal static unsafe AFX_MSGMAP* cga() => (AFX_MSGMAP*)StaticRecord("CDlgNextBack message map");
+
+    internal static unsafe AFX_MSGMAP* cgp() => (AFX_MSGMAP*)StaticRecord("CDlgOuter message map");
+
+    internal static unsafe AFX_MSGMAP* cha() => (AFX_MSGMAP*)StaticRecord("CDlgPleaseWait message map");
+
+    internal static unsafe AFX_MSGMAP* cjv() => (AFX_MSGMAP*)StaticRecord("CDlgShowhideSeries message map");
+
+    internal static unsafe AFX_MSGMAP* ckk() => (AFX_MSGMAP*)StaticRecord("CDlgSqlSettings message map");
+
+    internal static unsafe AFX_MSGMAP* clc() => (AFX_MSGMAP*)StaticRecord("CDlgSaveReportPage1 message map");
+
+    internal static unsafe AFX_MSGMAP* cry() => (AFX_MSGMAP*)StaticRecord("CSysazoMessageBox message map");
+
+    internal static unsafe CBCGPWinUITilesEx* cel(CBCGPWinUITilesEx* tiles) => tiles;
+
+    /// <summary>The group caption keeps its group id at +4.</summary>
+    internal static unsafe CBCGPWinUITilesGroupCaptionEx* ced(CBCGPWinUITilesGroupCaptionEx* caption, int nGroupID)
+    {
+        *(int*)((nint)caption + 4) = nGroupID;
+        return caption;
+    }
+
+    internal static unsafe CSysazoVisualManager* ctp(CSysazoVisualManager* visualManager) => visualManager;
+
+    /// <summary>
+    /// Frees a settings section: each key of the list at +4 (its name and value, then the key),
+    /// the list's blocks, and the section's name.
+    /// </summary>
+    internal static unsafe void bpw(CIniFile.CIniSection* section)
+    {
+        var node = *(int**)((nint)section + 8);
+        while (node != null)
+        {
+            var key = (ATL.z*)node[2];
+            if (key != null)
+            {
+                cys(key);
+                cys((ATL.z*)((nint)key + 4));
+                delete(key);
+            }
+            node = (int*)*node;
+        }
+
+        dez((ha*)((nint)section + 4));
+        cys((ATL.z*)section);
+    }
+
+    /// <summary>Empties a list whose elements own nothing: the nodes go with the blocks.</summary>
+    internal static unsafe void dez(ha* list)
+    {
+        *(int*)((nint)list + 12) = 0;
+        *(int*)((nint)list + 16) = 0;
+        *(int*)((nint)list + 8) = 0;
+        *(int*)((nint)list + 4) = 0;
+        czc(*(int*)((nint)list + 20));
+        *(int*)((nint)list + 20) = 0;
+    }
+}
