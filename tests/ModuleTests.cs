@@ -1,6 +1,8 @@
 using System;
 using Xunit;
 
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 public unsafe class ModuleTests
 {
     [Fact]
@@ -19,5 +21,30 @@ public unsafe class ModuleTests
         Module1.__native_startup_state = saved;
         Assert.Equal("The C++ module failed to load during native initialization.\n", error.Message);
         Assert.IsType<InvalidOperationException>(error.InnerException);
+    }
+}
+
+public unsafe class ModuleLockAndHandleTests
+{
+    [Fact]
+    public void LockCountPairsAndShellComesBackThroughItsHandle()
+    {
+        Assert.True(Module1.AddLockReferenceAndCheck());
+        Module1.AddLockReference();
+        Assert.True(Module1.TryEnterLock());
+        Assert.True(Module1.TryExitLock());
+        Module1.ReleaseLock();
+        Assert.True(Module1.IsLockCreated());
+        Module1.ReleaseLockReference();
+        Assert.False(Module1.IsLockCreated());
+        Assert.False(Module1.TryEnterLock());
+
+        var shell = new CSQLShell();
+        var holder = (fp*)Module1.@new(4);
+        *(int*)holder = (int)System.Runtime.InteropServices.GCHandle.ToIntPtr(System.Runtime.InteropServices.GCHandle.Alloc(shell));
+        Assert.Same(shell, Module1.bui(holder));
+        Assert.Same(shell, Module1.bul(holder));
+        Module1.buk(holder);
+        Assert.Equal(0, *(int*)holder);
     }
 }
