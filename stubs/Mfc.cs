@@ -216,14 +216,15 @@ internal static unsafe partial class Module1
         cys((ATL.z*)((nint)self + 12));
     }
 
-    private static Window DialogItem(CDataExchange* pDX, int nIDC)
+    /// <summary>The handle of the dialog's child with that id; MFC refuses a missing one.</summary>
+    private static int DialogItem(CDataExchange* pDX, int nIDC)
     {
         var dialog = *(int*)((nint)pDX->m_pDlgWnd + 32);
         foreach (var pair in Windows)
         {
             if (pair.Value.Parent == dialog && pair.Value.Id == nIDC)
             {
-                return pair.Value;
+                return pair.Key;
             }
         }
         throw new CNotSupportedException();
@@ -236,22 +237,14 @@ internal static unsafe partial class Module1
         {
             return;
         }
-        DialogItem(pDX, nIDC);
-        var dialog = *(int*)((nint)pDX->m_pDlgWnd + 32);
-        foreach (var pair in Windows)
-        {
-            if (pair.Value.Parent == dialog && pair.Value.Id == nIDC)
-            {
-                *(int*)((nint)rControl + 32) = pair.Key;
-                permanentWindows[pair.Key] = (nint)rControl;
-                return;
-            }
-        }
+        var handle = DialogItem(pDX, nIDC);
+        *(int*)((nint)rControl + 32) = handle;
+        permanentWindows[handle] = (nint)rControl;
     }
 
     internal static void DDX_Text(CDataExchange* pDX, int nIDC, ATL.z* value)
     {
-        var item = DialogItem(pDX, nIDC);
+        var item = Windows[DialogItem(pDX, nIDC)];
         if (pDX->m_bSaveAndValidate != 0)
         {
             fixed (char* text = item.Text)

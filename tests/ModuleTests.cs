@@ -1,8 +1,8 @@
 using System;
 using Xunit;
 
-
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 public unsafe class ModuleTests
 {
     [Fact]
