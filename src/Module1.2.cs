@@ -1041,11 +1041,11 @@ internal partial class Module1
 	internal unsafe static void cki(CDlgSqlSettings* self, CDataExchange* pDX)
 	{
 		var firstText = (CDlgSqlSettings*)((byte*)self + 480);
+		DDX_Text(pDX, 1000, (ATL.z*)firstText);
 		DDV_MaxChars(pDX, (ATL.z*)firstText, 3);
 		var secondText = (CDlgSqlSettings*)((byte*)self + 484);
-		DDV_MaxChars(pDX, (ATL.z*)secondText, 3);
-		DDX_Text(pDX, 1000, (ATL.z*)firstText);
 		DDX_Text(pDX, 1001, (ATL.z*)secondText);
+		DDV_MaxChars(pDX, (ATL.z*)secondText, 3);
 		DDX_Control(pDX, 1000, (CWnd*)((int*)self + 122));
 		DDX_Control(pDX, 1001, (CWnd*)((int*)self + 414));
 	}

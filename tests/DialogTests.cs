@@ -35,11 +35,10 @@ public unsafe class DialogTests
 
         var settings = Dialog(1700, 1000, 1001);
         Module1.cki((CDlgSqlSettings*)settings, Exchange(settings, false));
-        Of(settings + 488).Text = "12";
+        Of(settings + 488).Text = "123";
         Module1.cki((CDlgSqlSettings*)settings, Exchange(settings, true));
-        Assert.Equal("12", new string(Module1.cyj((ATL.dq*)(settings + 480))));
+        Assert.Equal("123", new string(Module1.cyj((ATL.dq*)(settings + 480))));
         Of(settings + 488).Text = "1234";
-        Module1.cki((CDlgSqlSettings*)settings, Exchange(settings, true));
         Assert.Throws<CUserException>(() => Module1.cki((CDlgSqlSettings*)settings, Exchange(settings, true)));
 
         var missing = Dialog(600);
