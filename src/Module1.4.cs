@@ -107,9 +107,33 @@ internal partial class Module1
         }
     }
 
-    /// <summary>The animation loop; nothing is drawn here, so it ends at once.</summary>
+    /// <summary>
+    /// The animation loop. With no frames in the vector at +168 it returns at once. Otherwise,
+    /// until the stop word at +188 is set, it stores the index of a frame at +184, invalidates the
+    /// picture's window (+32) so that its paint draws that frame, and waits the frame's delay
+    /// (hundredths of a second, its word at +20) in steps of 10 ms that each look at the stop word;
+    /// the first frame follows the last.
+    /// </summary>
     internal static unsafe void col(CPictureEx* picture)
     {
+        var frames = (std.jt*)((nint)picture + 168);
+        var count = (uint)((*(int*)((nint)frames + 4) - *(int*)frames) / 28);
+        if (count == 0)
+        {
+            return;
+        }
+
+        var stop = (int*)((nint)picture + 188);
+        for (uint index = 0; *stop == 0; index = (index + 1) % count)
+        {
+            *(int*)((nint)picture + 184) = (int)index;
+            InvalidateRect(*(int*)((nint)picture + 32), null, 0);
+            var delay = *(int*)((nint)FramesAt(frames, index) + 20);
+            for (var waited = 0; waited < delay && *stop == 0; waited++)
+            {
+                Sleep(10);
+            }
+        }
     }
 
     internal static unsafe AFX_MSGMAP* cob() => (AFX_MSGMAP*)StaticRecord("CPictureEx message map");

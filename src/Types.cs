@@ -41,7 +41,8 @@ internal struct CIniFile
     }
 }
 
-// Raw GIF data at +144, its size at +148, the current offset at +152, the GIF flag at +216.
+// Raw GIF data at +144, its size at +148, the current offset at +152, the frame vector at +168,
+// the index of the frame on show at +184, the stop request word at +188, the GIF flag at +216.
 internal struct CPictureEx
 {
     internal struct TFrame { }

@@ -122,10 +122,28 @@ public unsafe class JobTests
         Assert.Equal(0, *(int*)((nint)picture + 164));
         Assert.Equal(0, *(int*)((nint)picture + 200));
 
-        var frames = (std.jt*)Module1.@new(16);
+        // Two frames of 28 bytes, each with a delay of 1 at +20, shown in turn on a thread.
+        var address = (nint)picture;
+        var frames = (std.jt*)(address + 168);
         var storage = (int*)Module1.@new(56);
+        storage[5] = storage[12] = 1;
         storage[7] = 99;
         *(int**)frames = storage;
+        *(int**)(address + 172) = storage + 14;
+        var window = *(int*)(address + 32) = Module1.NewWindow(0, 5);
+        *(int*)(address + 200) = 77;
+        var thread = new System.Threading.Thread(() => Module1.PictureExAnimationThread((void*)address)) { IsBackground = true };
+        thread.Start();
+        foreach (var shown in new[] { 1, 0 })
+        {
+            Assert.True(System.Threading.SpinWait.SpinUntil(() => *(int*)(address + 184) == shown, 30000));
+        }
+        *(int*)(address + 188) = 1;
+        thread.Join();
+        Assert.Equal(0, *(int*)(address + 164));
+        Assert.Equal(0, *(int*)(address + 200));
+        Assert.True(Module1.Windows[window].Invalidated);
+
         Assert.Equal(99, *(int*)Module1.FramesAt(frames, 1));
         var copy = (CPictureEx.TFrame*)Module1.@new(56);
         var end = Module1.FramesUninitializedCopy(frames, (CPictureEx.TFrame*)storage, (CPictureEx.TFrame*)(storage + 14), copy);
