@@ -485,9 +485,9 @@ internal partial class Module1
     internal static unsafe int VisualManagerGetDefaultFlag(CSysazoVisualManager* visualManager) => 0;
 
     /// <summary>
-    /// Message 327 is CB_GETCOUNT, sent to the handle stored at offset 32 of the combo box.
+    /// Message 326 is CB_GETCOUNT, sent to the handle stored at offset 32 of the combo box.
     /// </summary>
-    internal static unsafe int ComboBoxGetCount(CComboBox* comboBox) => SendMessageW((IntPtr)(*(int*)((nint)comboBox + 32)), 327, 0, 0);
+    internal static unsafe int ComboBoxGetCount(CComboBox* comboBox) => SendMessageW((IntPtr)(*(int*)((nint)comboBox + 32)), 326, 0, 0);
 
     /// <summary>
     /// Multiplies in 64 bits and stores the product only when it fits in an int. On overflow the

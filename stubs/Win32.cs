@@ -91,7 +91,7 @@ internal static unsafe partial class Module1
                 return 0;
             case 49: // WM_GETFONT
                 return window.Font;
-            case 327: // CB_GETCOUNT
+            case 326: // CB_GETCOUNT
                 return window.Items.Count;
             case 333: // CB_SELECTSTRING: the first item after wParam that starts with the text
                 var prefix = new string((char*)lParam);
