@@ -17,7 +17,7 @@ internal static unsafe class Program
         *(byte**)((nint)archive + 28) = *(byte**)((nint)archive + 32) = *(byte**)((nint)archive + 36) = (byte*)Module1.@new(4);
         fixed (int* stored = numbers)
         {
-            Module1.bur(archive, stored, numbers.Length);
+            Module1.SerializeIntElements(archive, stored, numbers.Length);
         }
         Console.WriteLine($"stored {numbers.Length} numbers in {*(byte**)((nint)archive + 32) - *(byte**)((nint)archive + 28)} bytes");
         *(int*)((nint)archive + 24) = 1;
@@ -26,7 +26,7 @@ internal static unsafe class Program
         var loaded = new int[numbers.Length];
         fixed (int* buffer = loaded)
         {
-            Module1.bur(archive, buffer, loaded.Length);
+            Module1.SerializeIntElements(archive, buffer, loaded.Length);
         }
         Console.WriteLine($"loaded: {string.Join(" ", loaded)}");
 
@@ -47,7 +47,7 @@ internal static unsafe class Program
                 frames++;
                 Console.WriteLine($"graphic block {frames} ends at byte {*(int*)((nint)picture + 152)}");
             }
-            Console.WriteLine($"{frames} graphic blocks; stopped at a {Module1.coh(picture)} block");
+            Console.WriteLine($"{frames} graphic blocks; stopped at a {Module1.PictureExGetCurrentBlockType(picture)} block");
         }
         return 0;
     }

@@ -2,22 +2,22 @@ using System.Runtime.InteropServices;
 
 internal partial class Module1
 {
-	internal unsafe static void caj(CDlgFilter* self, int nType)
+	internal unsafe static void DlgFilterSetType(CDlgFilter* self, int nType)
 	{
 		*((int*)self + 172) = nType;
 	}
 
-	internal unsafe static __POSITION* cap(gy* self, int nIndex)
+	internal unsafe static __POSITION* TileFilterListFindIndex(TileFilterList* self, int nIndex)
 	{
 		if (nIndex < *((int*)self + 3) && nIndex >= 0)
 		{
-			gy.CNode* node = (gy.CNode*)*((int*)self + 1);
+			TileFilterList.CNode* node = (TileFilterList.CNode*)*((int*)self + 1);
 			if (nIndex != 0)
 			{
 				do
 				{
 					nIndex--;
-					node = (gy.CNode*)*(int*)node;
+					node = (TileFilterList.CNode*)*(int*)node;
 				}
 				while (nIndex != 0);
 			}
@@ -26,7 +26,7 @@ internal partial class Module1
 		return null;
 	}
 
-	internal unsafe static CBCGPWinUITileExFilter** caq(gy* self, __POSITION* position)
+	internal unsafe static CBCGPWinUITileExFilter** TileFilterListGetAt(TileFilterList* self, __POSITION* position)
 	{
 		return (CBCGPWinUITileExFilter**)((byte*)position + 8);
 	}
@@ -46,17 +46,17 @@ internal partial class Module1
 		return (int)rounded;
 	}
 
-	internal unsafe static void cat(CWnd* self, int bErase)
+	internal unsafe static void WindowInvalidate(CWnd* self, int bErase)
 	{
 		InvalidateRect(*((int*)self + 8), null, bErase);
 	}
 
-	internal unsafe static void cay(ATL.CComBSTR* self)
+	internal unsafe static void ComBstrDestruct(ATL.CComBSTR* self)
 	{
 		SysFreeString(*(int*)self);
 	}
 
-	internal unsafe static void cbb(CArchive* ar, bool* pElements, int nCount)
+	internal unsafe static void SerializeBoolElements(CArchive* ar, bool* pElements, int nCount)
 	{
 		if (nCount != 0 && pElements == null)
 		{
@@ -80,7 +80,7 @@ internal partial class Module1
 					{
 						chunk = 2147483647u;
 					}
-					cyy(ar, cursor, chunk);
+					ArchiveWrite(ar, cursor, chunk);
 					remaining -= chunk;
 					cursor = (bool*)(chunk + cursor);
 				}
@@ -104,7 +104,7 @@ internal partial class Module1
 					{
 						chunk = 2147483647u;
 					}
-					if (cyx(ar, cursor, chunk) != chunk)
+					if (ArchiveRead(ar, cursor, chunk) != chunk)
 					{
 						AfxThrowArchiveException(3, 0);
 						break;
@@ -117,39 +117,39 @@ internal partial class Module1
 		}
 	}
 
-	internal unsafe static void cbg(CBCGPChartVisualObjectEx* self)
+	internal unsafe static void ChartVisualObjectExDestruct(CBCGPChartVisualObjectEx* self)
 	{
-		dgl((CBCGPChartVisualObject*)self);
+		ChartVisualObjectDestruct((CBCGPChartVisualObject*)self);
 	}
 
 	internal unsafe static void cbm(CBCGPChartVisualObjectEx* self, CBCGPGraphicsManager* pGM, CBCGPPoint* ptStart, CBCGPPoint* ptEnd, CBCGPChartSeries* pSeries, int nDataPointIndex)
 	{
 	}
 
-	internal unsafe static int cbz(CWnd* self)
+	internal unsafe static int WindowIsWindowVisible(CWnd* self)
 	{
 		return (IsWindowVisible(*((int*)self + 8)));
 	}
 
-	internal unsafe static void cca(CBCGPGridCtrlEx1EXT* self)
+	internal unsafe static void GridCtrlEx1EXTHideToolTip(CBCGPGridCtrlEx1EXT* self)
 	{
 		var toolTip = (CBCGPGridCtrlEx1EXT*)((byte*)self + 312);
 		if (toolTip != null && *((int*)toolTip + 8) != 0 && IsWindowVisible(*((int*)self + 86)) != 0)
 		{
-			dhx((CBCGPInplaceToolTipCtrl*)toolTip);
+			InplaceToolTipCtrlHide((CBCGPInplaceToolTipCtrl*)toolTip);
 		}
 	}
 
-	internal unsafe static __POSITION* cce(fn* self, int searchValue, __POSITION* startAfter)
+	internal unsafe static __POSITION* IntListFind(IntList* self, int searchValue, __POSITION* startAfter)
 	{
-		fn.CNode* node;
+		IntList.CNode* node;
 		if (startAfter == null)
 		{
-			node = (fn.CNode*)*((int*)self + 1);
+			node = (IntList.CNode*)*((int*)self + 1);
 		}
 		else
 		{
-			node = (fn.CNode*)*(int*)startAfter;
+			node = (IntList.CNode*)*(int*)startAfter;
 		}
 		if (node != null)
 		{
@@ -165,7 +165,7 @@ internal partial class Module1
 				{
 					return (__POSITION*)node;
 				}
-				node = (fn.CNode*)*(int*)node;
+				node = (IntList.CNode*)*(int*)node;
 				if (node == null)
 				{
 					break;
@@ -175,17 +175,17 @@ internal partial class Module1
 		return null;
 	}
 
-	internal unsafe static int ccl(CRect* self)
+	internal unsafe static int RectWidth(CRect* self)
 	{
 		return *((int*)self + 2) - *(int*)self;
 	}
 
-	internal unsafe static void ccn(CBCGPWinUITileExFilter* self, CBCGPRect* rectOld)
+	internal unsafe static void TileExFilterOnRectChanged(CBCGPWinUITileExFilter* self, CBCGPRect* rectOld)
 	{
-		dki((CBCGPWinUIBaseObject*)self, rectOld);
+		WinUIBaseObjectOnRectChanged((CBCGPWinUIBaseObject*)self, rectOld);
 	}
 
-	internal unsafe static void ccp(CArchive* ar, ATL.COleDateTime* pElements, int nCount)
+	internal unsafe static void SerializeDateTimeElements(CArchive* ar, ATL.COleDateTime* pElements, int nCount)
 	{
 		if (nCount != 0 && pElements == null)
 		{
@@ -210,7 +210,7 @@ internal partial class Module1
 						chunk = 178956970u;
 					}
 					var byteCount = chunk * 12u;
-					cyy(ar, cursor, byteCount);
+					ArchiveWrite(ar, cursor, byteCount);
 					remaining -= chunk;
 					cursor = (ATL.COleDateTime*)((byte*)cursor + byteCount);
 				}
@@ -235,7 +235,7 @@ internal partial class Module1
 						chunk = 178956970u;
 					}
 					var byteCount = chunk * 12u;
-					if (cyx(ar, cursor, byteCount) != byteCount)
+					if (ArchiveRead(ar, cursor, byteCount) != byteCount)
 					{
 						AfxThrowArchiveException(3, 0);
 						break;
@@ -248,7 +248,7 @@ internal partial class Module1
 		}
 	}
 
-	internal unsafe static void ccw(CArchive* ar, CBCGPGridRow** pElements, int nCount)
+	internal unsafe static void SerializeGridRowElements(CArchive* ar, CBCGPGridRow** pElements, int nCount)
 	{
 		if (nCount != 0 && pElements == null)
 		{
@@ -272,7 +272,7 @@ internal partial class Module1
 					{
 						chunk = 536870911u;
 					}
-					cyy(ar, cursor, chunk * 4u);
+					ArchiveWrite(ar, cursor, chunk * 4u);
 					remaining -= chunk;
 					cursor = (CBCGPGridRow**)(chunk * 4u + (uint)cursor);
 				}
@@ -297,7 +297,7 @@ internal partial class Module1
 						chunk = 536870911u;
 					}
 					var byteCount = chunk * 4u;
-					if (cyx(ar, cursor, byteCount) != byteCount)
+					if (ArchiveRead(ar, cursor, byteCount) != byteCount)
 					{
 						AfxThrowArchiveException(3, 0);
 						break;
@@ -310,12 +310,12 @@ internal partial class Module1
 		}
 	}
 
-	internal unsafe static void cdc(gm.CAssoc* self)
+	internal unsafe static void StringMapAssocDestruct(StringMap.CAssoc* self)
 	{
-		cys((ATL.z*)self);
+		StringDestruct((ATL.CStringT*)self);
 	}
 
-	internal unsafe static void cdi(CArchive* ar, CBCGPWinUITileExFilter** pElements, int nCount)
+	internal unsafe static void SerializeTileFilterElements(CArchive* ar, CBCGPWinUITileExFilter** pElements, int nCount)
 	{
 		if (nCount != 0 && pElements == null)
 		{
@@ -339,7 +339,7 @@ internal partial class Module1
 					{
 						chunk = 536870911u;
 					}
-					cyy(ar, cursor, chunk * 4u);
+					ArchiveWrite(ar, cursor, chunk * 4u);
 					remaining -= chunk;
 					cursor = (CBCGPWinUITileExFilter**)(chunk * 4u + (uint)cursor);
 				}
@@ -364,7 +364,7 @@ internal partial class Module1
 						chunk = 536870911u;
 					}
 					var byteCount = chunk * 4u;
-					if (cyx(ar, cursor, byteCount) != byteCount)
+					if (ArchiveRead(ar, cursor, byteCount) != byteCount)
 					{
 						AfxThrowArchiveException(3, 0);
 						break;
@@ -377,14 +377,14 @@ internal partial class Module1
 		}
 	}
 
-	internal unsafe static void cdl(gy* self)
+	internal unsafe static void TileFilterListRemoveAll(TileFilterList* self)
 	{
-		var node = (gy.CNode*)*((int*)self + 1);
+		var node = (TileFilterList.CNode*)*((int*)self + 1);
 		if (node != null)
 		{
 			do
 			{
-				node = (gy.CNode*)*(int*)node;
+				node = (TileFilterList.CNode*)*(int*)node;
 			}
 			while (node != null);
 		}
@@ -392,18 +392,18 @@ internal partial class Module1
 		*((int*)self + 4) = 0;
 		*((int*)self + 2) = 0;
 		*((int*)self + 1) = 0;
-		czc(*((int*)self + 5));
+		PlexFreeDataChain(*((int*)self + 5));
 		*((int*)self + 5) = 0;
 	}
 
-	internal unsafe static void cdn(CTileHandler* self)
+	internal unsafe static void TileHandlerClear(CTileHandler* self)
 	{
-		bvo((aa*)((int*)self + 42));
-		bvo((aa*)((int*)self + 49));
-		bvo((aa*)((int*)self + 56));
+		StringListRemoveAll((StringList*)((int*)self + 42));
+		StringListRemoveAll((StringList*)((int*)self + 49));
+		StringListRemoveAll((StringList*)((int*)self + 56));
 	}
 
-	internal unsafe static CBCGPWinUITiles* cdq(CBCGPWinUITilesCtrlEx* self)
+	internal unsafe static CBCGPWinUITiles* TilesCtrlExGetTiles(CBCGPWinUITilesCtrlEx* self)
 	{
 		if (*((int*)self + 66) == 0)
 		{
@@ -414,7 +414,7 @@ internal partial class Module1
 			{
 				if (memory != null)
 				{
-					tiles = cel(memory);
+					tiles = TilesExConstruct(memory);
 					constructed = true;
 				}
 				else
@@ -427,7 +427,7 @@ internal partial class Module1
 			{
 				if (!constructed)
 				{
-					___CxxCallUnwindDelDtor((delegate*<void*, void>)(&bqs), memory);
+					___CxxCallUnwindDelDtor((delegate*<void*, void>)(&ObjectDelete), memory);
 				}
 			}
 			*((int*)self + 66) = (int)tiles;
@@ -436,9 +436,9 @@ internal partial class Module1
 		return (CBCGPWinUITiles*)*((int*)self + 66);
 	}
 
-	internal unsafe static void cdr(CBCGPWinUITilesCtrlEx* self)
+	internal unsafe static void TilesCtrlExDestruct(CBCGPWinUITilesCtrlEx* self)
 	{
-		dkl((CBCGPWinUITilesCtrl*)self);
+		WinUITilesCtrlDestruct((CBCGPWinUITilesCtrl*)self);
 	}
 
 	internal unsafe static void cdx(CBCGPWinUITilesEx* self, CBCGPGraphicsManager* pGM, CBCGPRect* rectCaption)
@@ -450,7 +450,7 @@ internal partial class Module1
 		return 0.0;
 	}
 
-	internal unsafe static CBCGPWinUITilesGroupCaptionEx* cee(CBCGPWinUITilesEx* self, int nGroupID)
+	internal unsafe static CBCGPWinUITilesGroupCaptionEx* TilesExCreateGroupCaption(CBCGPWinUITilesEx* self, int nGroupID)
 	{
 		var memory = (CBCGPWinUITilesGroupCaptionEx*)@new(2344u);
 		var constructed = false;
@@ -459,7 +459,7 @@ internal partial class Module1
 		{
 			if (memory != null)
 			{
-				result = ced(memory, nGroupID);
+				result = GroupCaptionExConstruct(memory, nGroupID);
 				constructed = true;
 			}
 			else
@@ -472,13 +472,13 @@ internal partial class Module1
 		{
 			if (!constructed)
 			{
-				___CxxCallUnwindDelDtor((delegate*<void*, void>)(&bqs), memory);
+				___CxxCallUnwindDelDtor((delegate*<void*, void>)(&ObjectDelete), memory);
 			}
 		}
 		return result;
 	}
 
-	internal unsafe static void ceg(CArchive* ar, CBCGPWinUITilesGroupCaption** pElements, int nCount)
+	internal unsafe static void SerializeGroupCaptionElements(CArchive* ar, CBCGPWinUITilesGroupCaption** pElements, int nCount)
 	{
 		if (nCount != 0 && pElements == null)
 		{
@@ -502,7 +502,7 @@ internal partial class Module1
 					{
 						chunk = 536870911u;
 					}
-					cyy(ar, cursor, chunk * 4u);
+					ArchiveWrite(ar, cursor, chunk * 4u);
 					remaining -= chunk;
 					cursor = (CBCGPWinUITilesGroupCaption**)(chunk * 4u + (uint)cursor);
 				}
@@ -527,7 +527,7 @@ internal partial class Module1
 						chunk = 536870911u;
 					}
 					var byteCount = chunk * 4u;
-					if (cyx(ar, cursor, byteCount) != byteCount)
+					if (ArchiveRead(ar, cursor, byteCount) != byteCount)
 					{
 						AfxThrowArchiveException(3, 0);
 						break;
@@ -540,7 +540,7 @@ internal partial class Module1
 		}
 	}
 
-	internal unsafe static CBCGPWinUITiles* cem(CBCGPWinUITilesCtrlBottomEx* self)
+	internal unsafe static CBCGPWinUITiles* TilesCtrlBottomExGetTiles(CBCGPWinUITilesCtrlBottomEx* self)
 	{
 		if (*((int*)self + 66) == 0)
 		{
@@ -551,7 +551,7 @@ internal partial class Module1
 			{
 				if (memory != null)
 				{
-					tiles = cel(memory);
+					tiles = TilesExConstruct(memory);
 					constructed = true;
 				}
 				else
@@ -564,7 +564,7 @@ internal partial class Module1
 			{
 				if (!constructed)
 				{
-					___CxxCallUnwindDelDtor((delegate*<void*, void>)(&bqs), memory);
+					___CxxCallUnwindDelDtor((delegate*<void*, void>)(&ObjectDelete), memory);
 				}
 			}
 			*((int*)self + 66) = (int)tiles;
@@ -572,12 +572,12 @@ internal partial class Module1
 		return (CBCGPWinUITiles*)*((int*)self + 66);
 	}
 
-	internal unsafe static void cen(CBCGPWinUITilesCtrlBottomEx* self)
+	internal unsafe static void TilesCtrlBottomExDestruct(CBCGPWinUITilesCtrlBottomEx* self)
 	{
-		dkl((CBCGPWinUITilesCtrl*)self);
+		WinUITilesCtrlDestruct((CBCGPWinUITilesCtrl*)self);
 	}
 
-	internal unsafe static CSize* ceq(CSize* self, int initCX, int initCY)
+	internal unsafe static CSize* SizeConstruct(CSize* self, int initCX, int initCY)
 	{
 		*(int*)self = initCX;
 		*((int*)self + 1) = initCY;
@@ -589,7 +589,7 @@ internal partial class Module1
 		return 1;
 	}
 
-	internal unsafe static void ces(CBCGPGridCtrlEx1EXT* self)
+	internal unsafe static void GridCtrlEx1EXTSetRowHeight(CBCGPGridCtrlEx1EXT* self)
 	{
 		*((int*)self + 375) = 20;
 		*((int*)self + 376) = 20;
@@ -597,16 +597,16 @@ internal partial class Module1
 		*((int*)self + 380) = 20;
 	}
 
-	internal unsafe static HINSTANCE__* cet(CDllIsolationWrapperBase* self)
+	internal unsafe static HINSTANCE__* DllIsolationWrapperGetModuleHandle(CDllIsolationWrapperBase* self)
 	{
 		if (*((int*)self + 1) == 0)
 		{
 			var moduleName = (CDllIsolationWrapperBase*)((byte*)self + 12);
-			var moduleHandle = GetModuleHandleW(czw((ATL.dq*)moduleName));
+			var moduleHandle = GetModuleHandleW(StringToPointer((ATL.CSimpleStringT*)moduleName));
 			*((int*)self + 1) = (int)moduleHandle;
 			if (moduleHandle == null)
 			{
-				var library = LoadLibraryW(czw((ATL.dq*)moduleName));
+				var library = LoadLibraryW(StringToPointer((ATL.CSimpleStringT*)moduleName));
 				*((int*)self + 1) = (int)library;
 				int loaded;
 				if (library == null)
@@ -629,9 +629,9 @@ internal partial class Module1
 		dli((CBCGPGridCtrl*)self, pDC);
 	}
 
-	internal unsafe static int cff(CBCGPGridCtrlEx1EXT* self, int nColumn, int bSortArrow)
+	internal unsafe static int GridCtrlEx1EXTGetSortImage(CBCGPGridCtrlEx1EXT* self, int nColumn, int bSortArrow)
 	{
-		var image = dlj((CBCGPGridCtrl*)self, nColumn, bSortArrow) + 3;
+		var image = GridCtrlGetHeaderImage((CBCGPGridCtrl*)self, nColumn, bSortArrow) + 3;
 		if (image == 5)
 		{
 			image = 4;
@@ -643,7 +643,7 @@ internal partial class Module1
 		return image;
 	}
 
-	internal unsafe static void cfl(CArchive* ar, CBCGPColor* pElements, int nCount)
+	internal unsafe static void SerializeColorElements(CArchive* ar, CBCGPColor* pElements, int nCount)
 	{
 		if (nCount != 0 && pElements == null)
 		{
@@ -668,7 +668,7 @@ internal partial class Module1
 						chunk = 67108863u;
 					}
 					var byteCount = chunk * 32u;
-					cyy(ar, cursor, byteCount);
+					ArchiveWrite(ar, cursor, byteCount);
 					remaining -= chunk;
 					cursor = (CBCGPColor*)((byte*)cursor + byteCount);
 				}
@@ -693,7 +693,7 @@ internal partial class Module1
 						chunk = 67108863u;
 					}
 					var byteCount = chunk * 32u;
-					if (cyx(ar, cursor, byteCount) != byteCount)
+					if (ArchiveRead(ar, cursor, byteCount) != byteCount)
 					{
 						AfxThrowArchiveException(3, 0);
 						break;
@@ -710,12 +710,12 @@ internal partial class Module1
 	{
 	}
 
-	internal unsafe static CRuntimeClass* cft()
+	internal unsafe static CRuntimeClass* DlgNextBackGetRuntimeClass()
 	{
-		return dda();
+		return DialogRuntimeClass();
 	}
 
-	internal unsafe static void cfy(CDlgNextBack* self, CDataExchange* pDX)
+	internal unsafe static void DlgNextBackDoDataExchange(CDlgNextBack* self, CDataExchange* pDX)
 	{
 		DDX_Control(pDX, 1005, (CWnd*)((int*)self + 122));
 		DDX_Control(pDX, 1006, (CWnd*)((int*)self + 610));
@@ -723,12 +723,12 @@ internal partial class Module1
 		DDX_Control(pDX, 1008, (CWnd*)((int*)self + 1586));
 	}
 
-	internal unsafe static AFX_MSGMAP* cfz(CDlgNextBack* self)
+	internal unsafe static AFX_MSGMAP* DlgNextBackGetMessageMap(CDlgNextBack* self)
 	{
-		return cga();
+		return DlgNextBackGetThisMessageMap();
 	}
 
-	internal unsafe static int cgb(CDlgNextBack* self, tagMSG* pMsg)
+	internal unsafe static int DlgNextBackPreTranslateMessage(CDlgNextBack* self, tagMSG* pMsg)
 	{
 		var wParam = *((int*)pMsg + 2);
 		var key = wParam;
@@ -736,38 +736,38 @@ internal partial class Module1
 		{
 			return 1;
 		}
-		return day((CBCGPDialog*)self, pMsg);
+		return DialogPreTranslateMessage((CBCGPDialog*)self, pMsg);
 	}
 
 	internal unsafe static void cgh(CDlgNextBack* self)
 	{
 	}
 
-	internal unsafe static CRuntimeClass* cgi()
+	internal unsafe static CRuntimeClass* DlgOuterGetRuntimeClass()
 	{
-		return dda();
+		return DialogRuntimeClass();
 	}
 
-	internal unsafe static void cgn(CDlgOuter* self, CDataExchange* pDX)
+	internal unsafe static void DlgOuterDoDataExchange(CDlgOuter* self, CDataExchange* pDX)
 	{
 	}
 
-	internal unsafe static AFX_MSGMAP* cgo(CDlgOuter* self)
+	internal unsafe static AFX_MSGMAP* DlgOuterGetMessageMap(CDlgOuter* self)
 	{
-		return cgp();
+		return DlgOuterGetThisMessageMap();
 	}
 
-	internal unsafe static void cgq(CDlgOuter* self, uint nType, int cx, int cy)
+	internal unsafe static void DlgOuterOnSize(CDlgOuter* self, uint nType, int cx, int cy)
 	{
-		daz((CBCGPDialog*)self, nType, cx, cy);
+		DialogOnSize((CBCGPDialog*)self, nType, cx, cy);
 		var child = (CDlgOuter*)((byte*)self + 480);
 		if (child != null && *((int*)child + 8) != 0)
 		{
-			btu((CWnd*)child, 0, 0, cx, cy, 1);
+			WindowMoveWindow((CWnd*)child, 0, 0, cx, cy, 1);
 		}
 	}
 
-	internal unsafe static int cgr(CDlgOuter* self, tagMSG* pMsg)
+	internal unsafe static int DlgOuterPreTranslateMessage(CDlgOuter* self, tagMSG* pMsg)
 	{
 		var wParam = *((int*)pMsg + 2);
 		var key = wParam;
@@ -775,32 +775,32 @@ internal partial class Module1
 		{
 			return 1;
 		}
-		return day((CBCGPDialog*)self, pMsg);
+		return DialogPreTranslateMessage((CBCGPDialog*)self, pMsg);
 	}
 
-	internal unsafe static CRuntimeClass* cgt()
+	internal unsafe static CRuntimeClass* DlgPleaseWaitGetRuntimeClass()
 	{
-		return dda();
+		return DialogRuntimeClass();
 	}
 
-	internal unsafe static void cgy(CDlgPleaseWait* self, CDataExchange* pDX)
+	internal unsafe static void DlgPleaseWaitDoDataExchange(CDlgPleaseWait* self, CDataExchange* pDX)
 	{
 		DDX_Control(pDX, 1029, (CWnd*)((int*)self + 162));
 		DDX_Control(pDX, 1030, (CWnd*)((int*)self + 222));
 		DDX_Control(pDX, 1005, (CWnd*)((int*)self + 254));
 	}
 
-	internal unsafe static AFX_MSGMAP* cgz(CDlgPleaseWait* self)
+	internal unsafe static AFX_MSGMAP* DlgPleaseWaitGetMessageMap(CDlgPleaseWait* self)
 	{
-		return cha();
+		return DlgPleaseWaitGetThisMessageMap();
 	}
 
-	internal unsafe static void chj(std.ac* self)
+	internal unsafe static void MapDestruct(std.ac* self)
 	{
-		chn((std.ip*)self);
+		TreeDestruct((std.ip*)self);
 	}
 
-	internal unsafe static int chl(CDlgPleaseWait* self, tagMSG* pMsg)
+	internal unsafe static int DlgPleaseWaitPreTranslateMessage(CDlgPleaseWait* self, tagMSG* pMsg)
 	{
 		switch (*((int*)pMsg + 2))
 		{
@@ -821,7 +821,7 @@ internal partial class Module1
 		{
 			return 1;
 		}
-		return day((CBCGPDialog*)self, pMsg);
+		return DialogPreTranslateMessage((CBCGPDialog*)self, pMsg);
 	}
 
 	internal unsafe static void chq(std.it* self)
@@ -834,26 +834,26 @@ internal partial class Module1
 		delete((void*)*(int*)self);
 	}
 
-	internal unsafe static void chx(std.iy* self, std.ix._Node* _Ptr, uint __unnamed001)
+	internal unsafe static void NodeAllocatorDeallocate(std.iy* self, std.ix._Node* _Ptr, uint __unnamed001)
 	{
 		delete(_Ptr);
 	}
 
-	internal unsafe static void chy(std.ip* self, std.iz._Node* _Rootnode)
+	internal unsafe static void TreeErase(std.ip* self, std.iz._Node* _Rootnode)
 	{
 		var node = _Rootnode;
 		while (*((sbyte*)_Rootnode + 21) == 0)
 		{
-			chy(self, (std.iz._Node*)*((int*)node + 2));
+			TreeErase(self, (std.iz._Node*)*((int*)node + 2));
 			node = *(std.iz._Node**)node;
 			var value = (std.jc*)((byte*)_Rootnode + 12);
-			cys((ATL.z*)value);
+			StringDestruct((ATL.CStringT*)value);
 			delete(_Rootnode);
 			_Rootnode = node;
 		}
 	}
 
-	internal unsafe static void cib(std.iq* _Alval, ATL.z* _Pdest, ATL.z* _Src)
+	internal unsafe static void StringAllocatorConstruct(std.iq* _Alval, ATL.CStringT* _Pdest, ATL.CStringT* _Src)
 	{
 		var target = _Pdest;
 		var memory = (void*)_Pdest;
@@ -862,7 +862,7 @@ internal partial class Module1
 		{
 			if (_Pdest != null)
 			{
-				cyc(_Pdest, _Src);
+				StringCopyConstruct(_Pdest, _Src);
 				constructed = true;
 			}
 			else
@@ -879,102 +879,102 @@ internal partial class Module1
 		}
 	}
 
-	internal unsafe static void cic(sbyte* _Left, sbyte* _Right)
+	internal unsafe static void SwapChars(sbyte* _Left, sbyte* _Right)
 	{
 		var temp = *_Left;
 		*_Left = *_Right;
 		*_Right = temp;
 	}
 
-	internal unsafe static std.iw* cif(std.ip* self, std.iw* result)
+	internal unsafe static std.iw* TreeEnd(std.ip* self, std.iw* result)
 	{
 		*(int*)result = *((int*)self + 1);
 		return result;
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal unsafe static bool cig(std.ik* self, std.ik* _Right)
+	internal unsafe static bool TreeIteratorEquals(std.ik* self, std.ik* _Right)
 	{
 		return *(int*)self == *(int*)_Right;
 	}
 
-	internal unsafe static std.iz._Node** cil(std.ip* self)
+	internal unsafe static std.iz._Node** TreeRoot(std.ip* self)
 	{
 		return (std.iz._Node**)(*((int*)self + 1) + 4);
 	}
 
-	internal unsafe static void cin(std.ir* _Alval, std.jc* _Pdest)
+	internal unsafe static void ValueAllocatorDestroy(std.ir* _Alval, std.jc* _Pdest)
 	{
-		cys((ATL.z*)_Pdest);
+		StringDestruct((ATL.CStringT*)_Pdest);
 	}
 
-	internal unsafe static std.iz._Node** cis(std.iz._Node* _Pnode)
+	internal unsafe static std.iz._Node** TreeLeft(std.iz._Node* _Pnode)
 	{
 		return (std.iz._Node**)_Pnode;
 	}
 
-	internal unsafe static std.iz._Node** cit(std.iz._Node* _Pnode)
+	internal unsafe static std.iz._Node** TreeParent(std.iz._Node* _Pnode)
 	{
 		return (std.iz._Node**)_Pnode + 1;
 	}
 
-	internal unsafe static std.iz._Node** ciu(std.iz._Node* _Pnode)
+	internal unsafe static std.iz._Node** TreeRight(std.iz._Node* _Pnode)
 	{
 		return (std.iz._Node**)_Pnode + 2;
 	}
 
-	internal unsafe static sbyte* civ(std.iz._Node* _Pnode)
+	internal unsafe static sbyte* TreeColor(std.iz._Node* _Pnode)
 	{
 		return (sbyte*)_Pnode + 20;
 	}
 
-	internal unsafe static sbyte* ciw(std.iz._Node* _Pnode)
+	internal unsafe static sbyte* TreeIsNil(std.iz._Node* _Pnode)
 	{
 		return (sbyte*)_Pnode + 21;
 	}
 
-	internal unsafe static std.jc* ciz(std.jc* _Val)
+	internal unsafe static std.jc* TreeKey(std.jc* _Val)
 	{
 		return _Val;
 	}
 
-	internal unsafe static std.jc* cja(std.iz._Node* _Pnode)
+	internal unsafe static std.jc* TreeValue(std.iz._Node* _Pnode)
 	{
 		return (std.jc*)((byte*)_Pnode + 12);
 	}
 
-	internal unsafe static void cjb(std.jb* self, std.iz._Node* _Ptr, uint __unnamed001)
+	internal unsafe static void NodeAllocatorDeallocate(std.jb* self, std.iz._Node* _Ptr, uint __unnamed001)
 	{
 		delete(_Ptr);
 	}
 
-	internal unsafe static std.jd* cjd(std.ip* self, std.jd* result, std.je* _Val)
+	internal unsafe static std.jd* TreeInsertValue(std.ip* self, std.jd* result, std.je* _Val)
 	{
-		cio(self, result, cjc((std.it*)self, _Val), false);
+		TreeInsert(self, result, TreeBuyNode((std.it*)self, _Val), false);
 		return result;
 	}
 
-	internal unsafe static void cjf(std.je* self)
+	internal unsafe static void MapValueDestruct(std.je* self)
 	{
-		cys((ATL.z*)self);
+		StringDestruct((ATL.CStringT*)self);
 	}
 
-	internal unsafe static ATL.z* cjg(aa* self)
+	internal unsafe static ATL.CStringT* StringListGetTail(StringList* self)
 	{
 		uint data = (uint)(*((int*)self + 2));
 		if (data == 0u)
 		{
 			AfxThrowInvalidArgException();
 		}
-		return (ATL.z*)(data + 8u);
+		return (ATL.CStringT*)(data + 8u);
 	}
 
-	internal unsafe static int cjh(CProgressCtrl* self, int nPos)
+	internal unsafe static int ProgressCtrlSetPos(CProgressCtrl* self, int nPos)
 	{
 		return (SendMessageW(*((int*)self + 8), 1026u, (uint)nPos, 0));
 	}
 
-	internal unsafe static void cjj(CBCGPReportCtrlHight* self)
+	internal unsafe static void ReportCtrlHightSetRowHeight(CBCGPReportCtrlHight* self)
 	{
 		*((int*)self + 375) = 20;
 		*((int*)self + 376) = 20;
@@ -982,22 +982,22 @@ internal partial class Module1
 		*((int*)self + 380) = 20;
 	}
 
-	internal unsafe static CRuntimeClass* cjk()
+	internal unsafe static CRuntimeClass* DlgShowhideSeriesGetRuntimeClass()
 	{
-		return dda();
+		return DialogRuntimeClass();
 	}
 
-	internal unsafe static void cjo(CBCGPReportCtrlHight* self)
+	internal unsafe static void ReportCtrlHightDestruct(CBCGPReportCtrlHight* self)
 	{
-		dcp((CBCGPReportCtrl*)self);
+		ReportCtrlDestruct((CBCGPReportCtrl*)self);
 	}
 
-	internal unsafe static void cjp(CBCGPButtonCheck* self)
+	internal unsafe static void ButtonCheckDestruct(CBCGPButtonCheck* self)
 	{
-		djh((CBCGPButton*)self);
+		ButtonDestruct((CBCGPButton*)self);
 	}
 
-	internal unsafe static void cjt(CDlgShowhideSeries* self, CDataExchange* pDX)
+	internal unsafe static void DlgShowhideSeriesDoDataExchange(CDlgShowhideSeries* self, CDataExchange* pDX)
 	{
 		DDX_Control(pDX, 1003, (CWnd*)((int*)self + 1616));
 		DDX_Control(pDX, 1011, (CWnd*)((int*)self + 2106));
@@ -1009,74 +1009,74 @@ internal partial class Module1
 		DDX_Control(pDX, 1017, (CWnd*)((int*)self + 5046));
 	}
 
-	internal unsafe static AFX_MSGMAP* cju(CDlgShowhideSeries* self)
+	internal unsafe static AFX_MSGMAP* DlgShowhideSeriesGetMessageMap(CDlgShowhideSeries* self)
 	{
-		return cjv();
+		return DlgShowhideSeriesGetThisMessageMap();
 	}
 
-	internal unsafe static void cjy(CDlgShowhideSeries* self)
+	internal unsafe static void DlgShowhideSeriesEndDialog(CDlgShowhideSeries* self)
 	{
-		dac((CBCGPDialog*)self);
+		DialogEndDialog((CBCGPDialog*)self);
 	}
 
-	internal unsafe static void cka(CDlgShowhideSeries* self, CWnd* pNewWnd)
+	internal unsafe static void DlgShowhideSeriesOnKillFocus(CDlgShowhideSeries* self, CWnd* pNewWnd)
 	{
-		dab((CWnd*)self);
+		WindowDestroyWindow((CWnd*)self);
 	}
 
-	internal unsafe static void ckb(CDlgShowhideSeries* self, uint nID, int lParam)
+	internal unsafe static void DlgShowhideSeriesOnSysCommand(CDlgShowhideSeries* self, uint nID, int lParam)
 	{
 		if (nID == 61536u)
 		{
-			djb((CWnd*)self);
+			WindowOnClose((CWnd*)self);
 		}
-		dma((CBCGPDialog*)self, nID, lParam);
+		DialogOnSysCommand((CBCGPDialog*)self, nID, lParam);
 	}
 
-	internal unsafe static CRuntimeClass* ckd()
+	internal unsafe static CRuntimeClass* DlgSqlSettingsGetRuntimeClass()
 	{
-		return dda();
+		return DialogRuntimeClass();
 	}
 
-	internal unsafe static void cki(CDlgSqlSettings* self, CDataExchange* pDX)
+	internal unsafe static void DlgSqlSettingsDoDataExchange(CDlgSqlSettings* self, CDataExchange* pDX)
 	{
 		var firstText = (CDlgSqlSettings*)((byte*)self + 480);
-		DDX_Text(pDX, 1000, (ATL.z*)firstText);
-		DDV_MaxChars(pDX, (ATL.z*)firstText, 3);
+		DDX_Text(pDX, 1000, (ATL.CStringT*)firstText);
+		DDV_MaxChars(pDX, (ATL.CStringT*)firstText, 3);
 		var secondText = (CDlgSqlSettings*)((byte*)self + 484);
-		DDX_Text(pDX, 1001, (ATL.z*)secondText);
-		DDV_MaxChars(pDX, (ATL.z*)secondText, 3);
+		DDX_Text(pDX, 1001, (ATL.CStringT*)secondText);
+		DDV_MaxChars(pDX, (ATL.CStringT*)secondText, 3);
 		DDX_Control(pDX, 1000, (CWnd*)((int*)self + 122));
 		DDX_Control(pDX, 1001, (CWnd*)((int*)self + 414));
 	}
 
-	internal unsafe static AFX_MSGMAP* ckj(CDlgSqlSettings* self)
+	internal unsafe static AFX_MSGMAP* DlgSqlSettingsGetMessageMap(CDlgSqlSettings* self)
 	{
-		return ckk();
+		return DlgSqlSettingsGetThisMessageMap();
 	}
 
-	internal unsafe static int ckn(CDialog* self, uint nIDTemplate, CWnd* pParentWnd)
+	internal unsafe static int DialogCreate(CDialog* self, uint nIDTemplate, CWnd* pParentWnd)
 	{
-		return (ckn(self, (ushort)nIDTemplate, pParentWnd));
+		return (DialogCreate(self, (ushort)nIDTemplate, pParentWnd));
 	}
 
 	internal unsafe static CRuntimeClass* cko()
 	{
-		return dmi();
+		return PropertySheetRuntimeClass();
 	}
 
-	internal unsafe static CRuntimeClass* ckv()
+	internal unsafe static CRuntimeClass* DlgSaveReportPage1GetRuntimeClass()
 	{
-		return dmv();
+		return PropertyPageRuntimeClass();
 	}
 
-	internal unsafe static void cla(CDlgSaveReportPage1* self, CDataExchange* pDX)
+	internal unsafe static void DlgSaveReportPage1DoDataExchange(CDlgSaveReportPage1* self, CDataExchange* pDX)
 	{
 	}
 
-	internal unsafe static AFX_MSGMAP* clb(CDlgSaveReportPage1* self)
+	internal unsafe static AFX_MSGMAP* DlgSaveReportPage1GetMessageMap(CDlgSaveReportPage1* self)
 	{
-		return clc();
+		return DlgSaveReportPage1GetThisMessageMap();
 	}
 
 	internal unsafe static int cle(CDlgSaveReportPage1* self)
@@ -1085,15 +1085,15 @@ internal partial class Module1
 		return 1;
 	}
 
-	internal unsafe static int clf(CDlgSaveReportPage1* self)
+	internal unsafe static int DlgSaveReportPage1OnSetActive(CDlgSaveReportPage1* self)
 	{
-		var parent = ddh(GetParent(*((int*)self + 8)));
+		var parent = WindowFromHandle(GetParent(*((int*)self + 8)));
 		_ = PostMessageW(*((int*)parent + 8), 1136u, 0u, 4);
-		var result = dml((CBCGPPropertyPage*)self);
+		var result = PropertyPageOnSetActive((CBCGPPropertyPage*)self);
 		return result;
 	}
 
-	internal unsafe static HDC__* cli(CDC* self)
+	internal unsafe static HDC__* DcGetSafeHdc(CDC* self)
 	{
 		int m_hDC;
 		if (self == null)
@@ -1107,14 +1107,14 @@ internal partial class Module1
 		return (HDC__*)m_hDC;
 	}
 
-	internal unsafe static int clj(CWnd* self)
+	internal unsafe static int WindowIsIconic(CWnd* self)
 	{
 		return IsIconic(*((int*)self + 8));
 	}
 
-	internal unsafe static void cls(CNorraLioApp* self, CDC* pDCSheet, CRect rectSheetClient, uint refColor)
+	internal unsafe static void NorraLioAppFillSheetBackground(CNorraLioApp* self, CDC* pDCSheet, CRect rectSheetClient, uint refColor)
 	{
-		cts(pDCSheet, rectSheetClient, refColor);
+		FillRectWithColor(pDCSheet, rectSheetClient, refColor);
 	}
 
 	internal unsafe static void DLLDocNotify(uint wParam, int lParam, int* pResult)
@@ -1166,7 +1166,7 @@ internal partial class Module1
 		return *((int*)self + 43) & 1;
 	}
 
-	internal unsafe static void cmm(CArchive* ar, CBCGPChartSeries** pElements, int nCount)
+	internal unsafe static void SerializeChartSeriesElements(CArchive* ar, CBCGPChartSeries** pElements, int nCount)
 	{
 		if (nCount != 0 && pElements == null)
 		{
@@ -1190,7 +1190,7 @@ internal partial class Module1
 					{
 						chunk = 536870911u;
 					}
-					cyy(ar, cursor, chunk * 4u);
+					ArchiveWrite(ar, cursor, chunk * 4u);
 					remaining -= chunk;
 					cursor = (CBCGPChartSeries**)(chunk * 4u + (uint)cursor);
 				}
@@ -1215,7 +1215,7 @@ internal partial class Module1
 						chunk = 536870911u;
 					}
 					var byteCount = chunk * 4u;
-					if (cyx(ar, cursor, byteCount) != byteCount)
+					if (ArchiveRead(ar, cursor, byteCount) != byteCount)
 					{
 						AfxThrowArchiveException(3, 0);
 						break;
@@ -1233,7 +1233,7 @@ internal partial class Module1
 		return 0;
 	}
 
-	internal unsafe static void cnc(CArchive* ar, uint* pElements, int nCount)
+	internal unsafe static void SerializeDWordElements(CArchive* ar, uint* pElements, int nCount)
 	{
 		if (nCount != 0 && pElements == null)
 		{
@@ -1257,7 +1257,7 @@ internal partial class Module1
 					{
 						chunk = 536870911u;
 					}
-					cyy(ar, cursor, chunk * 4u);
+					ArchiveWrite(ar, cursor, chunk * 4u);
 					remaining -= chunk;
 					cursor = (uint*)(chunk * 4u + (uint)cursor);
 				}
@@ -1282,7 +1282,7 @@ internal partial class Module1
 						chunk = 536870911u;
 					}
 					var byteCount = chunk * 4u;
-					if (cyx(ar, cursor, byteCount) != byteCount)
+					if (ArchiveRead(ar, cursor, byteCount) != byteCount)
 					{
 						AfxThrowArchiveException(3, 0);
 						break;

@@ -26,8 +26,8 @@ internal partial class Module1
             uint byteCount;
             uint* pData;
             // Bit 1 of the word at offset 24 of the archive selects the branch. When it is clear,
-            // each chunk goes to cyy and no result is checked. When it is set, each chunk goes to
-            // cyx and the returned byte count is compared.
+            // each chunk goes to ArchiveWrite and no result is checked. When it is set, each chunk
+            // goes to ArchiveRead and the returned byte count is compared.
             if ((*(int*)((nint)ar + 24) & 1) == 0)
             {
                 byteCount = (uint)nCount;
@@ -49,7 +49,7 @@ internal partial class Module1
                             chunk = 536870911;
                         }
 
-                        cyy(ar, rawData, chunk * 4);
+                        ArchiveWrite(ar, rawData, chunk * 4);
                         byteCount -= chunk;
                         // Advances by four bytes per element, the width that the pointer
                         // arithmetic here assumes for each entry.
@@ -78,7 +78,7 @@ internal partial class Module1
                         var byteChunk = chunk * 4;
                         // A short count means the archive ran out of data. An archive exception
                         // with code 3 is raised and the rest of the buffer is left as it was.
-                        if (cyx(ar, pData, byteChunk) != byteChunk)
+                        if (ArchiveRead(ar, pData, byteChunk) != byteChunk)
                         {
                             AfxThrowArchiveException(3, 0);
                             return;
@@ -92,7 +92,7 @@ internal partial class Module1
         }
     }
 
-    internal static unsafe AFX_MSGMAP* PictureExGetMessageMap(CPictureEx* picture) => cob();
+    internal static unsafe AFX_MSGMAP* PictureExGetMessageMap(CPictureEx* picture) => PictureExGetThisMessageMap();
 
     /// <summary>
     /// Moves the offset at 152 past the next graphic block, together with its optional control
@@ -106,16 +106,17 @@ internal partial class Module1
             return 0;
         }
 
-        var blockType = coh(picture);
+        var blockType = PictureExGetCurrentBlockType(picture);
         // Skips every block that is not one of the five stop types, such as comment or application
-        // extensions, by adding coj's length to the current offset.
+        // extensions, by adding the length from PictureExGetCurrentBlockLength to the current
+        // offset.
         while (blockType != CPictureEx.GIFBlockTypes.GIFBT_ControlExt &&
                blockType != CPictureEx.GIFBlockTypes.GIFBT_Image &&
                blockType != CPictureEx.GIFBlockTypes.GIFBT_PlainText &&
                blockType != CPictureEx.GIFBlockTypes.GIFBT_Unknown &&
                blockType != CPictureEx.GIFBlockTypes.GIFBT_Trailer)
         {
-            var read = coj(picture);
+            var read = PictureExGetCurrentBlockLength(picture);
             if (read <= 0)
             {
                 return 0;
@@ -130,7 +131,7 @@ internal partial class Module1
             }
 
             *(int*)((nint)picture + 152) = c;
-            blockType = coh(picture);
+            blockType = PictureExGetCurrentBlockType(picture);
         }
 
         // An unknown block or the trailer means no further graphic block is left to skip.
@@ -142,7 +143,7 @@ internal partial class Module1
 
         // The length at the stop block must be positive even though the skips below measure it
         // again.
-        if (coj(picture) <= 0)
+        if (PictureExGetCurrentBlockLength(picture) <= 0)
         {
             return 0;
         }
@@ -156,7 +157,7 @@ internal partial class Module1
                 return 0;
             }
 
-            blockType = coh(picture);
+            blockType = PictureExGetCurrentBlockType(picture);
             while (blockType != CPictureEx.GIFBlockTypes.GIFBT_Image &&
                    blockType != CPictureEx.GIFBlockTypes.GIFBT_PlainText &&
                    blockType != CPictureEx.GIFBlockTypes.GIFBT_Unknown &&
@@ -167,7 +168,7 @@ internal partial class Module1
                     return 0;
                 }
 
-                blockType = coh(picture);
+                blockType = PictureExGetCurrentBlockType(picture);
             }
 
             if ((blockType == CPictureEx.GIFBlockTypes.GIFBT_Unknown) ||
@@ -181,8 +182,9 @@ internal partial class Module1
     }
 
     /// <summary>
-    /// Adds coj's length to the offset at 152 only if the length is positive and the new offset
-    /// stays within the size at 148. On failure the offset is left unchanged and 0 is returned.
+    /// Adds the length from PictureExGetCurrentBlockLength to the offset at 152 only if the length
+    /// is positive and the new offset stays within the size at 148. On failure the offset is left
+    /// unchanged and 0 is returned.
     /// </summary>
     internal static unsafe int SkipNextBlock(CPictureEx* picture)
     {
@@ -191,7 +193,7 @@ internal partial class Module1
             return 0;
         }
 
-        var read = coj(picture);
+        var read = PictureExGetCurrentBlockLength(picture);
         if (read > 0)
         {
             var newCurr = read + *(int*)((nint)picture + 152);
@@ -206,13 +208,14 @@ internal partial class Module1
     }
 
     /// <summary>
-    /// Thread entry point for a picture. The word at 164 stays 1 while col runs. Afterwards the
-    /// handle stored at 200 is closed and cleared, so the object records that no thread is running.
+    /// Thread entry point for a picture. The word at 164 stays 1 while PictureExAnimate runs.
+    /// Afterwards the handle stored at 200 is closed and cleared, so the object records that no
+    /// thread is running.
     /// </summary>
     internal static unsafe uint PictureExAnimationThread(void* pParam)
     {
         *(int*)((nint)pParam + 164) = 1;
-        col((CPictureEx*)pParam);
+        PictureExAnimate((CPictureEx*)pParam);
         *(int*)((nint)pParam + 164) = 0;
         CloseHandle((IntPtr)(*(int*)((nint)pParam + 200)));
         *(int*)((nint)pParam + 200) = 0;
@@ -220,14 +223,14 @@ internal partial class Module1
     }
 
     /// <summary>
-    /// The first word is the storage pointer. dnq runs on the container before that storage is
-    /// deleted, and all three words are then zeroed, so tidying twice is harmless.
+    /// The first word is the storage pointer. ContainerOrphanAll runs on the container before that
+    /// storage is deleted, and all three words are then zeroed, so tidying twice is harmless.
     /// </summary>
     internal static unsafe void FramesTidy(std.jt* frames)
     {
         if (*(int*)frames != 0)
         {
-            dnq((std._Container_base0*)frames);
+            ContainerOrphanAll((std._Container_base0*)frames);
             delete((void*)*(int*)frames);
         }
 
@@ -254,7 +257,7 @@ internal partial class Module1
     {
         var _Iter_cat = default(std._Nonscalar_ptr_iterator_tag);
         // The allocator passed on sits 12 bytes into the frames object.
-        return coz(_First, _Last, _Ptr, (std.jv*)((nint)frames + 12), 0, _Iter_cat);
+        return UninitializedCopy(_First, _Last, _Ptr, (std.jv*)((nint)frames + 12), 0, _Iter_cat);
     }
 
     /// <summary>
@@ -295,17 +298,17 @@ internal partial class Module1
     {
         // The cleanup routine is queued through _atexit_m, so it runs when the module exits and
         // not right away.
-        _atexit_m(&cqp);
+        _atexit_m(&PostDllMainCleanup);
     }
 
     internal static unsafe void RegisterSecondStaticCleanup()
     {
-        _atexit_m(&crm);
+        _atexit_m(&PostRawDllMainCleanup);
     }
 
-    internal static unsafe CRuntimeClass* MessageBoxGetRuntimeClass() => dda();
+    internal static unsafe CRuntimeClass* MessageBoxGetRuntimeClass() => DialogRuntimeClass();
 
-    internal static unsafe AFX_MSGMAP* MessageBoxGetMessageMap(CSysazoMessageBox* messageBox) => cry();
+    internal static unsafe AFX_MSGMAP* MessageBoxGetMessageMap(CSysazoMessageBox* messageBox) => MessageBoxGetThisMessageMap();
 
     internal static unsafe void MessageBoxResetStyle(CSysazoMessageBox* messageBox)
     {
@@ -360,7 +363,7 @@ internal partial class Module1
                             chunk = 536870911;
                         }
 
-                        cyy(ar, rawData, chunk * 4);
+                        ArchiveWrite(ar, rawData, chunk * 4);
                         byteCount -= chunk;
                         rawData = (CWnd**)((int)(chunk * 4) + (nint)rawData);
                     } while (byteCount > 0);
@@ -385,7 +388,7 @@ internal partial class Module1
                         }
 
                         var byteChunk = chunk * 4;
-                        if (cyx(ar, pData, byteChunk) != byteChunk)
+                        if (ArchiveRead(ar, pData, byteChunk) != byteChunk)
                         {
                             AfxThrowArchiveException(3, 0);
                             return;
@@ -400,22 +403,22 @@ internal partial class Module1
     }
 
     /// <summary>
-    /// The count is handled before the elements. In the branch where the flag is set, ctb first
-    /// sizes the array to the count from cza, so the buffer at offset 4 is large enough when the
-    /// element data arrives.
+    /// The count is handled before the elements. In the branch where the flag is set,
+    /// WindowArraySetSize first sizes the array to the count from ArchiveReadCount, so the buffer
+    /// at offset 4 is large enough when the element data arrives.
     /// </summary>
-    internal static unsafe void WindowArraySerialize(jy* array, CArchive* ar)
+    internal static unsafe void WindowArraySerialize(WindowArray* array, CArchive* ar)
     {
         if ((*(int*)((nint)ar + 24) & 1) == 0)
         {
             // The current count is taken from the word at offset 8 of the array.
-            czb(ar, (uint)(*(int*)((nint)array + 8)));
+            ArchiveWriteCount(ar, (uint)(*(int*)((nint)array + 8)));
         }
         else
         {
             {
-                var count = cza(ar);
-                ctb(array, (int)count, -1);
+                var count = ArchiveReadCount(ar);
+                WindowArraySetSize(array, (int)count, -1);
             }
         }
 
@@ -425,10 +428,10 @@ internal partial class Module1
     }
 
     /// <summary>
-    /// Message 49 is WM_GETFONT. The font handle it returns is passed to dmy, and the result is
-    /// cast to a font object.
+    /// Message 49 is WM_GETFONT. The font handle it returns is passed to GdiObjectFromHandle, and
+    /// the result is cast to a font object.
     /// </summary>
-    internal static unsafe CFont* WindowGetFont(CWnd* window) => (CFont*)dmy(SendMessageW((IntPtr)(*(int*)((nint)window + 32)), 49, 0, 0));
+    internal static unsafe CFont* WindowGetFont(CWnd* window) => (CFont*)GdiObjectFromHandle(SendMessageW((IntPtr)(*(int*)((nint)window + 32)), 49, 0, 0));
 
     /// <summary>
     /// Always returns 0, whatever the value of bActive.
@@ -448,7 +451,7 @@ internal partial class Module1
         {
             if (memory != null)
             {
-                visualManager = ctp(memory);
+                visualManager = VisualManagerConstruct(memory);
             }
             else
             {
@@ -459,28 +462,28 @@ internal partial class Module1
         }
         finally
         {
-            // The flag stays false only when ctp throws. In that case the raw memory is released
-            // through the unwind helper before the exception spreads.
+            // The flag stays false only when VisualManagerConstruct throws. In that case the raw
+            // memory is released through the unwind helper before the exception spreads.
             if (!constructed)
             {
-                ___CxxCallUnwindDelDtor(&bqs, memory);
+                ___CxxCallUnwindDelDtor(&ObjectDelete, memory);
             }
         }
 
         return (CObject*)visualManager;
     }
 
-    internal static unsafe CRuntimeClass* VisualManagerGetRuntimeClass() => dra();
+    internal static unsafe CRuntimeClass* VisualManagerGetRuntimeClass() => VisualManager2013RuntimeClass();
 
     /// <summary>
     /// Forwards the call unchanged to the VS2012 visual manager's header border drawing.
     /// </summary>
-    internal static unsafe void VisualManagerDrawHeaderCtrlBorder(CSysazoVisualManager* visualManager, CBCGPHeaderCtrl* pCtrl, CDC* pDC, CRect* rect, int bIsPressed, int bIsHighlighted) => dpo((CBCGPVisualManagerVS2012*)visualManager, pCtrl, pDC, rect, bIsPressed, bIsHighlighted);
+    internal static unsafe void VisualManagerDrawHeaderCtrlBorder(CSysazoVisualManager* visualManager, CBCGPHeaderCtrl* pCtrl, CDC* pDC, CRect* rect, int bIsPressed, int bIsHighlighted) => VisualManagerVS2012OnDrawHeaderCtrlBorder((CBCGPVisualManagerVS2012*)visualManager, pCtrl, pDC, rect, bIsPressed, bIsHighlighted);
 
     /// <summary>
     /// Forwards the call to the 2013 visual manager's grid header drawing and returns its result.
     /// </summary>
-    internal static unsafe int VisualManagerDrawGridHeaderItemBorder(CSysazoVisualManager* visualManager, CBCGPGridCtrl* pCtrl, CDC* pDC, CRect rect, int bPressed) => dpn((CBCGPVisualManager2013*)visualManager, pCtrl, pDC, rect, bPressed);
+    internal static unsafe int VisualManagerDrawGridHeaderItemBorder(CSysazoVisualManager* visualManager, CBCGPGridCtrl* pCtrl, CDC* pDC, CRect rect, int bPressed) => VisualManager2013OnDrawGridHeaderItemBorder((CBCGPVisualManager2013*)visualManager, pCtrl, pDC, rect, bPressed);
 
     internal static unsafe int VisualManagerGetDefaultFlag(CSysazoVisualManager* visualManager) => 0;
 
@@ -517,15 +520,15 @@ internal partial class Module1
     /// <summary>
     /// A null bitmap selects a zero handle.
     /// </summary>
-    internal static unsafe CBitmap* DcSelectBitmap(CDC* dc, CBitmap* pBitmap) => (CBitmap*)dqd((IntPtr)(*(int*)((nint)dc + 4)), (IntPtr)(pBitmap != null ? *(int*)((nint)pBitmap + 4) : default));
+    internal static unsafe CBitmap* DcSelectBitmap(CDC* dc, CBitmap* pBitmap) => (CBitmap*)DcSelectGdiObject((IntPtr)(*(int*)((nint)dc + 4)), (IntPtr)(pBitmap != null ? *(int*)((nint)pBitmap + 4) : default));
 
     /// <summary>
-    /// A null pDC makes CreateCompatibleDC receive a zero handle. dqe then takes ownership of the
-    /// new device context.
+    /// A null pDC makes CreateCompatibleDC receive a zero handle. DcAttach then takes ownership of
+    /// the new device context.
     /// </summary>
-    internal static unsafe int DcCreateCompatible(CDC* dc, CDC* pDC) => dqe(dc, CreateCompatibleDC((IntPtr)(pDC != null ? *(int*)((nint)pDC + 4) : default)));
+    internal static unsafe int DcCreateCompatible(CDC* dc, CDC* pDC) => DcAttach(dc, CreateCompatibleDC((IntPtr)(pDC != null ? *(int*)((nint)pDC + 4) : default)));
 
-    internal static unsafe CWnd* WindowGetDescendant(CWnd* window, int nID, int bOnlyPerm) => cup((IntPtr)(*(int*)((nint)window + 32)), nID, bOnlyPerm);
+    internal static unsafe CWnd* WindowGetDescendant(CWnd* window, int nID, int bOnlyPerm) => GetDescendantWindow((IntPtr)(*(int*)((nint)window + 32)), nID, bOnlyPerm);
 
     /// <summary>
     /// A null brush passes a zero brush handle to FillRect.
@@ -568,9 +571,9 @@ internal partial class Module1
     }
 
     /// <summary>
-    /// dlh attaches the new region handle to the region object.
+    /// GdiObjectAttach attaches the new region handle to the region object.
     /// </summary>
-    internal static unsafe int RgnCreateRectIndirect(CRgn* region, tagRECT* lpRect) => dlh((CGdiObject*)region, (void*)CreateRectRgnIndirect(lpRect));
+    internal static unsafe int RgnCreateRectIndirect(CRgn* region, tagRECT* lpRect) => GdiObjectAttach((CGdiObject*)region, (void*)CreateRectRgnIndirect(lpRect));
 
     /// <summary>
     /// Works like SerializeUIntElements, but the elements are button pointers, each moved as four
@@ -604,7 +607,7 @@ internal partial class Module1
                             chunk = 536870911;
                         }
 
-                        cyy(ar, rawData, chunk * 4);
+                        ArchiveWrite(ar, rawData, chunk * 4);
                         byteCount -= chunk;
                         rawData = (CBCGPButton**)((int)(chunk * 4) + (nint)rawData);
                     } while (byteCount > 0);
@@ -629,7 +632,7 @@ internal partial class Module1
                         }
 
                         var byteChunk = chunk * 4;
-                        if (cyx(ar, pData, byteChunk) != byteChunk)
+                        if (ArchiveRead(ar, pData, byteChunk) != byteChunk)
                         {
                             AfxThrowArchiveException(3, 0);
                             return;
@@ -716,22 +719,22 @@ internal partial class Module1
 
     internal static void ThrowNestedModuleLoadException(System.Exception innerException, System.Exception nestedException)
     {
-        throw new d.ModuleLoadExceptionHandlerException("A nested exception occurred after the primary exception that caused the C++ module to fail to load.\n", innerException, nestedException);
+        throw new CrtImplementationDetails.ModuleLoadExceptionHandlerException("A nested exception occurred after the primary exception that caused the C++ module to fail to load.\n", innerException, nestedException);
     }
 
     internal static void ThrowModuleLoadException(string errorMessage)
     {
-        throw new d.ModuleLoadException(errorMessage);
+        throw new CrtImplementationDetails.ModuleLoadException(errorMessage);
     }
 
     internal static void ThrowModuleLoadException(string errorMessage, System.Exception innerException)
     {
-        throw new d.ModuleLoadException(errorMessage, innerException);
+        throw new CrtImplementationDetails.ModuleLoadException(errorMessage, innerException);
     }
 
     internal static void RegisterModuleUninitializer(System.EventHandler handler)
     {
-        d.ModuleUninitializer._ModuleUninitializer.AddHandler(handler);
+        CrtImplementationDetails.ModuleUninitializer._ModuleUninitializer.AddHandler(handler);
     }
 
     [System.Security.SecuritySafeCritical]
@@ -755,15 +758,16 @@ internal partial class Module1
     [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
     internal static bool IsInitializationPending()
     {
-        // Initialization counts as pending if cvt() holds while bny is false, or if cvu() holds
-        // while boa is false and native startup is still uninitialized.
-        return (cvt() && !bny) || (cvu() && !boa && __native_startup_state == __enative_startup_state.uninitialized);
+        // Initialization counts as pending if IsDefaultAppDomain() holds while
+        // perProcessInitialized is false, or if IsManagedStartupSafe() holds while
+        // nativeInitializedHere is false and native startup is still uninitialized.
+        return (IsDefaultAppDomain() && !perProcessInitialized) || (IsManagedStartupSafe() && !nativeInitializedHere && __native_startup_state == __enative_startup_state.uninitialized);
     }
 
     [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
     internal static bool GetInitializedFlag()
     {
-        return bnz;
+        return initializedFlag;
     }
 
     /// <summary>
@@ -771,52 +775,53 @@ internal partial class Module1
     /// </summary>
     internal static void ResetUninitializeCounter()
     {
-        bnq = 0;
+        uninitializeCounter = 0;
     }
 
     internal static void ResetUninitializeLatch()
     {
-        bng = 0;
+        uninitializeLatch = 0;
     }
 
     internal static void ResetLoadedFlag()
     {
-        bnl = false;
+        loadedFlag = false;
     }
 
     internal static void ResetFirstProgress()
     {
-        bnt = d.Progress.State.Unloaded;
+        nativeProgress = CrtImplementationDetails.Progress.State.Unloaded;
     }
 
     internal static void ResetSecondProgress()
     {
-        bno = d.Progress.State.Unloaded;
+        defaultDomainProgress = CrtImplementationDetails.Progress.State.Unloaded;
     }
 
     internal static void ResetThirdProgress()
     {
-        bnw = d.Progress.State.Unloaded;
+        uninitializerProgress = CrtImplementationDetails.Progress.State.Unloaded;
     }
 
     internal static void ResetFourthProgress()
     {
-        bnj = d.Progress.State.Unloaded;
+        startupProgress = CrtImplementationDetails.Progress.State.Unloaded;
     }
 
     [System.Security.SecurityCritical]
-    internal static unsafe void InitializeDefaultAppDomain(d.LanguageSupport* _native_cor_data)
+    internal static unsafe void InitializeDefaultAppDomain(CrtImplementationDetails.LanguageSupport* _native_cor_data)
     {
-        // The message is stored first, so a load failure inside cvx is reported with this text.
-        SetHandleTarget((ls*)_native_cor_data, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
-        cvx();
+        // The message is stored first, so a load failure inside InitializePerProcess is reported
+        // with this text.
+        SetHandleTarget((StringRoot*)_native_cor_data, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
+        InitializePerProcess();
     }
 
     [System.Diagnostics.DebuggerStepThrough]
     [System.Security.SecurityCritical]
-    internal static unsafe void InitializeUninitializer(d.LanguageSupport* _native_cor_data)
+    internal static unsafe void InitializeUninitializer(CrtImplementationDetails.LanguageSupport* _native_cor_data)
     {
-        SetHandleTarget((ls*)_native_cor_data, "The C++ module failed to load during registration for the unload events.\n");
+        SetHandleTarget((StringRoot*)_native_cor_data, "The C++ module failed to load during registration for the unload events.\n");
         // Registering DomainUnload here ensures domain cleanup runs when the uninitializer fires.
         RegisterModuleUninitializer(new System.EventHandler(DomainUnload));
     }
@@ -830,18 +835,19 @@ internal partial class Module1
     [System.Security.SecurityCritical]
     internal static unsafe int ProcessExitCallback(void* cookie)
     {
-        // Runs the exit callbacks first. The native C runtime is shut down only if boe was set,
-        // and the state returns to uninitialized so startup can run again.
+        // Runs the exit callbacks first. The native C runtime is shut down only if
+        // nativeRuntimeStarted was set, and the state returns to uninitialized so startup can run
+        // again.
         _exit_callback();
-        bny = false;
-        if (boe)
+        perProcessInitialized = false;
+        if (nativeRuntimeStarted)
         {
             _cexit();
             __native_startup_state = __enative_startup_state.uninitialized;
-            boe = false;
+            nativeRuntimeStarted = false;
         }
 
-        boa = false;
+        nativeInitializedHere = false;
         return 0;
     }
 
@@ -850,17 +856,17 @@ internal partial class Module1
     [System.Runtime.ConstrainedExecution.ReliabilityContract(System.Runtime.ConstrainedExecution.Consistency.WillNotCorruptState, System.Runtime.ConstrainedExecution.Cer.Success)]
     internal static void DomainUnload(object source, System.EventArgs arguments)
     {
-        // Proceeds only when bnq is nonzero. The exchange on bng lets exactly one caller pass, so
-        // a second unload event does nothing.
-        if ((bnq != 0) && (System.Threading.Interlocked.Exchange(ref bng, 1) == 0))
+        // Proceeds only when uninitializeCounter is nonzero. The exchange on uninitializeLatch lets
+        // exactly one caller pass, so a second unload event does nothing.
+        if ((uninitializeCounter != 0) && (System.Threading.Interlocked.Exchange(ref uninitializeLatch, 1) == 0))
         {
             // The counter is decremented before the domain exits. Only the domain that brings it
-            // to zero goes on to call cwo after ExitAppDomain.
-            var g = System.Threading.Interlocked.Decrement(ref bob) == 0;
+            // to zero goes on to call LastDomainCleanup after ExitAppDomain.
+            var g = System.Threading.Interlocked.Decrement(ref domainCount) == 0;
             ExitAppDomain();
             if (g)
             {
-                cwo();
+                LastDomainCleanup();
             }
         }
     }
@@ -868,17 +874,17 @@ internal partial class Module1
     [System.Diagnostics.DebuggerStepThrough]
     [System.Security.SecurityCritical]
     [System.Runtime.ConstrainedExecution.ReliabilityContract(System.Runtime.ConstrainedExecution.Consistency.WillNotCorruptState, System.Runtime.ConstrainedExecution.Cer.Success)]
-    internal static unsafe void CleanupOnFailure(d.LanguageSupport* _native_cor_data, System.Exception innerException)
+    internal static unsafe void CleanupOnFailure(CrtImplementationDetails.LanguageSupport* _native_cor_data, System.Exception innerException)
     {
         // Undoes the increment made in Initialize. If cleanup itself throws, that exception and
         // the original one are both wrapped in a nested load exception.
         try
         {
-            var f = System.Threading.Interlocked.Decrement(ref bob) == 0;
+            var f = System.Threading.Interlocked.Decrement(ref domainCount) == 0;
             ExitAppDomain();
             if (f)
             {
-                cwo();
+                LastDomainCleanup();
             }
         }
         catch (System.Exception exception)
@@ -888,31 +894,31 @@ internal partial class Module1
     }
 
     [System.Security.SecurityCritical]
-    internal static unsafe d.LanguageSupport* LanguageSupportConstruct(d.LanguageSupport* _native_cor_data)
+    internal static unsafe CrtImplementationDetails.LanguageSupport* LanguageSupportConstruct(CrtImplementationDetails.LanguageSupport* _native_cor_data)
     {
         // The handle is created with a null target; SetHandleTarget later fills in the current
         // failure message.
-        AllocateHandle((ls*)_native_cor_data);
+        AllocateHandle((StringRoot*)_native_cor_data);
         return _native_cor_data;
     }
 
     [System.Security.SecurityCritical]
-    internal static unsafe void LanguageSupportDestruct(d.LanguageSupport* _native_cor_data)
+    internal static unsafe void LanguageSupportDestruct(CrtImplementationDetails.LanguageSupport* _native_cor_data)
     {
-        FreeHandle((ls*)_native_cor_data);
+        FreeHandle((StringRoot*)_native_cor_data);
     }
 
     [System.Diagnostics.DebuggerStepThrough]
     [System.Security.SecurityCritical]
     [System.Runtime.ConstrainedExecution.ReliabilityContract(System.Runtime.ConstrainedExecution.Consistency.WillNotCorruptState, System.Runtime.ConstrainedExecution.Cer.Success)]
-    internal static unsafe void Initialize(d.LanguageSupport* _native_cor_data)
+    internal static unsafe void Initialize(CrtImplementationDetails.LanguageSupport* _native_cor_data)
     {
         var _local_is_app_domain_default_state_initialized = false;
 
         System.Runtime.CompilerServices.RuntimeHelpers.PrepareConstrainedRegions();
         try
         {
-            SetHandleTarget((ls*)_native_cor_data, "The C++ module failed to load.\n");
+            SetHandleTarget((StringRoot*)_native_cor_data, "The C++ module failed to load.\n");
             // The increment sits in an empty try's finally inside a constrained region, so a
             // thread abort cannot separate it from setting the flag.
             System.Runtime.CompilerServices.RuntimeHelpers.PrepareConstrainedRegions();
@@ -920,12 +926,12 @@ internal partial class Module1
             { }
             finally
             {
-                System.Threading.Interlocked.Increment(ref bob);
+                System.Threading.Interlocked.Increment(ref domainCount);
                 _local_is_app_domain_default_state_initialized = true;
             }
-            // cwl may replace the handle's message as it moves through later steps, so the failure
-            // text always names the last step reached.
-            cwl(_native_cor_data);
+            // RunStartupSteps may replace the handle's message as it moves through later steps, so
+            // the failure text always names the last step reached.
+            RunStartupSteps(_native_cor_data);
         }
         catch (System.Exception exception)
         {
@@ -938,13 +944,13 @@ internal partial class Module1
 
             // The message is read back from the handle, so it is the text of the step that failed,
             // with the original exception as the inner exception.
-            ThrowModuleLoadException(GetHandleTarget((ls*)_native_cor_data), exception);
+            ThrowModuleLoadException(GetHandleTarget((StringRoot*)_native_cor_data), exception);
         }
     }
 
     [System.Diagnostics.DebuggerStepThrough]
     [System.Security.SecuritySafeCritical]
-    internal static unsafe ls* AllocateHandle(ls* _native_cor_data)
+    internal static unsafe StringRoot* AllocateHandle(StringRoot* _native_cor_data)
     {
         // The handle's address is kept as a 32-bit int in the first word of the native structure.
         System.IntPtr _gchandle = System.Runtime.InteropServices.GCHandle.ToIntPtr(System.Runtime.InteropServices.GCHandle.Alloc(null));
@@ -954,7 +960,7 @@ internal partial class Module1
 
     [System.Diagnostics.DebuggerStepThrough]
     [System.Security.SecurityCritical]
-    internal static unsafe void FreeHandle(ls* _native_cor_data)
+    internal static unsafe void FreeHandle(StringRoot* _native_cor_data)
     {
         System.IntPtr _gchandle = new System.IntPtr(*(int*)_native_cor_data);
         System.Runtime.InteropServices.GCHandle _managed_gchandle = (System.Runtime.InteropServices.GCHandle)_gchandle;
@@ -965,7 +971,7 @@ internal partial class Module1
 
     [System.Diagnostics.DebuggerStepThrough]
     [System.Security.SecurityCritical]
-    internal static unsafe ls* SetHandleTarget(ls* _native_cor_data, System.String t)
+    internal static unsafe StringRoot* SetHandleTarget(StringRoot* _native_cor_data, System.String t)
     {
         System.IntPtr _gchandle = new System.IntPtr(*(int*)_native_cor_data);
         System.Runtime.InteropServices.GCHandle _managed_gchandle = ((System.Runtime.InteropServices.GCHandle)_gchandle);
@@ -975,7 +981,7 @@ internal partial class Module1
     }
 
     [System.Security.SecuritySafeCritical]
-    internal static unsafe System.String GetHandleTarget(ls* _native_cor_data)
+    internal static unsafe System.String GetHandleTarget(StringRoot* _native_cor_data)
     {
         System.IntPtr _gchandle = new System.IntPtr(*(int*)_native_cor_data);
         System.Runtime.InteropServices.GCHandle _managed_gchandle = (System.Runtime.InteropServices.GCHandle)_gchandle;
@@ -986,17 +992,17 @@ internal partial class Module1
     [System.Diagnostics.DebuggerStepThrough]
     internal static unsafe System.ValueType GetLockHandle()
     {
-        // Returns the GCHandle built from bol, boxed, or null if bol is null.
-        return (bol != null) ? (System.ValueType)System.Runtime.InteropServices.GCHandle.FromIntPtr(new System.IntPtr(bol)) : null;
+        // Returns the GCHandle built from lockHandle, boxed, or null if lockHandle is null.
+        return (lockHandle != null) ? (System.ValueType)System.Runtime.InteropServices.GCHandle.FromIntPtr(new System.IntPtr(lockHandle)) : null;
     }
 
     [System.Diagnostics.DebuggerStepThrough]
     [System.Security.SecurityCritical]
     internal static unsafe void SetLockObject(System.Object value)
     {
-        // bol is cleared before cxb receives the new object.
-        bol = null;
-        cxb(value);
+        // lockHandle is cleared before AllocateLockHandle receives the new object.
+        lockHandle = null;
+        AllocateLockHandle(value);
     }
 
     [System.Diagnostics.DebuggerStepThrough]
@@ -1004,12 +1010,12 @@ internal partial class Module1
     [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
     internal static bool IsLockCreated()
     {
-        return cxc() != null;
+        return GetLockObject() != null;
     }
 
     /// <summary>
     /// When no lock object exists, one is created and the count restarts at 0, so the first
-    /// reference always leaves bom at 1.
+    /// reference always leaves lockReferenceCount at 1.
     /// </summary>
     [System.Diagnostics.DebuggerStepThrough]
     [System.Security.SecurityCritical]
@@ -1018,22 +1024,22 @@ internal partial class Module1
         if (!(IsLockCreated()))
         {
             SetLockObject(new System.Object());
-            bom = 0;
+            lockReferenceCount = 0;
         }
 
-        bom += 1;
+        lockReferenceCount += 1;
     }
 
     [System.Diagnostics.DebuggerStepThrough]
     [System.Security.SecurityCritical]
     internal static void ReleaseLockReference()
     {
-        // For example, after two adds bom is 2. The first release leaves 1, and the second brings
-        // it to 0 and calls cxd.
-        bom -= 1;
-        if (bom == 0)
+        // For example, after two adds lockReferenceCount is 2. The first release leaves 1, and the
+        // second brings it to 0 and calls FreeLockHandle.
+        lockReferenceCount -= 1;
+        if (lockReferenceCount == 0)
         {
-            cxd();
+            FreeLockHandle();
         }
     }
 
@@ -1041,16 +1047,16 @@ internal partial class Module1
     [System.Security.SecurityCritical]
     internal static void EnterLock()
     {
-        // Monitor.Enter blocks until the object returned by cxc() is free, so calls must pair with
-        // ExitLock.
-        System.Threading.Monitor.Enter(cxc());
+        // Monitor.Enter blocks until the object returned by GetLockObject() is free, so calls must
+        // pair with ExitLock.
+        System.Threading.Monitor.Enter(GetLockObject());
     }
 
     [System.Diagnostics.DebuggerStepThrough]
     [System.Security.SecurityCritical]
     internal static void ExitLock()
     {
-        System.Threading.Monitor.Exit(cxc());
+        System.Threading.Monitor.Exit(GetLockObject());
     }
 
     [System.Diagnostics.DebuggerStepThrough]

@@ -11,7 +11,7 @@ internal partial class Module1
     /// </summary>
     static unsafe Module1()
     {
-        var languageSupport = default(d.LanguageSupport);
+        var languageSupport = default(CrtImplementationDetails.LanguageSupport);
         LanguageSupportConstruct(&languageSupport);
         try
         {
@@ -29,7 +29,7 @@ internal partial class Module1
     /// The type of the GIF block at the current offset (152) of the raw data (144), within the
     /// size (148).
     /// </summary>
-    internal static unsafe CPictureEx.GIFBlockTypes coh(CPictureEx* picture)
+    internal static unsafe CPictureEx.GIFBlockTypes PictureExGetCurrentBlockType(CPictureEx* picture)
     {
         var data = *(byte**)((nint)picture + 144);
         var offset = *(int*)((nint)picture + 152);
@@ -64,13 +64,13 @@ internal partial class Module1
     /// The length in bytes of the block at the current offset, its sub-blocks and an image's
     /// local colour table included. 0 for an unknown block, -1 when the block runs past the end.
     /// </summary>
-    internal static unsafe int coj(CPictureEx* picture)
+    internal static unsafe int PictureExGetCurrentBlockLength(CPictureEx* picture)
     {
         var data = *(byte**)((nint)picture + 144);
         var offset = *(int*)((nint)picture + 152);
         var size = *(int*)((nint)picture + 148);
         int length;
-        switch (coh(picture))
+        switch (PictureExGetCurrentBlockType(picture))
         {
             case CPictureEx.GIFBlockTypes.GIFBT_Trailer:
                 return 1;
@@ -114,7 +114,7 @@ internal partial class Module1
     /// (hundredths of a second, its word at +20) in steps of 10 ms that each look at the stop word;
     /// the first frame follows the last.
     /// </summary>
-    internal static unsafe void col(CPictureEx* picture)
+    internal static unsafe void PictureExAnimate(CPictureEx* picture)
     {
         var frames = (std.jt*)((nint)picture + 168);
         var count = (uint)((*(int*)((nint)frames + 4) - *(int*)frames) / 28);
@@ -136,70 +136,70 @@ internal partial class Module1
         }
     }
 
-    internal static unsafe AFX_MSGMAP* cob() => (AFX_MSGMAP*)StaticRecord("CPictureEx message map");
+    internal static unsafe AFX_MSGMAP* PictureExGetThisMessageMap() => (AFX_MSGMAP*)StaticRecord("CPictureEx message map");
 
-    internal static unsafe AFX_MSGMAP* brp() => (AFX_MSGMAP*)StaticRecord("CDlgFilter message map");
+    internal static unsafe AFX_MSGMAP* DlgFilterGetThisMessageMap() => (AFX_MSGMAP*)StaticRecord("CDlgFilter message map");
 
-    internal static unsafe AFX_MSGMAP* bvx() => (AFX_MSGMAP*)StaticRecord("CDlgGridToolBar message map");
+    internal static unsafe AFX_MSGMAP* DlgGridToolBarGetThisMessageMap() => (AFX_MSGMAP*)StaticRecord("CDlgGridToolBar message map");
 
-    internal static unsafe AFX_MSGMAP* bwn() => (AFX_MSGMAP*)StaticRecord("CDlgMain message map");
+    internal static unsafe AFX_MSGMAP* DlgMainGetThisMessageMap() => (AFX_MSGMAP*)StaticRecord("CDlgMain message map");
 
-    internal static unsafe AFX_MSGMAP* cga() => (AFX_MSGMAP*)StaticRecord("CDlgNextBack message map");
+    internal static unsafe AFX_MSGMAP* DlgNextBackGetThisMessageMap() => (AFX_MSGMAP*)StaticRecord("CDlgNextBack message map");
 
-    internal static unsafe AFX_MSGMAP* cgp() => (AFX_MSGMAP*)StaticRecord("CDlgOuter message map");
+    internal static unsafe AFX_MSGMAP* DlgOuterGetThisMessageMap() => (AFX_MSGMAP*)StaticRecord("CDlgOuter message map");
 
-    internal static unsafe AFX_MSGMAP* cha() => (AFX_MSGMAP*)StaticRecord("CDlgPleaseWait message map");
+    internal static unsafe AFX_MSGMAP* DlgPleaseWaitGetThisMessageMap() => (AFX_MSGMAP*)StaticRecord("CDlgPleaseWait message map");
 
-    internal static unsafe AFX_MSGMAP* cjv() => (AFX_MSGMAP*)StaticRecord("CDlgShowhideSeries message map");
+    internal static unsafe AFX_MSGMAP* DlgShowhideSeriesGetThisMessageMap() => (AFX_MSGMAP*)StaticRecord("CDlgShowhideSeries message map");
 
-    internal static unsafe AFX_MSGMAP* ckk() => (AFX_MSGMAP*)StaticRecord("CDlgSqlSettings message map");
+    internal static unsafe AFX_MSGMAP* DlgSqlSettingsGetThisMessageMap() => (AFX_MSGMAP*)StaticRecord("CDlgSqlSettings message map");
 
-    internal static unsafe AFX_MSGMAP* clc() => (AFX_MSGMAP*)StaticRecord("CDlgSaveReportPage1 message map");
+    internal static unsafe AFX_MSGMAP* DlgSaveReportPage1GetThisMessageMap() => (AFX_MSGMAP*)StaticRecord("CDlgSaveReportPage1 message map");
 
-    internal static unsafe AFX_MSGMAP* cry() => (AFX_MSGMAP*)StaticRecord("CSysazoMessageBox message map");
+    internal static unsafe AFX_MSGMAP* MessageBoxGetThisMessageMap() => (AFX_MSGMAP*)StaticRecord("CSysazoMessageBox message map");
 
-    internal static unsafe CBCGPWinUITilesEx* cel(CBCGPWinUITilesEx* tiles) => tiles;
+    internal static unsafe CBCGPWinUITilesEx* TilesExConstruct(CBCGPWinUITilesEx* tiles) => tiles;
 
     /// <summary>The group caption keeps its group id at +4.</summary>
-    internal static unsafe CBCGPWinUITilesGroupCaptionEx* ced(CBCGPWinUITilesGroupCaptionEx* caption, int nGroupID)
+    internal static unsafe CBCGPWinUITilesGroupCaptionEx* GroupCaptionExConstruct(CBCGPWinUITilesGroupCaptionEx* caption, int nGroupID)
     {
         *(int*)((nint)caption + 4) = nGroupID;
         return caption;
     }
 
-    internal static unsafe CSysazoVisualManager* ctp(CSysazoVisualManager* visualManager) => visualManager;
+    internal static unsafe CSysazoVisualManager* VisualManagerConstruct(CSysazoVisualManager* visualManager) => visualManager;
 
     /// <summary>
     /// Frees a settings section: each key of the list at +4 (its name and value, then the key),
     /// the list's blocks, and the section's name.
     /// </summary>
-    internal static unsafe void bpw(CIniFile.CIniSection* section)
+    internal static unsafe void IniSectionDestruct(CIniFile.CIniSection* section)
     {
         var node = *(int**)((nint)section + 8);
         while (node != null)
         {
-            var key = (ATL.z*)node[2];
+            var key = (ATL.CStringT*)node[2];
             if (key != null)
             {
-                cys(key);
-                cys((ATL.z*)((nint)key + 4));
+                StringDestruct(key);
+                StringDestruct((ATL.CStringT*)((nint)key + 4));
                 delete(key);
             }
             node = (int*)*node;
         }
 
-        dez((ha*)((nint)section + 4));
-        cys((ATL.z*)section);
+        PointerListRemoveAll((PointerList*)((nint)section + 4));
+        StringDestruct((ATL.CStringT*)section);
     }
 
     /// <summary>Empties a list whose elements own nothing: the nodes go with the blocks.</summary>
-    internal static unsafe void dez(ha* list)
+    internal static unsafe void PointerListRemoveAll(PointerList* list)
     {
         *(int*)((nint)list + 12) = 0;
         *(int*)((nint)list + 16) = 0;
         *(int*)((nint)list + 8) = 0;
         *(int*)((nint)list + 4) = 0;
-        czc(*(int*)((nint)list + 20));
+        PlexFreeDataChain(*(int*)((nint)list + 20));
         *(int*)((nint)list + 20) = 0;
     }
 }

@@ -10,21 +10,21 @@ internal unsafe static partial class Module1
     return CopyFileW(lpExistingFileName, lpNewFileName, bFailIfExists);
   }
 
-  internal static CRuntimeClass* bpe()
+  internal static CRuntimeClass* IniFileGetRuntimeClass()
   {
-    return czx();
+    return StdioFileRuntimeClass();
   }
 
-  internal static void bpk(CIniFile* self)
+  internal static void IniFileClose(CIniFile* self)
   {
-    bpo(self);
+    IniFileClear(self);
     if (*(int*)((nint)self + 4) != -1)
     {
-      cyb((CStdioFile*)(self));
+      StdioFileClose((CStdioFile*)(self));
     }
   }
 
-  internal static void bpo(CIniFile* self)
+  internal static void IniFileClear(CIniFile* self)
   {
     __POSITION* pos = *(__POSITION**)((nint)self + 48);
 
@@ -38,20 +38,20 @@ internal unsafe static partial class Module1
 
         if (section != null)
         {
-          bpw(section);
+          IniSectionDestruct(section);
           delete(section);
         }
       }
       while (pos != null);
     }
 
-    ds.CNode* node = *(ds.CNode**)((nint)self + 44 + 4);
+    IniSectionList.CNode* node = *(IniSectionList.CNode**)((nint)self + 44 + 4);
 
     if (node != null)
     {
       do
       {
-        node = *(ds.CNode**)node;
+        node = *(IniSectionList.CNode**)node;
       }
       while (node != null);
     }
@@ -60,11 +60,11 @@ internal unsafe static partial class Module1
     *(int*)((nint)self + 44 + 16) = 0;
     *(int*)((nint)self + 44 + 8) = 0;
     *(int*)((nint)self + 44 + 4) = 0;
-    czc(*(int*)((nint)self + 44 + 20));
+    PlexFreeDataChain(*(int*)((nint)self + 44 + 20));
     *(int*)((nint)self + 44 + 20) = 0;
   }
 
-  internal static void bqj(CArchive* ar, CIniFile.CIniSection.CIniKey** pElements, int nCount)
+  internal static void SerializeIniKeyElements(CArchive* ar, CIniFile.CIniSection.CIniKey** pElements, int nCount)
   {
     if (nCount != 0 && pElements == null)
     {
@@ -79,7 +79,7 @@ internal unsafe static partial class Module1
       while (remaining > 0u)
       {
         uint chunk = remaining < 536870911u ? remaining : 536870911u;
-        cyy(ar, current, chunk * 4u);
+        ArchiveWrite(ar, current, chunk * 4u);
         remaining -= chunk;
         current += chunk;
       }
@@ -90,7 +90,7 @@ internal unsafe static partial class Module1
       {
         uint chunk = remaining < 536870911u ? remaining : 536870911u;
         uint bytes = chunk * 4u;
-        if (cyx(ar, current, bytes) != bytes)
+        if (ArchiveRead(ar, current, bytes) != bytes)
         {
           AfxThrowArchiveException(3, 0);
           break;
@@ -101,50 +101,50 @@ internal unsafe static partial class Module1
     }
   }
 
-  internal static void bqn(CObject* self, CArchive* ar)
+  internal static void ObjectSerialize(CObject* self, CArchive* ar)
   {
   }
 
-  internal static void bqo(CObject* self)
+  internal static void ObjectAssertValid(CObject* self)
   {
   }
 
-  internal static void bqp(CObject* self, CDumpContext* dc)
+  internal static void ObjectDump(CObject* self, CDumpContext* dc)
   {
   }
 
   [return: MarshalAs(UnmanagedType.U1)]
-  internal static bool bqq(ATL.z* str1, char* psz2)
+  internal static bool StringEquals(ATL.CStringT* str1, char* psz2)
   {
-    return czl(str1, psz2) == 0;
+    return StringCompare(str1, psz2) == 0;
   }
 
-  internal static void* bqr(uint nSize)
+  internal static void* ObjectNew(uint nSize)
   {
     return @new(nSize);
   }
 
-  internal static void bqs(void* p)
+  internal static void ObjectDelete(void* p)
   {
     delete(p);
   }
 
-  internal static CRuntimeClass* bre()
+  internal static CRuntimeClass* DlgFilterGetRuntimeClass()
   {
-    return dda();
+    return DialogRuntimeClass();
   }
 
-  internal static void bri(CBCGPReportCtrlEX* self)
+  internal static void ReportCtrlEXDestruct(CBCGPReportCtrlEX* self)
   {
-    dcp((CBCGPReportCtrl*)(self));
+    ReportCtrlDestruct((CBCGPReportCtrl*)(self));
   }
 
-  internal static void brj(CBCGPDateTimeCtrlEx* self)
+  internal static void DateTimeCtrlExDestruct(CBCGPDateTimeCtrlEx* self)
   {
-    dcn((CBCGPDateTimeCtrl*)(self));
+    DateTimeCtrlDestruct((CBCGPDateTimeCtrl*)(self));
   }
 
-  internal static void brn(CDlgFilter* self, CDataExchange* pDX)
+  internal static void DlgFilterDoDataExchange(CDlgFilter* self, CDataExchange* pDX)
   {
     DDX_Control(pDX, 1008, (CWnd*)((nint)(self) + 7240));
     DDX_Control(pDX, 1009, (CWnd*)((nint)(self) + 8584));
@@ -155,34 +155,34 @@ internal unsafe static partial class Module1
     DDX_Control(pDX, 1014, (CWnd*)((nint)(self) + 13896));
   }
 
-  internal static AFX_MSGMAP* bro(CDlgFilter* self)
+  internal static AFX_MSGMAP* DlgFilterGetMessageMap(CDlgFilter* self)
   {
-    return brp();
+    return DlgFilterGetThisMessageMap();
   }
 
-  internal static void brw(CBCGPGridItemSelection* self)
+  internal static void GridItemSelectionDestruct(CBCGPGridItemSelection* self)
   {
-    dbr((CBCGPGridCheckItem*)(self));
+    GridCheckItemDestruct((CBCGPGridCheckItem*)(self));
   }
 
-  internal static int bsf(CDlgFilter* self, uint wp, int lp)
+  internal static int DlgFilterShowMessage(CDlgFilter* self, uint wp, int lp)
   {
-    AfxMessageBox(cyj((ATL.dq*)((nint)self + 672)), 0u, 0u);
+    AfxMessageBox(StringGetString((ATL.CSimpleStringT*)((nint)self + 672)), 0u, 0u);
     return 0;
   }
 
-  internal static void bsm(CDlgFilter* self, uint nIDEvent)
+  internal static void DlgFilterOnTimer(CDlgFilter* self, uint nIDEvent)
   {
     KillTimer(*(HWND__**)((nint)self + 32), nIDEvent);
-    dac((CBCGPDialog*)(self));
+    DialogEndDialog((CBCGPDialog*)(self));
   }
 
-  internal static __POSITION* bsp(ab* self)
+  internal static __POSITION* ListGetHeadPosition(ab* self)
   {
     return *(__POSITION**)((nint)self + 4);
   }
 
-  internal static void bsy(CArchive* ar, stDCSettings** pElements, int nCount)
+  internal static void SerializeDCSettingsElements(CArchive* ar, stDCSettings** pElements, int nCount)
   {
     if (nCount != 0 && pElements == null)
     {
@@ -197,7 +197,7 @@ internal unsafe static partial class Module1
       while (remaining > 0u)
       {
         uint chunk = remaining < 536870911u ? remaining : 536870911u;
-        cyy(ar, current, chunk * 4u);
+        ArchiveWrite(ar, current, chunk * 4u);
         remaining -= chunk;
         current += chunk;
       }
@@ -208,7 +208,7 @@ internal unsafe static partial class Module1
       {
         uint chunk = remaining < 536870911u ? remaining : 536870911u;
         uint bytes = chunk * 4u;
-        if (cyx(ar, current, bytes) != bytes)
+        if (ArchiveRead(ar, current, bytes) != bytes)
         {
           AfxThrowArchiveException(3, 0);
           break;
@@ -219,7 +219,7 @@ internal unsafe static partial class Module1
     }
   }
 
-  internal static void bsz(CArchive* ar, CIniFile.CIniSection** pElements, int nCount)
+  internal static void SerializeIniSectionElements(CArchive* ar, CIniFile.CIniSection** pElements, int nCount)
   {
     if (nCount != 0 && pElements == null)
     {
@@ -234,7 +234,7 @@ internal unsafe static partial class Module1
       while (remaining > 0u)
       {
         uint chunk = remaining < 536870911u ? remaining : 536870911u;
-        cyy(ar, current, chunk * 4u);
+        ArchiveWrite(ar, current, chunk * 4u);
         remaining -= chunk;
         current += chunk;
       }
@@ -245,7 +245,7 @@ internal unsafe static partial class Module1
       {
         uint chunk = remaining < 536870911u ? remaining : 536870911u;
         uint bytes = chunk * 4u;
-        if (cyx(ar, current, bytes) != bytes)
+        if (ArchiveRead(ar, current, bytes) != bytes)
         {
           AfxThrowArchiveException(3, 0);
           break;
@@ -256,11 +256,11 @@ internal unsafe static partial class Module1
     }
   }
 
-  internal static void btb(CFile* self, char* lpszNewName)
+  internal static void FileSetFilePath(CFile* self, char* lpszNewName)
   {
     if (lpszNewName != null)
     {
-      cyq((ATL.z*)((nint)self + 12), lpszNewName);
+      StringAssign((ATL.CStringT*)((nint)self + 12), lpszNewName);
     }
     else
     {
@@ -273,18 +273,18 @@ internal unsafe static partial class Module1
     return 1;
   }
 
-  internal static void bte(CWnd* self)
+  internal static void WindowEnable(CWnd* self)
   {
     EnableWindow(*(HWND__**)((nint)self + 32), 1);
   }
 
-  internal static void btf(CWnd* self)
+  internal static void WindowDisable(CWnd* self)
   {
     EnableWindow(*(HWND__**)((nint)self + 32), 0);
   }
 
   [return: MarshalAs(UnmanagedType.U1)]
-  internal static bool btg(ATL.COleDateTime* self, ATL.COleDateTime* date)
+  internal static bool DateTimeLess(ATL.COleDateTime* self, ATL.COleDateTime* date)
   {
     if ((*(int*)((nint)self + 8) == 0) && (*(int*)((nint)date + 8) == 0))
     {
@@ -314,27 +314,27 @@ internal unsafe static partial class Module1
     return GetObjectW(h, c, pv);
   }
 
-  internal static void bto(CWnd* self, tagRECT* lpRect)
+  internal static void WindowGetClientRect(CWnd* self, tagRECT* lpRect)
   {
     GetClientRect(*(HWND__**)((nint)self + 32), lpRect);
   }
 
-  internal static HWND__* btp(CWnd* self)
+  internal static HWND__* WindowGetSafeHwnd(CWnd* self)
   {
     return self == null ? null : *(HWND__**)((nint)self + 32);
   }
 
-  internal static int btq(CWnd* self, uint message, uint wParam, int lParam)
+  internal static int WindowPostMessage(CWnd* self, uint message, uint wParam, int lParam)
   {
     return PostMessageW(*(HWND__**)((nint)self + 32), message, wParam, lParam);
   }
 
-  internal static int btr(CRect* self)
+  internal static int RectHeight(CRect* self)
   {
     return *(int*)((nint)self + 12) - *(int*)((nint)self + 4);
   }
 
-  internal static CRect* btt(CRect* c, int l, int t, int r, int b)
+  internal static CRect* RectConstruct(CRect* c, int l, int t, int r, int b)
   {
     *(int*)c = l;
     *(int*)((nint)c + 4) = t;
@@ -343,20 +343,20 @@ internal unsafe static partial class Module1
     return c;
   }
 
-  internal static void btu(CWnd* self, tagRECT* lpRect, int bRepaint)
+  internal static void WindowMoveWindow(CWnd* self, tagRECT* lpRect, int bRepaint)
   {
     int left = *(int*)lpRect;
     int top = *(int*)((nint)lpRect + 4);
 
-    btu(self, left, top, *(int*)((nint)lpRect + 8) - left, *(int*)((nint)lpRect + 12) - top, bRepaint);
+    WindowMoveWindow(self, left, top, *(int*)((nint)lpRect + 8) - left, *(int*)((nint)lpRect + 12) - top, bRepaint);
   }
 
-  internal static void btv(CWnd* self, tagRECT* lpRect)
+  internal static void WindowGetWindowRect(CWnd* self, tagRECT* lpRect)
   {
     GetWindowRect(*(HWND__**)((nint)self + 32), lpRect);
   }
 
-  internal static CRect* btt(CRect* self)
+  internal static CRect* RectConstruct(CRect* self)
   {
     *(int*)self = 0;
     *(int*)((nint)self + 4) = 0;
@@ -365,17 +365,17 @@ internal unsafe static partial class Module1
     return self;
   }
 
-  internal static int btw(CComboBox* self, int nSelect)
+  internal static int ComboBoxSetCurSel(CComboBox* self, int nSelect)
   {
     return SendMessageW(*(HWND__**)((nint)self + 32), 334u, (uint)nSelect, 0);
   }
 
-  internal static int btx(CComboBox* self, int nStartAfter, char* lpszString)
+  internal static int ComboBoxSelectString(CComboBox* self, int nStartAfter, char* lpszString)
   {
     return SendMessageW(*(HWND__**)((nint)self + 32), 333u, (uint)nStartAfter, (int)lpszString);
   }
 
-  internal static void bty(CBCGPDateTimeCtrlEx* self)
+  internal static void DateTimeCtrlExInitState(CBCGPDateTimeCtrlEx* self)
   {
     int flags2;
     int flags3;
@@ -388,15 +388,15 @@ internal unsafe static partial class Module1
     flags4 = *(int*)bou;
     flags3 = *(int*)bos;
     flags2 = *(int*)bop;
-    dbo((CBCGPDateTimeCtrl*)(self), (uint)(flags2 | flags3 | flags4 | flags5 | flags), (uint)(*(int*)bov | *(int*)bor | *(int*)boq | flags2 | flags3 | flags4 | flags5 | flags | *(int*)bow));
+    DateTimeCtrlSetState((CBCGPDateTimeCtrl*)(self), (uint)(flags2 | flags3 | flags4 | flags5 | flags), (uint)(*(int*)bov | *(int*)bor | *(int*)boq | flags2 | flags3 | flags4 | flags5 | flags | *(int*)bow));
   }
 
-  internal static void* btz(CGdiObject* self)
+  internal static void* GdiObjectGetSafeHandle(CGdiObject* self)
   {
     return self == null ? null : *(void**)((nint)self + 4);
   }
 
-  internal static void bua(CWnd* self, CFont* pFont, int bRedraw)
+  internal static void WindowSetFont(CWnd* self, CFont* pFont, int bRedraw)
   {
     void* fontHandle;
 
@@ -412,22 +412,22 @@ internal unsafe static partial class Module1
     SendMessageW(*(HWND__**)((nint)self + 32), 48u, (uint)fontHandle, bRedraw);
   }
 
-  internal static ATL.z* bub(aa* self)
+  internal static ATL.CStringT* StringListGetHead(StringList* self)
   {
     uint data = *(uint*)((nint)self + 4);
     if (data == 0u)
     {
       AfxThrowInvalidArgException();
     }
-    return (ATL.z*)(data + 8u);
+    return (ATL.CStringT*)(data + 8u);
   }
 
-  internal static void bud(COleVariant* self)
+  internal static void OleVariantDestruct(COleVariant* self)
   {
     VariantClear((tagVARIANT*)(self));
   }
 
-  internal static _variant_t* bue(_variant_t* self, tagVARIANT* varSrc)
+  internal static _variant_t* VariantConstruct(_variant_t* self, tagVARIANT* varSrc)
   {
     int hr;
 
@@ -440,7 +440,7 @@ internal unsafe static partial class Module1
     return self;
   }
 
-  internal static _variant_t* bue(_variant_t* self, char* pSrc)
+  internal static _variant_t* VariantConstruct(_variant_t* self, char* pSrc)
   {
     *(short*)self = 8;
     char* value = SysAllocString(pSrc);
@@ -454,18 +454,18 @@ internal unsafe static partial class Module1
     return self;
   }
 
-  internal static void buf(_variant_t* self)
+  internal static void VariantDestruct(_variant_t* self)
   {
     VariantClear((tagVARIANT*)(self));
   }
 
-  internal static int bug(CWnd* self, uint message, uint wParam, int lParam)
+  internal static int WindowSendMessage(CWnd* self, uint message, uint wParam, int lParam)
   {
     return SendMessageW(*(HWND__**)((nint)self + 32), message, wParam, lParam);
   }
 
   [SecuritySafeCritical]
-  internal static CSQLShell bui(fp* self)
+  internal static CSQLShell SQLShellRootMember(SQLShellRoot* self)
   {
     GCHandle handle = (GCHandle)new IntPtr(*(int*)self);
     return (CSQLShell)handle.Target;
@@ -473,7 +473,7 @@ internal unsafe static partial class Module1
 
   [DebuggerStepThrough]
   [SecurityCritical]
-  internal static void buk(fp* self)
+  internal static void SQLShellRootDestruct(SQLShellRoot* self)
   {
     GCHandle handle = (GCHandle)new IntPtr(*(int*)self);
     handle.Free();
@@ -481,25 +481,25 @@ internal unsafe static partial class Module1
   }
 
   [SecuritySafeCritical]
-  internal static CSQLShell bul(fp* self)
+  internal static CSQLShell SQLShellRootValue(SQLShellRoot* self)
   {
     GCHandle handle = (GCHandle)new IntPtr(*(int*)self);
     return (CSQLShell)handle.Target;
   }
 
-  internal static void bun(CWnd* self, CDataExchange* pDX)
+  internal static void WindowDoDataExchange(CWnd* self, CDataExchange* pDX)
   {
   }
 
-  internal static void buo(fn* self)
+  internal static void IntListRemoveAll(IntList* self)
   {
-    fn.CNode* node = *(fn.CNode**)((nint)self + 4);
+    IntList.CNode* node = *(IntList.CNode**)((nint)self + 4);
 
     if (node != null)
     {
       do
       {
-        node = *(fn.CNode**)node;
+        node = *(IntList.CNode**)node;
       }
       while (node != null);
     }
@@ -508,11 +508,11 @@ internal unsafe static partial class Module1
     *(int*)((nint)self + 16) = 0;
     *(int*)((nint)self + 8) = 0;
     *(int*)((nint)self + 4) = 0;
-    czc(*(int*)((nint)self + 20));
+    PlexFreeDataChain(*(int*)((nint)self + 20));
     *(int*)((nint)self + 20) = 0;
   }
 
-  internal static void bur(CArchive* ar, int* pElements, int nCount)
+  internal static void SerializeIntElements(CArchive* ar, int* pElements, int nCount)
   {
     if (nCount != 0 && pElements == null)
     {
@@ -527,7 +527,7 @@ internal unsafe static partial class Module1
       while (remaining > 0u)
       {
         uint chunk = remaining < 536870911u ? remaining : 536870911u;
-        cyy(ar, current, chunk * 4u);
+        ArchiveWrite(ar, current, chunk * 4u);
         remaining -= chunk;
         current += chunk;
       }
@@ -538,7 +538,7 @@ internal unsafe static partial class Module1
       {
         uint chunk = remaining < 536870911u ? remaining : 536870911u;
         uint bytes = chunk * 4u;
-        if (cyx(ar, current, bytes) != bytes)
+        if (ArchiveRead(ar, current, bytes) != bytes)
         {
           AfxThrowArchiveException(3, 0);
           break;
@@ -549,14 +549,14 @@ internal unsafe static partial class Module1
     }
   }
 
-  internal static ATL.COleDateTime* buw(ATL.COleDateTime* self)
+  internal static ATL.COleDateTime* DateTimeConstruct(ATL.COleDateTime* self)
   {
     *(double*)self = 0d;
     *(int*)((nint)self + 8) = 0;
     return self;
   }
 
-  internal static _bstr_t* bux(_bstr_t* self, sbyte* s)
+  internal static _bstr_t* BstrConstruct(_bstr_t* self, sbyte* s)
   {
     _bstr_t.Data_t* data = (_bstr_t.Data_t*)@new(12u);
     bool constructed = false;
@@ -567,7 +567,7 @@ internal unsafe static partial class Module1
       {
         *(int*)((nint)data + 4) = 0;
         *(int*)((nint)data + 8) = 1;
-        *(char**)data = ddc(s);
+        *(char**)data = ConvertStringToBSTR(s);
       }
       constructed = true;
     }
@@ -587,7 +587,7 @@ internal unsafe static partial class Module1
     return self;
   }
 
-  internal static _bstr_t* bux(_bstr_t* self, char* s)
+  internal static _bstr_t* BstrConstruct(_bstr_t* self, char* s)
   {
     _bstr_t.Data_t* data = (_bstr_t.Data_t*)@new(12u);
     bool constructed = false;
@@ -623,7 +623,7 @@ internal unsafe static partial class Module1
     return self;
   }
 
-  internal static _bstr_t* buz(_bstr_t* self, _bstr_t* s)
+  internal static _bstr_t* BstrAppend(_bstr_t* self, _bstr_t* s)
   {
     _bstr_t.Data_t* combined = null;
     _bstr_t.Data_t* allocated = (_bstr_t.Data_t*)@new(12u);
@@ -633,7 +633,7 @@ internal unsafe static partial class Module1
     {
       if (allocated != null)
       {
-        combined = buy(allocated, self, s);
+        combined = BstrDataConstruct(allocated, self, s);
       }
       constructed = true;
     }
@@ -653,14 +653,14 @@ internal unsafe static partial class Module1
     _bstr_t.Data_t* previous = *(_bstr_t.Data_t**)self;
     if (previous != null)
     {
-      bva(previous);
+      BstrDataRelease(previous);
       *(int*)self = 0;
     }
     *(_bstr_t.Data_t**)self = combined;
     return self;
   }
 
-  internal static uint bva(_bstr_t.Data_t* self)
+  internal static uint BstrDataRelease(_bstr_t.Data_t* self)
   {
     uint count = (uint)InterlockedDecrement((int*)((nint)self + 8));
 
@@ -675,7 +675,7 @@ internal unsafe static partial class Module1
       sbyte* narrow = *(sbyte**)((nint)self + 4);
       if (narrow != null)
       {
-        cyv(narrow);
+        DeleteNarrowString(narrow);
       }
 
       delete(self);
@@ -683,55 +683,55 @@ internal unsafe static partial class Module1
     return count;
   }
 
-  internal static void bvb(_bstr_t* self)
+  internal static void BstrFree(_bstr_t* self)
   {
     _bstr_t.Data_t* data = *(_bstr_t.Data_t**)self;
     if (data != null)
     {
-      bva(data);
+      BstrDataRelease(data);
       *(int*)self = 0;
     }
   }
 
   [return: MarshalAs(UnmanagedType.U1)]
-  internal static bool bqq(ATL.z* str1, ATL.z* str2)
+  internal static bool StringEquals(ATL.CStringT* str1, ATL.CStringT* str2)
   {
-    return czl(str1, cyj((ATL.dq*)str2)) == 0;
+    return StringCompare(str1, StringGetString((ATL.CSimpleStringT*)str2)) == 0;
   }
 
   [return: MarshalAs(UnmanagedType.U1)]
-  internal static bool bvi(ATL.z* str1, char* psz2)
+  internal static bool StringNotEquals(ATL.CStringT* str1, char* psz2)
   {
-    return czl(str1, psz2) != 0;
+    return StringCompare(str1, psz2) != 0;
   }
 
-  internal static ATL.z* bvj(aa* self, __POSITION** rPosition)
+  internal static ATL.CStringT* StringListGetNext(StringList* self, __POSITION** rPosition)
   {
-    aa.CNode* node = (aa.CNode*)*rPosition;
+    StringList.CNode* node = (StringList.CNode*)*rPosition;
     *rPosition = *(__POSITION**)node;
-    return (ATL.z*)((nint)node + 8);
+    return (ATL.CStringT*)((nint)node + 8);
   }
 
-  internal static __POSITION* bvk(aa* self)
+  internal static __POSITION* StringListGetHeadPosition(StringList* self)
   {
     return *(__POSITION**)((nint)self + 4);
   }
 
-  internal static int bvl(aa* self)
+  internal static int StringListGetCount(StringList* self)
   {
     return *(int*)((nint)self + 12);
   }
 
-  internal static void bvo(aa* self)
+  internal static void StringListRemoveAll(StringList* self)
   {
-    aa.CNode* node = *(aa.CNode**)((nint)self + 4);
+    StringList.CNode* node = *(StringList.CNode**)((nint)self + 4);
 
     if (node != null)
     {
       do
       {
-        cys((ATL.z*)((nint)node + 8));
-        node = *(aa.CNode**)node;
+        StringDestruct((ATL.CStringT*)((nint)node + 8));
+        node = *(StringList.CNode**)node;
       }
       while (node != null);
     }
@@ -740,11 +740,11 @@ internal unsafe static partial class Module1
     *(int*)((nint)self + 16) = 0;
     *(int*)((nint)self + 8) = 0;
     *(int*)((nint)self + 4) = 0;
-    czc(*(int*)((nint)self + 20));
+    PlexFreeDataChain(*(int*)((nint)self + 20));
     *(int*)((nint)self + 20) = 0;
   }
 
-  internal static void bvp(int hr)
+  internal static void ThrowOleError(int hr)
   {
     if (hr == -2147024882)
     {
@@ -753,35 +753,35 @@ internal unsafe static partial class Module1
     AfxThrowOleException(hr);
   }
 
-  internal static CRuntimeClass* bvq()
+  internal static CRuntimeClass* DlgGridToolBarGetRuntimeClass()
   {
-    return dda();
+    return DialogRuntimeClass();
   }
 
-  internal static void bvv(CDlgGridToolBar* self, CDataExchange* pDX)
+  internal static void DlgGridToolBarDoDataExchange(CDlgGridToolBar* self, CDataExchange* pDX)
   {
     DDX_Control(pDX, 1005, (CWnd*)((nint)(self) + 480));
   }
 
-  internal static AFX_MSGMAP* bvw(CDlgGridToolBar* self)
+  internal static AFX_MSGMAP* DlgGridToolBarGetMessageMap(CDlgGridToolBar* self)
   {
-    return bvx();
+    return DlgGridToolBarGetThisMessageMap();
   }
 
-  internal static void bvz(CDlgGridToolBar* self, uint nType, int cx, int cy)
+  internal static void DlgGridToolBarOnSize(CDlgGridToolBar* self, uint nType, int cx, int cy)
   {
-    daz((CBCGPDialog*)(self), nType, cx, cy);
+    DialogOnSize((CBCGPDialog*)(self), nType, cx, cy);
 
     CWnd* grid = (CWnd*)((nint)self + 480);
 
     if (grid != null && *(int*)((nint)grid + 32) != 0)
     {
-      btu(grid, 0, 0, cx, cy, 1);
+      WindowMoveWindow(grid, 0, 0, cx, cy, 1);
     }
   }
 
   [return: MarshalAs(UnmanagedType.U1)]
-  internal static bool bwa(ST_ShowHideSeries* self)
+  internal static bool ShowHideSeriesIsEmpty(ST_ShowHideSeries* self)
   {
     byte* flags = (byte*)self;
 
@@ -816,15 +816,15 @@ internal unsafe static partial class Module1
     return flags[7] == 0;
   }
 
-  internal static void bwb(CNorraLioApp* self)
+  internal static void NorraLioAppClearSeriesColors(CNorraLioApp* self)
   {
-    et.CNode* pos = *(et.CNode**)((nint)self + 804 + 4);
+    ChartSeriesList.CNode* pos = *(ChartSeriesList.CNode**)((nint)self + 804 + 4);
 
     if (pos != null)
     {
       do
       {
-        pos = *(et.CNode**)pos;
+        pos = *(ChartSeriesList.CNode**)pos;
       }
       while (pos != null);
     }
@@ -833,16 +833,16 @@ internal unsafe static partial class Module1
     *(int*)((nint)self + 804 + 16) = 0;
     *(int*)((nint)self + 804 + 8) = 0;
     *(int*)((nint)self + 804 + 4) = 0;
-    czc(*(int*)((nint)self + 804 + 20));
+    PlexFreeDataChain(*(int*)((nint)self + 804 + 20));
     *(int*)((nint)self + 804 + 20) = 0;
 
-    es.CNode* pos2 = *(es.CNode**)((nint)self + 832 + 4);
+    ColorList.CNode* pos2 = *(ColorList.CNode**)((nint)self + 832 + 4);
 
     if (pos2 != null)
     {
       do
       {
-        pos2 = *(es.CNode**)pos2;
+        pos2 = *(ColorList.CNode**)pos2;
       }
       while (pos2 != null);
     }
@@ -851,11 +851,11 @@ internal unsafe static partial class Module1
     *(int*)((nint)self + 832 + 16) = 0;
     *(int*)((nint)self + 832 + 8) = 0;
     *(int*)((nint)self + 832 + 4) = 0;
-    czc(*(int*)((nint)self + 832 + 20));
+    PlexFreeDataChain(*(int*)((nint)self + 832 + 20));
     *(int*)((nint)self + 832 + 20) = 0;
   }
 
-  internal static uint bwc(CNorraLioApp* self, CBCGPChartSeries* pSeries)
+  internal static uint NorraLioAppGetSeriesColor(CNorraLioApp* self, CBCGPChartSeries* pSeries)
   {
     __POSITION* pos = *(__POSITION**)((nint)self + 808);
     __POSITION* seriesValues = *(__POSITION**)((nint)self + 836);
@@ -864,7 +864,7 @@ internal unsafe static partial class Module1
     {
       do
       {
-        et.CNode* seriesNode = (et.CNode*)pos;
+        ChartSeriesList.CNode* seriesNode = (ChartSeriesList.CNode*)pos;
         pos = *(__POSITION**)pos;
         __POSITION* valueNode = seriesValues;
         seriesValues = *(__POSITION**)seriesValues;
@@ -879,17 +879,17 @@ internal unsafe static partial class Module1
     return 255u;
   }
 
-  internal static CRuntimeClass* bwd()
+  internal static CRuntimeClass* DlgMainGetRuntimeClass()
   {
-    return dda();
+    return DialogRuntimeClass();
   }
 
-  internal static void bwh(CBCGPChartCtrlEx* self)
+  internal static void ChartCtrlExDestruct(CBCGPChartCtrlEx* self)
   {
-    djc((CBCGPChartCtrl*)(self));
+    ChartCtrlDestruct((CBCGPChartCtrl*)(self));
   }
 
-  internal static void bwl(CDlgMain* self, CDataExchange* pDX)
+  internal static void DlgMainDoDataExchange(CDlgMain* self, CDataExchange* pDX)
   {
     DDX_Control(pDX, 1006, (CWnd*)((nint)(self) + 480));
     DDX_Control(pDX, 1007, (CWnd*)((nint)(self) + 596));
@@ -916,9 +916,9 @@ internal unsafe static partial class Module1
     DDX_Control(pDX, 1032, (CWnd*)((nint)(self) + 61320));
   }
 
-  internal static AFX_MSGMAP* bwm(CDlgMain* self)
+  internal static AFX_MSGMAP* DlgMainGetMessageMap(CDlgMain* self)
   {
-    return bwn();
+    return DlgMainGetThisMessageMap();
   }
 
   internal static void bxc(CDlgMain* self)
@@ -930,16 +930,16 @@ internal unsafe static partial class Module1
     return 1;
   }
 
-  internal static int bxk(CDlgMain* self, uint c, int h)
+  internal static int DlgMainResetData(CDlgMain* self, uint c, int h)
   {
     *(double*)((nint)(self) + 21680) = -1d;
     *(double*)((nint)(self) + 21688) = 0d;
-    dez((ha*)((nint)(self) + 21624));
+    PointerListRemoveAll((PointerList*)((nint)(self) + 21624));
     *(int*)((nint)(self) + 61240) = -1;
     return 0;
   }
 
-  internal static void bxm(CDlgMain* self)
+  internal static void DlgMainExitProcess(CDlgMain* self)
   {
     uint attempts = 101u;
     do
@@ -949,37 +949,37 @@ internal unsafe static partial class Module1
       attempts -= 1u;
     }
     while (attempts > 0u);
-    dab((CWnd*)(self));
+    WindowDestroyWindow((CWnd*)(self));
   }
 
-  internal static void bxn(CDlgMain* self)
+  internal static void DlgMainToggleView(CDlgMain* self)
   {
     CWnd* pWnd1 = (CWnd*)((nint)(self) + 3208);
 
     if (pWnd1 != null && *(int*)((nint)(pWnd1) + 32) != 0)
     {
-      dcb(pWnd1, 0);
+      WindowShowWindow(pWnd1, 0);
     }
 
     CWnd* pWnd2 = (CWnd*)((nint)(self) + 3472);
 
     if (pWnd2 != null && *(int*)((nint)(pWnd2) + 32) != 0)
     {
-      dcb(pWnd2, 0);
+      WindowShowWindow(pWnd2, 0);
     }
 
     CWnd* pWnd3 = (CWnd*)((nint)(self) + 15632);
 
     if (pWnd3 != null && *(int*)((nint)(pWnd3) + 32) != 0)
     {
-      dcb(pWnd3, 0);
+      WindowShowWindow(pWnd3, 0);
     }
 
     CWnd* pWnd4 = (CWnd*)((nint)(self) + 23184);
 
     if (pWnd4 != null && *(int*)((nint)(pWnd4) + 32) != 0)
     {
-      dcb(pWnd4, 0);
+      WindowShowWindow(pWnd4, 0);
     }
 
     byte tmp = (byte)((*(byte*)((nint)(self) + 29168) == 0) ? 1 : 0);
@@ -989,22 +989,22 @@ internal unsafe static partial class Module1
     {
       if (pWnd1 != null && *(int*)((nint)(pWnd1) + 32) != 0)
       {
-        dcb(pWnd1, 0);
+        WindowShowWindow(pWnd1, 0);
       }
 
       if (pWnd2 != null && *(int*)((nint)(pWnd2) + 32) != 0)
       {
-        dcb(pWnd2, 5);
+        WindowShowWindow(pWnd2, 5);
       }
 
       if (pWnd3 != null && *(int*)((nint)(pWnd3) + 32) != 0)
       {
-        dcb(pWnd3, 5);
+        WindowShowWindow(pWnd3, 5);
       }
     }
     else if (pWnd4 != null && *(int*)((nint)(pWnd4) + 32) != 0)
     {
-      dcb(pWnd4, 5);
+      WindowShowWindow(pWnd4, 5);
     }
   }
 
@@ -1016,7 +1016,7 @@ internal unsafe static partial class Module1
   {
   }
 
-  internal static void byh(CDlgMain* self, tagNMHDR* pNMHDR, int* pResult)
+  internal static void DlgMainResetDataIndex(CDlgMain* self, tagNMHDR* pNMHDR, int* pResult)
   {
     gm_nDataindex = -1d;
     SendMessageW(*(HWND__**)((nint)(self) + 32936), 1024u, 0u, 0);
@@ -1056,24 +1056,24 @@ internal unsafe static partial class Module1
   }
 
   [return: MarshalAs(UnmanagedType.U1)]
-  internal static bool bvi(ATL.z* str1, ATL.z* str2)
+  internal static bool StringNotEquals(ATL.CStringT* str1, ATL.CStringT* str2)
   {
-    return czl(str1, cyj((ATL.dq*)str2)) != 0;
+    return StringCompare(str1, StringGetString((ATL.CSimpleStringT*)str2)) != 0;
   }
 
-  internal static __POSITION* bzn(fn* self)
+  internal static __POSITION* IntListGetHeadPosition(IntList* self)
   {
     return *(__POSITION**)((nint)self + 4);
   }
 
-  internal static int* bzo(fn* self, __POSITION** rPosition)
+  internal static int* IntListGetNext(IntList* self, __POSITION** rPosition)
   {
-    fn.CNode* node = (fn.CNode*)*rPosition;
+    IntList.CNode* node = (IntList.CNode*)*rPosition;
     *rPosition = *(__POSITION**)node;
     return (int*)((nint)node + 8);
   }
 
-  internal static void bzv(CArchive* ar, CBCGPWinUITiles** pElements, int nCount)
+  internal static void SerializeTilesElements(CArchive* ar, CBCGPWinUITiles** pElements, int nCount)
   {
     if (nCount != 0 && pElements == null)
     {
@@ -1088,7 +1088,7 @@ internal unsafe static partial class Module1
       while (remaining > 0u)
       {
         uint chunk = remaining < 536870911u ? remaining : 536870911u;
-        cyy(ar, current, chunk * 4u);
+        ArchiveWrite(ar, current, chunk * 4u);
         remaining -= chunk;
         current += chunk;
       }
@@ -1099,7 +1099,7 @@ internal unsafe static partial class Module1
       {
         uint chunk = remaining < 536870911u ? remaining : 536870911u;
         uint bytes = chunk * 4u;
-        if (cyx(ar, current, bytes) != bytes)
+        if (ArchiveRead(ar, current, bytes) != bytes)
         {
           AfxThrowArchiveException(3, 0);
           break;
@@ -1110,8 +1110,8 @@ internal unsafe static partial class Module1
     }
   }
 
-  internal static void cae(CHtmlReport* self)
+  internal static void HtmlReportDestruct(CHtmlReport* self)
   {
-    cxx((CkEmail*)(self));
+    CkEmailDestruct((CkEmail*)(self));
   }
 }

@@ -62,14 +62,14 @@ internal struct CPictureEx
 internal class CSQLShell { }
 
 // CList, CArray and gcroot instantiations.
-internal struct aa { internal struct CNode { } }
+internal struct StringList { internal struct CNode { } }
 internal struct ab { }
-internal struct ds { internal struct CNode { } }
-internal struct es { internal struct CNode { } }
-internal struct et { internal struct CNode { } }
-internal struct fn { internal struct CNode { } }
-internal struct fp { }
-internal struct gm { internal struct CAssoc { } }
-internal struct gy { internal struct CNode { } }
-internal struct ha { }
-internal struct jy { }
+internal struct IniSectionList { internal struct CNode { } }
+internal struct ColorList { internal struct CNode { } }
+internal struct ChartSeriesList { internal struct CNode { } }
+internal struct IntList { internal struct CNode { } }
+internal struct SQLShellRoot { }
+internal struct StringMap { internal struct CAssoc { } }
+internal struct TileFilterList { internal struct CNode { } }
+internal struct PointerList { }
+internal struct WindowArray { }

@@ -5,8 +5,8 @@ using System;
 
 namespace ATL
 {
-    internal struct z { }
-    internal struct dq { }
+    internal struct CStringT { }
+    internal struct CSimpleStringT { }
     internal struct CComBSTR { }
     internal struct COleDateTime { }
 }
@@ -28,31 +28,31 @@ internal static unsafe partial class Module1
 {
     private static readonly char* emptyString = (char*)@new(2);
 
-    internal static char* cyj(ATL.dq* self) => *(char**)self != null ? *(char**)self : emptyString;
+    internal static char* StringGetString(ATL.CSimpleStringT* self) => *(char**)self != null ? *(char**)self : emptyString;
 
-    internal static char* czw(ATL.dq* self) => cyj(self);
+    internal static char* StringToPointer(ATL.CSimpleStringT* self) => StringGetString(self);
 
-    internal static int czl(ATL.z* self, char* psz) => string.CompareOrdinal(new string(cyj((ATL.dq*)self)), new string(psz));
+    internal static int StringCompare(ATL.CStringT* self, char* psz) => string.CompareOrdinal(new string(StringGetString((ATL.CSimpleStringT*)self)), new string(psz));
 
-    internal static void cyq(ATL.z* self, char* psz)
+    internal static void StringAssign(ATL.CStringT* self, char* psz)
     {
         var length = psz == null ? 0 : new string(psz).Length;
         var text = (char*)@new((uint)(length + 1) * 2);
         Buffer.MemoryCopy(psz, text, length * 2, length * 2);
-        cys(self);
+        StringDestruct(self);
         *(char**)self = text;
     }
 
-    internal static void cys(ATL.z* self)
+    internal static void StringDestruct(ATL.CStringT* self)
     {
         delete(*(char**)self);
         *(char**)self = null;
     }
 
-    internal static void cyc(ATL.z* self, ATL.z* source)
+    internal static void StringCopyConstruct(ATL.CStringT* self, ATL.CStringT* source)
     {
         *(char**)self = null;
-        cyq(self, cyj((ATL.dq*)source));
+        StringAssign(self, StringGetString((ATL.CSimpleStringT*)source));
     }
 
     internal static char* SysAllocString(char* psz)
@@ -112,7 +112,7 @@ internal static unsafe partial class Module1
     internal static void _com_issue_error(int hr) => throw new _com_error(hr);
 
     /// <summary>Converts a narrow string of the system code page to a new BSTR.</summary>
-    internal static char* ddc(sbyte* pSrc)
+    internal static char* ConvertStringToBSTR(sbyte* pSrc)
     {
         if (pSrc == null)
         {
@@ -124,10 +124,10 @@ internal static unsafe partial class Module1
         }
     }
 
-    internal static void cyv(sbyte* p) => delete(p);
+    internal static void DeleteNarrowString(sbyte* p) => delete(p);
 
     /// <summary>Builds the data of a _bstr_t that holds the texts of two others, one after the other.</summary>
-    internal static _bstr_t.Data_t* buy(_bstr_t.Data_t* self, _bstr_t* s1, _bstr_t* s2)
+    internal static _bstr_t.Data_t* BstrDataConstruct(_bstr_t.Data_t* self, _bstr_t* s1, _bstr_t* s2)
     {
         var joined = BstrText(s1) + BstrText(s2);
         fixed (char* text = joined)

@@ -49,42 +49,42 @@ internal static unsafe partial class Module1
     internal static readonly Dictionary<nint, uint> DateTimeStates = new Dictionary<nint, uint>();
 
     /// <summary>Sets the bits of the mask to those of the state.</summary>
-    internal static void dbo(CBCGPDateTimeCtrl* self, uint stateFlags, uint stateMask)
+    internal static void DateTimeCtrlSetState(CBCGPDateTimeCtrl* self, uint stateFlags, uint stateMask)
     {
         DateTimeStates.TryGetValue((nint)self, out var state);
         DateTimeStates[(nint)self] = (state & ~stateMask) | (stateFlags & stateMask);
     }
 
-    internal static void dcn(CBCGPDateTimeCtrl* self) => DateTimeStates.Remove((nint)self);
+    internal static void DateTimeCtrlDestruct(CBCGPDateTimeCtrl* self) => DateTimeStates.Remove((nint)self);
 
-    internal static void dcp(CBCGPReportCtrl* self)
+    internal static void ReportCtrlDestruct(CBCGPReportCtrl* self)
     {
     }
 
-    internal static void dbr(CBCGPGridCheckItem* self)
+    internal static void GridCheckItemDestruct(CBCGPGridCheckItem* self)
     {
     }
 
-    internal static void djc(CBCGPChartCtrl* self)
+    internal static void ChartCtrlDestruct(CBCGPChartCtrl* self)
     {
     }
 
-    internal static void djh(CBCGPButton* self)
+    internal static void ButtonDestruct(CBCGPButton* self)
     {
     }
 
-    internal static void dgl(CBCGPChartVisualObject* self)
+    internal static void ChartVisualObjectDestruct(CBCGPChartVisualObject* self)
     {
     }
 
-    internal static void dkl(CBCGPWinUITilesCtrl* self)
+    internal static void WinUITilesCtrlDestruct(CBCGPWinUITilesCtrl* self)
     {
     }
 
     /// <summary>Hides the tooltip's window.</summary>
-    internal static void dhx(CBCGPInplaceToolTipCtrl* self) => dcb((CWnd*)self, 0);
+    internal static void InplaceToolTipCtrlHide(CBCGPInplaceToolTipCtrl* self) => WindowShowWindow((CWnd*)self, 0);
 
-    internal static void dki(CBCGPWinUIBaseObject* self, CBCGPRect* rectOld)
+    internal static void WinUIBaseObjectOnRectChanged(CBCGPWinUIBaseObject* self, CBCGPRect* rectOld)
     {
     }
 
@@ -93,36 +93,36 @@ internal static unsafe partial class Module1
     }
 
     /// <summary>The base header image: the sort arrow's direction as given, 0 for none.</summary>
-    internal static int dlj(CBCGPGridCtrl* self, int nColumn, int bSortArrow) => bSortArrow;
+    internal static int GridCtrlGetHeaderImage(CBCGPGridCtrl* self, int nColumn, int bSortArrow) => bSortArrow;
 
-    internal static int dpn(CBCGPVisualManager2013* self, CBCGPGridCtrl* pCtrl, CDC* pDC, CRect rect, int bPressed) => 0;
+    internal static int VisualManager2013OnDrawGridHeaderItemBorder(CBCGPVisualManager2013* self, CBCGPGridCtrl* pCtrl, CDC* pDC, CRect rect, int bPressed) => 0;
 
-    internal static void dpo(CBCGPVisualManagerVS2012* self, CBCGPHeaderCtrl* pCtrl, CDC* pDC, CRect* rect, int bIsPressed, int bIsHighlighted)
+    internal static void VisualManagerVS2012OnDrawHeaderCtrlBorder(CBCGPVisualManagerVS2012* self, CBCGPHeaderCtrl* pCtrl, CDC* pDC, CRect* rect, int bIsPressed, int bIsHighlighted)
     {
     }
 
     /// <summary>Fills the rectangle with a solid colour on the device context (handle at +4).</summary>
-    internal static void cts(CDC* pDC, CRect rect, uint color)
+    internal static void FillRectWithColor(CDC* pDC, CRect rect, uint color)
     {
         var brush = NewGdiObject(new GdiObject { Kind = "Brush", Color = color });
         FillRect((System.IntPtr)(*(int*)((nint)pDC + 4)), (tagRECT*)&rect, (System.IntPtr)brush);
         GdiObjects.Remove(brush);
     }
 
-    internal static int day(CBCGPDialog* self, tagMSG* pMsg) => 0;
+    internal static int DialogPreTranslateMessage(CBCGPDialog* self, tagMSG* pMsg) => 0;
 
-    internal static void daz(CBCGPDialog* self, uint nType, int cx, int cy)
+    internal static void DialogOnSize(CBCGPDialog* self, uint nType, int cx, int cy)
     {
     }
 
-    internal static void dma(CBCGPDialog* self, uint nID, int lParam)
+    internal static void DialogOnSysCommand(CBCGPDialog* self, uint nID, int lParam)
     {
     }
 
-    internal static int dml(CBCGPPropertyPage* self) => 1;
+    internal static int PropertyPageOnSetActive(CBCGPPropertyPage* self) => 1;
 
     internal static int dmm(CBCGPPropertyPage* self) => 1;
 
     /// <summary>Ends the dialog: its window is hidden.</summary>
-    internal static void dac(CBCGPDialog* self) => dcb((CWnd*)self, 0);
+    internal static void DialogEndDialog(CBCGPDialog* self) => WindowShowWindow((CWnd*)self, 0);
 }

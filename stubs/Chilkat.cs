@@ -3,7 +3,7 @@ internal struct CkEmail { }
 
 internal static unsafe partial class Module1
 {
-    internal static void cxx(CkEmail* self)
+    internal static void CkEmailDestruct(CkEmail* self)
     {
     }
 }

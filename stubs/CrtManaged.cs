@@ -5,7 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 
-namespace d
+namespace CrtImplementationDetails
 {
     /// <summary>One word: a GCHandle holding the current load-failure text.</summary>
     internal struct LanguageSupport
@@ -77,7 +77,7 @@ namespace d
     }
 }
 
-internal struct ls { }
+internal struct StringRoot { }
 
 internal struct PostDllMain
 {
@@ -93,39 +93,39 @@ internal struct PostRawDllMain
 internal static unsafe partial class Module1
 {
     // Uninitialize work is registered; the latch lets one DomainUnload through.
-    internal static int bnq;
-    internal static int bng;
+    internal static int uninitializeCounter;
+    internal static int uninitializeLatch;
     // The start-up ran to its end.
-    internal static bool bnl;
-    internal static bool bnz;
+    internal static bool loadedFlag;
+    internal static bool initializedFlag;
     // Progress of the native, default-domain, uninitializer and whole start-up steps.
-    internal static d.Progress.State bnt;
-    internal static d.Progress.State bno;
-    internal static d.Progress.State bnw;
-    internal static d.Progress.State bnj;
+    internal static CrtImplementationDetails.Progress.State nativeProgress;
+    internal static CrtImplementationDetails.Progress.State defaultDomainProgress;
+    internal static CrtImplementationDetails.Progress.State uninitializerProgress;
+    internal static CrtImplementationDetails.Progress.State startupProgress;
     // Per-process start-up done; native start-up done here; the native runtime started here.
-    internal static bool bny;
-    internal static bool boa;
-    internal static bool boe;
+    internal static bool perProcessInitialized;
+    internal static bool nativeInitializedHere;
+    internal static bool nativeRuntimeStarted;
     // Domains that ran Initialize; references to the lock object and its GCHandle.
-    internal static int bob;
-    internal static int bom;
-    internal static void* bol;
+    internal static int domainCount;
+    internal static int lockReferenceCount;
+    internal static void* lockHandle;
 
     private static readonly PostDllMain* postDllMain = (PostDllMain*)@new(8);
     private static readonly PostRawDllMain* postRawDllMain = (PostRawDllMain*)@new(4);
 
     /// <summary>The start-up steps, each naming itself in the failure text first.</summary>
-    internal static void cwl(d.LanguageSupport* _native_cor_data)
+    internal static void RunStartupSteps(CrtImplementationDetails.LanguageSupport* _native_cor_data)
     {
-        bnj = d.Progress.State.Started;
-        SetHandleTarget((ls*)_native_cor_data, "The C++ module failed to load during native initialization.\n");
-        bnt = d.Progress.State.Started;
+        startupProgress = CrtImplementationDetails.Progress.State.Started;
+        SetHandleTarget((StringRoot*)_native_cor_data, "The C++ module failed to load during native initialization.\n");
+        nativeProgress = CrtImplementationDetails.Progress.State.Started;
         if (__native_startup_state == __enative_startup_state.initializing)
         {
             throw new InvalidOperationException("The native start-up of the module is already in progress.");
         }
-        if (__native_startup_state == __enative_startup_state.uninitialized && cvu())
+        if (__native_startup_state == __enative_startup_state.uninitialized && IsManagedStartupSafe())
         {
             __native_startup_state = __enative_startup_state.initializing;
             PostDllMainConstruct(postDllMain);
@@ -133,62 +133,62 @@ internal static unsafe partial class Module1
             PostRawDllMainConstruct(postRawDllMain);
             RegisterSecondStaticCleanup();
             __native_startup_state = __enative_startup_state.initialized;
-            boe = true;
-            boa = true;
+            nativeRuntimeStarted = true;
+            nativeInitializedHere = true;
         }
-        bnt = d.Progress.State.Completed;
+        nativeProgress = CrtImplementationDetails.Progress.State.Completed;
 
-        bno = d.Progress.State.Started;
+        defaultDomainProgress = CrtImplementationDetails.Progress.State.Started;
         InitializeDefaultAppDomain(_native_cor_data);
-        bno = d.Progress.State.Completed;
+        defaultDomainProgress = CrtImplementationDetails.Progress.State.Completed;
 
-        bnw = d.Progress.State.Started;
+        uninitializerProgress = CrtImplementationDetails.Progress.State.Started;
         InitializeUninitializer(_native_cor_data);
-        bnq = 1;
-        bnw = d.Progress.State.Completed;
+        uninitializeCounter = 1;
+        uninitializerProgress = CrtImplementationDetails.Progress.State.Completed;
 
-        bnl = true;
-        bnz = true;
-        bnj = d.Progress.State.Completed;
+        loadedFlag = true;
+        initializedFlag = true;
+        startupProgress = CrtImplementationDetails.Progress.State.Completed;
     }
 
     /// <summary>Per-process start-up, done once, by the default domain.</summary>
-    internal static void cvx()
+    internal static void InitializePerProcess()
     {
-        if (cvt() && !bny)
+        if (IsDefaultAppDomain() && !perProcessInitialized)
         {
             AppDomain.CurrentDomain.ProcessExit += (source, arguments) => ProcessExitCallback(null);
-            bny = true;
+            perProcessInitialized = true;
         }
     }
 
-    internal static bool cvt() => AppDomain.CurrentDomain.IsDefaultAppDomain();
+    internal static bool IsDefaultAppDomain() => AppDomain.CurrentDomain.IsDefaultAppDomain();
 
-    internal static bool cvu() => IsManagedInitializationSafe();
+    internal static bool IsManagedStartupSafe() => IsManagedInitializationSafe();
 
     /// <summary>The last domain is gone: the process-wide cleanup runs.</summary>
-    internal static void cwo()
+    internal static void LastDomainCleanup()
     {
         ProcessExitCallback(null);
     }
 
-    internal static void cxb(object value)
+    internal static void AllocateLockHandle(object value)
     {
-        bol = (void*)GCHandle.ToIntPtr(GCHandle.Alloc(value));
+        lockHandle = (void*)GCHandle.ToIntPtr(GCHandle.Alloc(value));
     }
 
-    internal static object cxc() => bol == null ? null : GCHandle.FromIntPtr((IntPtr)bol).Target;
+    internal static object GetLockObject() => lockHandle == null ? null : GCHandle.FromIntPtr((IntPtr)lockHandle).Target;
 
-    internal static void cxd()
+    internal static void FreeLockHandle()
     {
-        if (bol != null)
+        if (lockHandle != null)
         {
-            GCHandle.FromIntPtr((IntPtr)bol).Free();
-            bol = null;
+            GCHandle.FromIntPtr((IntPtr)lockHandle).Free();
+            lockHandle = null;
         }
     }
 
-    internal static void cqp() => PostDllMainDestruct(postDllMain);
+    internal static void PostDllMainCleanup() => PostDllMainDestruct(postDllMain);
 
-    internal static void crm() => RawDllMainDetach();
+    internal static void PostRawDllMainCleanup() => RawDllMainDetach();
 }

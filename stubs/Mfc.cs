@@ -125,7 +125,7 @@ internal static unsafe partial class Module1
 
     // The memory archive keeps its buffer start at +28, its position at +32 and its end at +36:
     // the end of the data when loading, of the room when storing.
-    internal static void cyy(CArchive* ar, void* lpBuf, uint nMax)
+    internal static void ArchiveWrite(CArchive* ar, void* lpBuf, uint nMax)
     {
         var current = *(byte**)((nint)ar + 32);
         var end = *(byte**)((nint)ar + 36);
@@ -145,7 +145,7 @@ internal static unsafe partial class Module1
         *(byte**)((nint)ar + 32) = current + nMax;
     }
 
-    internal static uint cyx(CArchive* ar, void* lpBuf, uint nMax)
+    internal static uint ArchiveRead(CArchive* ar, void* lpBuf, uint nMax)
     {
         var current = *(byte**)((nint)ar + 32);
         var count = Math.Min(nMax, (uint)(*(byte**)((nint)ar + 36) - current));
@@ -154,15 +154,15 @@ internal static unsafe partial class Module1
         return count;
     }
 
-    internal static void czb(CArchive* ar, uint dwCount)
+    internal static void ArchiveWriteCount(CArchive* ar, uint dwCount)
     {
-        cyy(ar, &dwCount, 4);
+        ArchiveWrite(ar, &dwCount, 4);
     }
 
-    internal static uint cza(CArchive* ar)
+    internal static uint ArchiveReadCount(CArchive* ar)
     {
         uint count = 0;
-        if (cyx(ar, &count, 4) != 4)
+        if (ArchiveRead(ar, &count, 4) != 4)
         {
             AfxThrowArchiveException(3, 0);
         }
@@ -170,7 +170,7 @@ internal static unsafe partial class Module1
     }
 
     /// <summary>CArray of pointers: storage +4, count +8, room +12, growth +16.</summary>
-    internal static void ctb(jy* self, int nNewSize, int nGrowBy)
+    internal static void WindowArraySetSize(WindowArray* self, int nNewSize, int nGrowBy)
     {
         if (nNewSize < 0)
         {
@@ -198,7 +198,7 @@ internal static unsafe partial class Module1
     }
 
     /// <summary>Frees a chain of list blocks; each block's first word points to the next.</summary>
-    internal static void czc(int pBlocks)
+    internal static void PlexFreeDataChain(int pBlocks)
     {
         while (pBlocks != 0)
         {
@@ -209,11 +209,11 @@ internal static unsafe partial class Module1
     }
 
     /// <summary>Closes the file: its handle at +4 becomes -1 and its path is emptied.</summary>
-    internal static void cyb(CStdioFile* self)
+    internal static void StdioFileClose(CStdioFile* self)
     {
         CloseHandle((IntPtr)(*(int*)((nint)self + 4)));
         *(int*)((nint)self + 4) = -1;
-        cys((ATL.z*)((nint)self + 12));
+        StringDestruct((ATL.CStringT*)((nint)self + 12));
     }
 
     /// <summary>The handle of the dialog's child with that id; MFC refuses a missing one.</summary>
@@ -242,26 +242,26 @@ internal static unsafe partial class Module1
         permanentWindows[handle] = (nint)rControl;
     }
 
-    internal static void DDX_Text(CDataExchange* pDX, int nIDC, ATL.z* value)
+    internal static void DDX_Text(CDataExchange* pDX, int nIDC, ATL.CStringT* value)
     {
         var item = Windows[DialogItem(pDX, nIDC)];
         if (pDX->m_bSaveAndValidate != 0)
         {
             fixed (char* text = item.Text)
             {
-                cyq(value, text);
+                StringAssign(value, text);
             }
         }
         else
         {
-            item.Text = new string(cyj((ATL.dq*)value));
+            item.Text = new string(StringGetString((ATL.CSimpleStringT*)value));
         }
     }
 
     /// <summary>On saving, a text longer than the limit is refused: a message, then the exchange fails.</summary>
-    internal static void DDV_MaxChars(CDataExchange* pDX, ATL.z* value, int nChars)
+    internal static void DDV_MaxChars(CDataExchange* pDX, ATL.CStringT* value, int nChars)
     {
-        if (pDX->m_bSaveAndValidate != 0 && new string(cyj((ATL.dq*)value)).Length > nChars)
+        if (pDX->m_bSaveAndValidate != 0 && new string(StringGetString((ATL.CSimpleStringT*)value)).Length > nChars)
         {
             MessageBoxes.Add($"Enter no more than {nChars} characters.");
             throw new CUserException();
@@ -285,15 +285,15 @@ internal static unsafe partial class Module1
         }
     }
 
-    internal static CRuntimeClass* dda() => (CRuntimeClass*)StaticRecord("CBCGPDialog");
+    internal static CRuntimeClass* DialogRuntimeClass() => (CRuntimeClass*)StaticRecord("CBCGPDialog");
 
-    internal static CRuntimeClass* czx() => (CRuntimeClass*)StaticRecord("CStdioFile");
+    internal static CRuntimeClass* StdioFileRuntimeClass() => (CRuntimeClass*)StaticRecord("CStdioFile");
 
-    internal static CRuntimeClass* dmi() => (CRuntimeClass*)StaticRecord("CBCGPPropertySheet");
+    internal static CRuntimeClass* PropertySheetRuntimeClass() => (CRuntimeClass*)StaticRecord("CBCGPPropertySheet");
 
-    internal static CRuntimeClass* dmv() => (CRuntimeClass*)StaticRecord("CBCGPPropertyPage");
+    internal static CRuntimeClass* PropertyPageRuntimeClass() => (CRuntimeClass*)StaticRecord("CBCGPPropertyPage");
 
-    internal static CRuntimeClass* dra() => (CRuntimeClass*)StaticRecord("CBCGPVisualManager2013");
+    internal static CRuntimeClass* VisualManager2013RuntimeClass() => (CRuntimeClass*)StaticRecord("CBCGPVisualManager2013");
 
     // Window objects attached to their handles, and the temporary ones made for other handles.
     internal static readonly Dictionary<int, nint> permanentWindows = new Dictionary<int, nint>();
@@ -314,12 +314,12 @@ internal static unsafe partial class Module1
         return (void*)wrapper;
     }
 
-    internal static CWnd* ddh(HWND__* hWnd) => permanentWindows.TryGetValue((int)hWnd, out var window) ? (CWnd*)window : (CWnd*)TemporaryObject((int)hWnd, 48, 32);
+    internal static CWnd* WindowFromHandle(HWND__* hWnd) => permanentWindows.TryGetValue((int)hWnd, out var window) ? (CWnd*)window : (CWnd*)TemporaryObject((int)hWnd, 48, 32);
 
-    internal static CGdiObject* dmy(int hObject) => (CGdiObject*)TemporaryObject(hObject, 8, 4);
+    internal static CGdiObject* GdiObjectFromHandle(int hObject) => (CGdiObject*)TemporaryObject(hObject, 8, 4);
 
     /// <summary>Selects a bitmap into a device context and answers the one it held.</summary>
-    internal static CGdiObject* dqd(IntPtr hDC, IntPtr hObject)
+    internal static CGdiObject* DcSelectGdiObject(IntPtr hDC, IntPtr hObject)
     {
         var dc = GdiObjectOf(hDC);
         if (dc == null)
@@ -328,12 +328,12 @@ internal static unsafe partial class Module1
         }
         var previous = dc.Bitmap;
         dc.Bitmap = (int)hObject;
-        return dmy(previous);
+        return GdiObjectFromHandle(previous);
     }
 
-    internal static int dqe(CDC* self, IntPtr hDC) => dlh((CGdiObject*)self, (void*)hDC);
+    internal static int DcAttach(CDC* self, IntPtr hDC) => GdiObjectAttach((CGdiObject*)self, (void*)hDC);
 
-    internal static int dlh(CGdiObject* self, void* hObject)
+    internal static int GdiObjectAttach(CGdiObject* self, void* hObject)
     {
         if (hObject == null)
         {
@@ -344,7 +344,7 @@ internal static unsafe partial class Module1
     }
 
     /// <summary>The first descendant with that id; with bOnlyPerm, only one attached to an object.</summary>
-    internal static CWnd* cup(IntPtr hWnd, int nID, int bOnlyPerm)
+    internal static CWnd* GetDescendantWindow(IntPtr hWnd, int nID, int bOnlyPerm)
     {
         foreach (var pair in Windows)
         {
@@ -354,11 +354,11 @@ internal static unsafe partial class Module1
                 {
                     if (bOnlyPerm == 0 || permanentWindows.ContainsKey(pair.Key))
                     {
-                        return ddh((HWND__*)pair.Key);
+                        return WindowFromHandle((HWND__*)pair.Key);
                     }
                     return null;
                 }
-                var found = cup((IntPtr)pair.Key, nID, bOnlyPerm);
+                var found = GetDescendantWindow((IntPtr)pair.Key, nID, bOnlyPerm);
                 if (found != null)
                 {
                     return found;
@@ -368,7 +368,7 @@ internal static unsafe partial class Module1
         return null;
     }
 
-    internal static int dcb(CWnd* self, int nCmdShow)
+    internal static int WindowShowWindow(CWnd* self, int nCmdShow)
     {
         var window = WindowOf(*(int*)((nint)self + 32));
         var wasVisible = window?.Visible == true;
@@ -379,7 +379,7 @@ internal static unsafe partial class Module1
         return wasVisible ? 1 : 0;
     }
 
-    internal static int dab(CWnd* self)
+    internal static int WindowDestroyWindow(CWnd* self)
     {
         var handle = *(int*)((nint)self + 32);
         if (!Windows.Remove(handle))
@@ -392,19 +392,19 @@ internal static unsafe partial class Module1
     }
 
     /// <summary>The default close: the window is destroyed.</summary>
-    internal static void djb(CWnd* self) => dab(self);
+    internal static void WindowOnClose(CWnd* self) => WindowDestroyWindow(self);
 
     internal static void dpc(CWnd* self)
     {
     }
 
-    internal static void btu(CWnd* self, int x, int y, int nWidth, int nHeight, int bRepaint)
+    internal static void WindowMoveWindow(CWnd* self, int x, int y, int nWidth, int nHeight, int bRepaint)
     {
         MoveWindow(*(HWND__**)((nint)self + 32), x, y, nWidth, nHeight, bRepaint);
     }
 
     /// <summary>Creates the dialog's window under its parent; the window keeps the template id as its id.</summary>
-    internal static int ckn(CDialog* self, ushort nIDTemplate, CWnd* pParentWnd)
+    internal static int DialogCreate(CDialog* self, ushort nIDTemplate, CWnd* pParentWnd)
     {
         var handle = NewWindow(pParentWnd == null ? 0 : *(int*)((nint)pParentWnd + 32), nIDTemplate);
         *(int*)((nint)self + 32) = handle;

@@ -30,11 +30,11 @@ namespace std
 
 internal static unsafe partial class Module1
 {
-    internal static void dnq(std._Container_base0* self)
+    internal static void ContainerOrphanAll(std._Container_base0* self)
     {
     }
 
-    internal static CPictureEx.TFrame* coz(CPictureEx.TFrame* _First, CPictureEx.TFrame* _Last, CPictureEx.TFrame* _Dest, std.jv* _Al, int __unnamed004, std._Nonscalar_ptr_iterator_tag __unnamed005)
+    internal static CPictureEx.TFrame* UninitializedCopy(CPictureEx.TFrame* _First, CPictureEx.TFrame* _Last, CPictureEx.TFrame* _Dest, std.jv* _Al, int __unnamed004, std._Nonscalar_ptr_iterator_tag __unnamed005)
     {
         var bytes = (nint)_Last - (nint)_First;
         Buffer.MemoryCopy(_First, _Dest, bytes, bytes);
@@ -42,12 +42,12 @@ internal static unsafe partial class Module1
     }
 
     /// <summary>Erases every node, then frees the head.</summary>
-    internal static void chn(std.ip* self)
+    internal static void TreeDestruct(std.ip* self)
     {
         var head = *(std.iz._Node**)((nint)self + 4);
         if (head != null)
         {
-            chy(self, *(std.iz._Node**)((nint)head + 4));
+            TreeErase(self, *(std.iz._Node**)((nint)head + 4));
             delete(head);
         }
         *(int*)((nint)self + 4) = 0;
@@ -55,20 +55,20 @@ internal static unsafe partial class Module1
     }
 
     /// <summary>A new red node holding a copy of the value.</summary>
-    internal static std.iz._Node* cjc(std.it* self, std.je* _Val)
+    internal static std.iz._Node* TreeBuyNode(std.it* self, std.je* _Val)
     {
         var head = *(int*)((nint)self + 4);
         var node = (std.iz._Node*)@new(24);
         *(int*)node = head;
         *(int*)((nint)node + 4) = head;
         *(int*)((nint)node + 8) = head;
-        cyc((ATL.z*)((nint)node + 12), (ATL.z*)_Val);
+        StringCopyConstruct((ATL.CStringT*)((nint)node + 12), (ATL.CStringT*)_Val);
         *(int*)((nint)node + 16) = *(int*)((nint)_Val + 4);
         return node;
     }
 
     /// <summary>Inserts the node by its key; a node whose key is there already is freed.</summary>
-    internal static std.jd* cio(std.ip* self, std.jd* result, std.iz._Node* _Node, bool _Leftish)
+    internal static std.jd* TreeInsert(std.ip* self, std.jd* result, std.iz._Node* _Node, bool _Leftish)
     {
         var head = *(std.iz._Node**)((nint)self + 4);
         var parent = head;
@@ -77,10 +77,10 @@ internal static unsafe partial class Module1
         while (*((sbyte*)current + 21) == 0)
         {
             parent = current;
-            order = czl((ATL.z*)((nint)_Node + 12), cyj((ATL.dq*)((nint)current + 12)));
+            order = StringCompare((ATL.CStringT*)((nint)_Node + 12), StringGetString((ATL.CSimpleStringT*)((nint)current + 12)));
             if (order == 0)
             {
-                cys((ATL.z*)((nint)_Node + 12));
+                StringDestruct((ATL.CStringT*)((nint)_Node + 12));
                 delete(_Node);
                 *(std.iz._Node**)result = current;
                 *(bool*)((nint)result + 4) = false;

@@ -36,7 +36,7 @@ public unsafe class JobTests
         var flags = new[] { true, false };
         fixed (bool* p = flags)
         {
-            Module1.cbb(store, p, 2);
+            Module1.SerializeBoolElements(store, p, 2);
         }
         var load = Archive(Written(store), true);
         var back = new uint[3];
@@ -44,8 +44,8 @@ public unsafe class JobTests
         fixed (uint* p = back)
         fixed (bool* f = backFlags)
         {
-            Module1.cnc(load, p, 3);
-            Module1.cbb(load, f, 2);
+            Module1.SerializeDWordElements(load, p, 3);
+            Module1.SerializeBoolElements(load, f, 2);
         }
         Assert.Equal(values, back);
         Assert.Equal(flags, backFlags);
@@ -54,13 +54,13 @@ public unsafe class JobTests
     [Fact]
     public void WindowArrayStoresItsCountAndSizesTheArrayOnLoad()
     {
-        var array = (jy*)Module1.@new(20);
-        Module1.ctb(array, 2, -1);
+        var array = (WindowArray*)Module1.@new(20);
+        Module1.WindowArraySetSize(array, 2, -1);
         (*(int**)((nint)array + 4))[0] = 11;
         (*(int**)((nint)array + 4))[1] = 22;
         var store = Archive(new byte[0], false);
         Module1.WindowArraySerialize(array, store);
-        var loaded = (jy*)Module1.@new(20);
+        var loaded = (WindowArray*)Module1.@new(20);
         Module1.WindowArraySerialize(loaded, Archive(Written(store), true));
         Assert.Equal(2, *(int*)((nint)loaded + 8));
         Assert.Equal(22, (*(int**)((nint)loaded + 4))[1]);
@@ -70,10 +70,10 @@ public unsafe class JobTests
     public void ShortArchiveAndNullBufferThrow()
     {
         var element = (int*)Module1.@new(4);
-        var archiveError = Assert.Throws<CArchiveException>(() => Module1.bur(Archive(new byte[3], true), element, 1));
+        var archiveError = Assert.Throws<CArchiveException>(() => Module1.SerializeIntElements(Archive(new byte[3], true), element, 1));
         Assert.Equal(3, archiveError.m_cause);
         Assert.Throws<CInvalidArgException>(() => Module1.SerializeButtonElements(Archive(new byte[0], false), null, 1));
-        Module1.ccp(Archive(new byte[0], true), null, 0);
+        Module1.SerializeDateTimeElements(Archive(new byte[0], true), null, 0);
     }
 
     private static readonly byte[] Gif =
@@ -154,12 +154,12 @@ public unsafe class JobTests
         Assert.True(Module1.PictureExGetMessageMap(null) != null);
     }
 
-    private static ATL.z* Text(string value)
+    private static ATL.CStringT* Text(string value)
     {
-        var text = (ATL.z*)Module1.@new(4);
+        var text = (ATL.CStringT*)Module1.@new(4);
         fixed (char* p = value)
         {
-            Module1.cyq(text, p);
+            Module1.StringAssign(text, p);
         }
         return text;
     }
@@ -172,37 +172,37 @@ public unsafe class JobTests
         var left = (_bstr_t*)Module1.@new(4);
         var right = (_bstr_t*)Module1.@new(4);
         var narrow = stackalloc sbyte[] { (sbyte)'a', (sbyte)'b', 0 };
-        Module1.bux(left, narrow);
+        Module1.BstrConstruct(left, narrow);
         fixed (char* p = "cd")
         {
-            Module1.bux(right, p);
+            Module1.BstrConstruct(right, p);
         }
-        Module1.buz(left, right);
+        Module1.BstrAppend(left, right);
         Assert.Equal("abcd", Bstr(left));
-        Module1.bvb(left);
+        Module1.BstrFree(left);
         Assert.Equal(0, *(int*)left);
 
         var source = (_variant_t*)Module1.@new(16);
         var copy = (_variant_t*)Module1.@new(16);
         fixed (char* p = "value")
         {
-            Module1.bue(source, p);
+            Module1.VariantConstruct(source, p);
         }
-        Module1.bue(copy, (tagVARIANT*)source);
-        Module1.buf(source);
+        Module1.VariantConstruct(copy, (tagVARIANT*)source);
+        Module1.VariantDestruct(source);
         Assert.Equal(8, *(short*)copy);
         Assert.Equal("value", new string(*(char**)((nint)copy + 8)));
 
         var text = Text("abc");
         fixed (char* p = "abc")
         {
-            Assert.True(Module1.bqq(text, p));
-            Assert.False(Module1.bvi(text, p));
+            Assert.True(Module1.StringEquals(text, p));
+            Assert.False(Module1.StringNotEquals(text, p));
         }
-        Assert.True(Module1.bvi(text, Text("abd")));
-        Assert.Throws<CInvalidArgException>(() => Module1.btb((CFile*)Module1.@new(16), null));
-        Assert.Throws<CMemoryException>(() => Module1.bvp(-2147024882));
-        Assert.Equal(-5, Assert.Throws<COleException>(() => Module1.bvp(-5)).m_sc);
+        Assert.True(Module1.StringNotEquals(text, Text("abd")));
+        Assert.Throws<CInvalidArgException>(() => Module1.FileSetFilePath((CFile*)Module1.@new(16), null));
+        Assert.Throws<CMemoryException>(() => Module1.ThrowOleError(-2147024882));
+        Assert.Equal(-5, Assert.Throws<COleException>(() => Module1.ThrowOleError(-5)).m_sc);
     }
 
     // A CList in MFC's layout whose nodes lie in one block: next 0, prev +4, data +8.
@@ -227,25 +227,25 @@ public unsafe class JobTests
     [Fact]
     public void ListsOfIntsPointersAndStrings()
     {
-        var ints = (fn*)List(5, 9, 5);
-        var position = Module1.bzn(ints);
-        Assert.Equal(5, *Module1.bzo(ints, &position));
-        Assert.Equal(9, *Module1.bzo(ints, &position));
-        var first = Module1.cce(ints, 5, null);
-        Assert.Equal((nint)position, (nint)Module1.cce(ints, 5, first));
-        Assert.True(Module1.cce(ints, 4, null) == null);
-        Module1.buo(ints);
+        var ints = (IntList*)List(5, 9, 5);
+        var position = Module1.IntListGetHeadPosition(ints);
+        Assert.Equal(5, *Module1.IntListGetNext(ints, &position));
+        Assert.Equal(9, *Module1.IntListGetNext(ints, &position));
+        var first = Module1.IntListFind(ints, 5, null);
+        Assert.Equal((nint)position, (nint)Module1.IntListFind(ints, 5, first));
+        Assert.True(Module1.IntListFind(ints, 4, null) == null);
+        Module1.IntListRemoveAll(ints);
         Assert.Equal(0, ((int*)ints)[3]);
 
-        var pointers = (gy*)List(1, 2);
-        Assert.Equal(2, *(int*)Module1.caq(pointers, Module1.cap(pointers, 1)));
-        Assert.True(Module1.cap(pointers, 2) == null);
+        var pointers = (TileFilterList*)List(1, 2);
+        Assert.Equal(2, *(int*)Module1.TileFilterListGetAt(pointers, Module1.TileFilterListFindIndex(pointers, 1)));
+        Assert.True(Module1.TileFilterListFindIndex(pointers, 2) == null);
 
-        var strings = (aa*)List(*(int*)Text("x"), *(int*)Text("y"));
-        Assert.Equal(2, Module1.bvl(strings));
-        Assert.Equal("y", new string(Module1.cyj((ATL.dq*)Module1.cjg(strings))));
-        Module1.bvo(strings);
-        Assert.Throws<CInvalidArgException>(() => Module1.bub(strings));
+        var strings = (StringList*)List(*(int*)Text("x"), *(int*)Text("y"));
+        Assert.Equal(2, Module1.StringListGetCount(strings));
+        Assert.Equal("y", new string(Module1.StringGetString((ATL.CSimpleStringT*)Module1.StringListGetTail(strings))));
+        Module1.StringListRemoveAll(strings);
+        Assert.Throws<CInvalidArgException>(() => Module1.StringListGetHead(strings));
     }
 
     [Fact]
@@ -260,22 +260,22 @@ public unsafe class JobTests
         var ini = (CIniFile*)Module1.@new(72);
         Buffer.MemoryCopy(List((int)section), (byte*)ini + 44, 28, 28);
         *(int*)((nint)ini + 4) = 5;
-        Module1.bpk(ini);
+        Module1.IniFileClose(ini);
         Assert.Equal(0, *(int*)((nint)ini + 48));
         Assert.Equal(-1, *(int*)((nint)ini + 4));
 
         var app = (CNorraLioApp*)Module1.@new(900);
         Buffer.MemoryCopy(List(100, 200), (byte*)app + 804, 28, 28);
         Buffer.MemoryCopy(List(1, 2), (byte*)app + 832, 28, 28);
-        Assert.Equal(2u, Module1.bwc(app, (CBCGPChartSeries*)200));
-        Assert.Equal(255u, Module1.bwc(app, (CBCGPChartSeries*)300));
-        Module1.bwb(app);
-        Assert.Equal(255u, Module1.bwc(app, (CBCGPChartSeries*)200));
+        Assert.Equal(2u, Module1.NorraLioAppGetSeriesColor(app, (CBCGPChartSeries*)200));
+        Assert.Equal(255u, Module1.NorraLioAppGetSeriesColor(app, (CBCGPChartSeries*)300));
+        Module1.NorraLioAppClearSeriesColors(app);
+        Assert.Equal(255u, Module1.NorraLioAppGetSeriesColor(app, (CBCGPChartSeries*)200));
 
         var flags = stackalloc byte[8];
-        Assert.True(Module1.bwa((ST_ShowHideSeries*)flags));
+        Assert.True(Module1.ShowHideSeriesIsEmpty((ST_ShowHideSeries*)flags));
         flags[7] = 1;
-        Assert.False(Module1.bwa((ST_ShowHideSeries*)flags));
+        Assert.False(Module1.ShowHideSeriesIsEmpty((ST_ShowHideSeries*)flags));
     }
 
     [Fact]
@@ -289,12 +289,12 @@ public unsafe class JobTests
         var result = (std.jd*)Module1.@new(8);
         foreach (var value in new[] { "m", "a", "m" })
         {
-            Module1.cjd(tree, result, (std.je*)Text(value));
+            Module1.TreeInsertValue(tree, result, (std.je*)Text(value));
         }
         Assert.False(*(bool*)((nint)result + 4));
         Assert.Equal(2, ((int*)tree)[2]);
-        Assert.Equal("a", new string(Module1.cyj((ATL.dq*)((nint)head[0] + 12))));
-        Module1.chj((std.ac*)tree);
+        Assert.Equal("a", new string(Module1.StringGetString((ATL.CSimpleStringT*)((nint)head[0] + 12))));
+        Module1.MapDestruct((std.ac*)tree);
         Assert.Equal(0, ((int*)tree)[1]);
     }
 
@@ -302,11 +302,11 @@ public unsafe class JobTests
     public void GeometryAndNumbers()
     {
         var rect = (CRect*)Module1.@new(16);
-        Module1.btt(rect, 0, 0, 100, 50);
+        Module1.RectConstruct(rect, 0, 0, 100, 50);
         Module1.RectDeflate(rect, 2, 3, 4, 5);
         Module1.RectOffset(rect, 1, 1);
-        Assert.Equal(94, Module1.ccl(rect));
-        Assert.Equal(42, Module1.btr(rect));
+        Assert.Equal(94, Module1.RectWidth(rect));
+        Assert.Equal(42, Module1.RectHeight(rect));
         Module1.RectSet(rect, 5, 5, 5, 9);
         Assert.Equal(1, Module1.RectIsEmpty(rect));
         Assert.Equal(3, Module1.bcg_round(2.5));
@@ -314,9 +314,9 @@ public unsafe class JobTests
         Assert.Equal(unchecked((int)0x80070216), Module1.IntMultiply(&product, 65536, 32768));
         Assert.Equal(7, product);
         var dates = stackalloc double[4] { -1.25, 0, -1.5, 0 };
-        Assert.True(Module1.btg((ATL.COleDateTime*)dates, (ATL.COleDateTime*)(dates + 2)));
+        Assert.True(Module1.DateTimeLess((ATL.COleDateTime*)dates, (ATL.COleDateTime*)(dates + 2)));
         ((int*)dates)[2] = 1;
-        Assert.False(Module1.btg((ATL.COleDateTime*)dates, (ATL.COleDateTime*)(dates + 2)));
+        Assert.False(Module1.DateTimeLess((ATL.COleDateTime*)dates, (ATL.COleDateTime*)(dates + 2)));
         Assert.Throws<CInvalidArgException>(() => Module1.CheckedMemcpy(dates, 4, dates + 2, 8));
     }
 }

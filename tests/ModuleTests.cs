@@ -9,14 +9,14 @@ public unsafe class ModuleTests
     public void ModuleStartRanAndAFailingStepNamesItself()
     {
         Assert.True(Module1.GetInitializedFlag());
-        Assert.Equal(d.Progress.State.Completed, Module1.bnj);
+        Assert.Equal(CrtImplementationDetails.Progress.State.Completed, Module1.startupProgress);
         Assert.Equal(1, Module1.rawDllMainAttached);
 
         var saved = Module1.__native_startup_state;
         Module1.__native_startup_state = __enative_startup_state.initializing;
-        var languageSupport = (d.LanguageSupport*)Module1.@new(4);
+        var languageSupport = (CrtImplementationDetails.LanguageSupport*)Module1.@new(4);
         Module1.LanguageSupportConstruct(languageSupport);
-        var error = Assert.Throws<d.ModuleLoadException>(() => Module1.Initialize(languageSupport));
+        var error = Assert.Throws<CrtImplementationDetails.ModuleLoadException>(() => Module1.Initialize(languageSupport));
         Module1.LanguageSupportDestruct(languageSupport);
         Module1.__native_startup_state = saved;
         Assert.Equal("The C++ module failed to load during native initialization.\n", error.Message);
@@ -40,11 +40,11 @@ public unsafe class ModuleLockAndHandleTests
         Assert.False(Module1.TryEnterLock());
 
         var shell = new CSQLShell();
-        var holder = (fp*)Module1.@new(4);
+        var holder = (SQLShellRoot*)Module1.@new(4);
         *(int*)holder = (int)System.Runtime.InteropServices.GCHandle.ToIntPtr(System.Runtime.InteropServices.GCHandle.Alloc(shell));
-        Assert.Same(shell, Module1.bui(holder));
-        Assert.Same(shell, Module1.bul(holder));
-        Module1.buk(holder);
+        Assert.Same(shell, Module1.SQLShellRootMember(holder));
+        Assert.Same(shell, Module1.SQLShellRootValue(holder));
+        Module1.SQLShellRootDestruct(holder);
         Assert.Equal(0, *(int*)holder);
     }
 }
