@@ -128,15 +128,15 @@ internal partial class Module1
 
 	internal unsafe static int WindowIsWindowVisible(CWnd* self)
 	{
-		return (IsWindowVisible(*((int*)self + 8)));
+		return IsWindowVisible(*((int*)self + 8));
 	}
 
 	internal unsafe static void GridCtrlEx1EXTHideToolTip(CBCGPGridCtrlEx1EXT* self)
 	{
-		var toolTip = (CBCGPGridCtrlEx1EXT*)((byte*)self + 312);
+		var toolTip = (CBCGPInplaceToolTipCtrl*)((byte*)self + 312);
 		if (toolTip != null && *((int*)toolTip + 8) != 0 && IsWindowVisible(*((int*)self + 86)) != 0)
 		{
-			InplaceToolTipCtrlHide((CBCGPInplaceToolTipCtrl*)toolTip);
+			InplaceToolTipCtrlHide(toolTip);
 		}
 	}
 
@@ -601,24 +601,14 @@ internal partial class Module1
 	{
 		if (*((int*)self + 1) == 0)
 		{
-			var moduleName = (CDllIsolationWrapperBase*)((byte*)self + 12);
-			var moduleHandle = GetModuleHandleW(StringToPointer((ATL.CSimpleStringT*)moduleName));
+			var moduleName = (ATL.CSimpleStringT*)((byte*)self + 12);
+			var moduleHandle = GetModuleHandleW(StringToPointer(moduleName));
 			*((int*)self + 1) = (int)moduleHandle;
 			if (moduleHandle == null)
 			{
-				var library = LoadLibraryW(StringToPointer((ATL.CSimpleStringT*)moduleName));
+				var library = LoadLibraryW(StringToPointer(moduleName));
 				*((int*)self + 1) = (int)library;
-				int loaded;
-				if (library == null)
-				{
-					loaded = 0;
-				}
-				else
-				{
-					loaded = 1;
-				}
-				var isLoaded = loaded;
-				*((sbyte*)self + 8) = (sbyte)isLoaded;
+				*((sbyte*)self + 8) = (sbyte)(library == null ? 0 : 1);
 			}
 		}
 		return (HINSTANCE__*)*((int*)self + 1);
@@ -730,8 +720,7 @@ internal partial class Module1
 
 	internal unsafe static int DlgNextBackPreTranslateMessage(CDlgNextBack* self, tagMSG* pMsg)
 	{
-		var wParam = *((int*)pMsg + 2);
-		var key = wParam;
+		var key = *((int*)pMsg + 2);
 		if (key == 13 || key == 27)
 		{
 			return 1;
@@ -760,17 +749,16 @@ internal partial class Module1
 	internal unsafe static void DlgOuterOnSize(CDlgOuter* self, uint nType, int cx, int cy)
 	{
 		DialogOnSize((CBCGPDialog*)self, nType, cx, cy);
-		var child = (CDlgOuter*)((byte*)self + 480);
+		var child = (CWnd*)((byte*)self + 480);
 		if (child != null && *((int*)child + 8) != 0)
 		{
-			WindowMoveWindow((CWnd*)child, 0, 0, cx, cy, 1);
+			WindowMoveWindow(child, 0, 0, cx, cy, 1);
 		}
 	}
 
 	internal unsafe static int DlgOuterPreTranslateMessage(CDlgOuter* self, tagMSG* pMsg)
 	{
-		var wParam = *((int*)pMsg + 2);
-		var key = wParam;
+		var key = *((int*)pMsg + 2);
 		if (key == 13 || key == 27)
 		{
 			return 1;
@@ -846,8 +834,7 @@ internal partial class Module1
 		{
 			TreeErase(self, (std.iz._Node*)*((int*)node + 2));
 			node = *(std.iz._Node**)node;
-			var value = (std.jc*)((byte*)_Rootnode + 12);
-			StringDestruct((ATL.CStringT*)value);
+			StringDestruct((ATL.CStringT*)((byte*)_Rootnode + 12));
 			delete(_Rootnode);
 			_Rootnode = node;
 		}
@@ -971,7 +958,7 @@ internal partial class Module1
 
 	internal unsafe static int ProgressCtrlSetPos(CProgressCtrl* self, int nPos)
 	{
-		return (SendMessageW(*((int*)self + 8), 1026u, (uint)nPos, 0));
+		return SendMessageW(*((int*)self + 8), 1026u, (uint)nPos, 0);
 	}
 
 	internal unsafe static void ReportCtrlHightSetRowHeight(CBCGPReportCtrlHight* self)
@@ -1040,12 +1027,12 @@ internal partial class Module1
 
 	internal unsafe static void DlgSqlSettingsDoDataExchange(CDlgSqlSettings* self, CDataExchange* pDX)
 	{
-		var firstText = (CDlgSqlSettings*)((byte*)self + 480);
-		DDX_Text(pDX, 1000, (ATL.CStringT*)firstText);
-		DDV_MaxChars(pDX, (ATL.CStringT*)firstText, 3);
-		var secondText = (CDlgSqlSettings*)((byte*)self + 484);
-		DDX_Text(pDX, 1001, (ATL.CStringT*)secondText);
-		DDV_MaxChars(pDX, (ATL.CStringT*)secondText, 3);
+		var firstText = (ATL.CStringT*)((byte*)self + 480);
+		DDX_Text(pDX, 1000, firstText);
+		DDV_MaxChars(pDX, firstText, 3);
+		var secondText = (ATL.CStringT*)((byte*)self + 484);
+		DDX_Text(pDX, 1001, secondText);
+		DDV_MaxChars(pDX, secondText, 3);
 		DDX_Control(pDX, 1000, (CWnd*)((int*)self + 122));
 		DDX_Control(pDX, 1001, (CWnd*)((int*)self + 414));
 	}
@@ -1057,7 +1044,7 @@ internal partial class Module1
 
 	internal unsafe static int DialogCreate(CDialog* self, uint nIDTemplate, CWnd* pParentWnd)
 	{
-		return (DialogCreate(self, (ushort)nIDTemplate, pParentWnd));
+		return DialogCreate(self, (ushort)nIDTemplate, pParentWnd);
 	}
 
 	internal unsafe static CRuntimeClass* cko()
@@ -1088,23 +1075,13 @@ internal partial class Module1
 	internal unsafe static int DlgSaveReportPage1OnSetActive(CDlgSaveReportPage1* self)
 	{
 		var parent = WindowFromHandle(GetParent(*((int*)self + 8)));
-		_ = PostMessageW(*((int*)parent + 8), 1136u, 0u, 4);
-		var result = PropertyPageOnSetActive((CBCGPPropertyPage*)self);
-		return result;
+		PostMessageW(*((int*)parent + 8), 1136u, 0u, 4);
+		return PropertyPageOnSetActive((CBCGPPropertyPage*)self);
 	}
 
 	internal unsafe static HDC__* DcGetSafeHdc(CDC* self)
 	{
-		int m_hDC;
-		if (self == null)
-		{
-			m_hDC = 0;
-		}
-		else
-		{
-			m_hDC = *((int*)self + 1);
-		}
-		return (HDC__*)m_hDC;
+		return self == null ? null : (HDC__*)*((int*)self + 1);
 	}
 
 	internal unsafe static int WindowIsIconic(CWnd* self)

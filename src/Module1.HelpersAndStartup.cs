@@ -23,14 +23,14 @@ internal partial class Module1
         }
 
         {
-            uint byteCount;
+            uint remaining;
             uint* pData;
             // Bit 1 of the word at offset 24 of the archive selects the branch. When it is clear,
             // each chunk goes to ArchiveWrite and no result is checked. When it is set, each chunk
             // goes to ArchiveRead and the returned byte count is compared.
             if ((*(int*)((nint)ar + 24) & 1) == 0)
             {
-                byteCount = (uint)nCount;
+                remaining = (uint)nCount;
                 var rawData = pElements;
                 if ((uint)nCount > 0)
                 {
@@ -40,9 +40,9 @@ internal partial class Module1
                         // The chunk is capped at 536870911 elements so that chunk * 4 (at most
                         // 2147483644) still fits the int cast used to advance the pointer. For
                         // example, 600000000 elements go out as 536870911 and then 63129089.
-                        if (byteCount < 536870911)
+                        if (remaining < 536870911)
                         {
-                            chunk = byteCount;
+                            chunk = remaining;
                         }
                         else
                         {
@@ -50,25 +50,25 @@ internal partial class Module1
                         }
 
                         ArchiveWrite(ar, rawData, chunk * 4);
-                        byteCount -= chunk;
+                        remaining -= chunk;
                         // Advances by four bytes per element, the width that the pointer
                         // arithmetic here assumes for each entry.
                         rawData = (uint*)((int)(chunk * 4) + (nint)rawData);
-                    } while (byteCount > 0);
+                    } while (remaining > 0);
                 }
             }
             else
             {
-                byteCount = (uint)nCount;
+                remaining = (uint)nCount;
                 pData = pElements;
                 if ((uint)nCount > 0)
                 {
                     do
                     {
                         uint chunk;
-                        if (byteCount < 536870911)
+                        if (remaining < 536870911)
                         {
-                            chunk = byteCount;
+                            chunk = remaining;
                         }
                         else
                         {
@@ -84,9 +84,9 @@ internal partial class Module1
                             return;
                         }
 
-                        byteCount -= chunk;
+                        remaining -= chunk;
                         pData = (uint*)((int)(chunk * 4) + (nint)pData);
-                    } while (byteCount > 0);
+                    } while (remaining > 0);
                 }
             }
         }
@@ -122,15 +122,15 @@ internal partial class Module1
                 return 0;
             }
 
-            var c = read + *(int*)((nint)picture + 152);
+            var newCurr = read + *(int*)((nint)picture + 152);
             // The comparison is unsigned, so a sum that wraps negative counts as past the end
             // instead of slipping through.
-            if ((uint)c > (uint)(*(int*)((nint)picture + 148)))
+            if ((uint)newCurr > (uint)(*(int*)((nint)picture + 148)))
             {
                 return 0;
             }
 
-            *(int*)((nint)picture + 152) = c;
+            *(int*)((nint)picture + 152) = newCurr;
             blockType = PictureExGetCurrentBlockType(picture);
         }
 
@@ -343,20 +343,20 @@ internal partial class Module1
         }
 
         {
-            uint byteCount;
+            uint remaining;
             CWnd** pData;
             if ((*(int*)((nint)ar + 24) & 1) == 0)
             {
-                byteCount = (uint)nCount;
+                remaining = (uint)nCount;
                 var rawData = pElements;
                 if ((uint)nCount > 0)
                 {
                     do
                     {
                         uint chunk;
-                        if (byteCount < 536870911)
+                        if (remaining < 536870911)
                         {
-                            chunk = byteCount;
+                            chunk = remaining;
                         }
                         else
                         {
@@ -364,23 +364,23 @@ internal partial class Module1
                         }
 
                         ArchiveWrite(ar, rawData, chunk * 4);
-                        byteCount -= chunk;
+                        remaining -= chunk;
                         rawData = (CWnd**)((int)(chunk * 4) + (nint)rawData);
-                    } while (byteCount > 0);
+                    } while (remaining > 0);
                 }
             }
             else
             {
-                byteCount = (uint)nCount;
+                remaining = (uint)nCount;
                 pData = pElements;
                 if ((uint)nCount > 0)
                 {
                     do
                     {
                         uint chunk;
-                        if (byteCount < 536870911)
+                        if (remaining < 536870911)
                         {
-                            chunk = byteCount;
+                            chunk = remaining;
                         }
                         else
                         {
@@ -394,9 +394,9 @@ internal partial class Module1
                             return;
                         }
 
-                        byteCount -= chunk;
+                        remaining -= chunk;
                         pData = (CWnd**)((int)(chunk * 4) + (nint)pData);
-                    } while (byteCount > 0);
+                    } while (remaining > 0);
                 }
             }
         }
@@ -587,20 +587,20 @@ internal partial class Module1
         }
 
         {
-            uint byteCount;
+            uint remaining;
             CBCGPButton** pData;
             if ((*(int*)((nint)ar + 24) & 1) == 0)
             {
-                byteCount = (uint)nCount;
+                remaining = (uint)nCount;
                 var rawData = pElements;
                 if ((uint)nCount > 0)
                 {
                     do
                     {
                         uint chunk;
-                        if (byteCount < 536870911)
+                        if (remaining < 536870911)
                         {
-                            chunk = byteCount;
+                            chunk = remaining;
                         }
                         else
                         {
@@ -608,23 +608,23 @@ internal partial class Module1
                         }
 
                         ArchiveWrite(ar, rawData, chunk * 4);
-                        byteCount -= chunk;
+                        remaining -= chunk;
                         rawData = (CBCGPButton**)((int)(chunk * 4) + (nint)rawData);
-                    } while (byteCount > 0);
+                    } while (remaining > 0);
                 }
             }
             else
             {
-                byteCount = (uint)nCount;
+                remaining = (uint)nCount;
                 pData = pElements;
                 if ((uint)nCount > 0)
                 {
                     do
                     {
                         uint chunk;
-                        if (byteCount < 536870911)
+                        if (remaining < 536870911)
                         {
-                            chunk = byteCount;
+                            chunk = remaining;
                         }
                         else
                         {
@@ -638,9 +638,9 @@ internal partial class Module1
                             return;
                         }
 
-                        byteCount -= chunk;
+                        remaining -= chunk;
                         pData = (CBCGPButton**)((int)(chunk * 4) + (nint)pData);
-                    } while (byteCount > 0);
+                    } while (remaining > 0);
                 }
             }
         }
@@ -654,12 +654,12 @@ internal partial class Module1
     {
         *(int*)postDllMain = 0;
         *(int*)postDllMain = AfxIsModuleDll();
-        var a2 = AfxGetInstanceHandleHelper();
-        *(int*)((nint)postDllMain + 4) = (int)a2;
+        var instance = AfxGetInstanceHandleHelper();
+        *(int*)((nint)postDllMain + 4) = (int)instance;
         if (*(int*)postDllMain != 0)
         {
             // Reason 1 is process attach.
-            InternalDllMain(a2, 1, 0);
+            InternalDllMain(instance, 1, 0);
         }
 
         return postDllMain;
@@ -671,8 +671,8 @@ internal partial class Module1
         // and only if that constructor saw a DLL.
         if (*(int*)postDllMain != 0)
         {
-            var a1 = (void*)*(int*)((nint)postDllMain + 4);
-            InternalDllMain(a1, 0, 0);
+            var instance = (void*)*(int*)((nint)postDllMain + 4);
+            InternalDllMain(instance, 0, 0);
         }
     }
 
@@ -742,8 +742,7 @@ internal partial class Module1
     {
         // Reads the native 16-byte layout: a four-byte field, two two-byte fields, then eight
         // single bytes.
-        var g = new System.Guid(*(System.UInt32*)guid, *(System.UInt16*)((nint)guid + 4), *(System.UInt16*)((nint)guid + 6), *(System.Byte*)((nint)guid + 8), *(System.Byte*)((nint)guid + 9), *(System.Byte*)((nint)guid + 10), *(System.Byte*)((nint)guid + 11), *(System.Byte*)((nint)guid + 12), *(System.Byte*)((nint)guid + 13), *(System.Byte*)((nint)guid + 14), *(System.Byte*)((nint)guid + 15));
-        return (g);
+        return new System.Guid(*(System.UInt32*)guid, *(System.UInt16*)((nint)guid + 4), *(System.UInt16*)((nint)guid + 6), *(System.Byte*)((nint)guid + 8), *(System.Byte*)((nint)guid + 9), *(System.Byte*)((nint)guid + 10), *(System.Byte*)((nint)guid + 11), *(System.Byte*)((nint)guid + 12), *(System.Byte*)((nint)guid + 13), *(System.Byte*)((nint)guid + 14), *(System.Byte*)((nint)guid + 15));
     }
 
     [System.Security.SecuritySafeCritical]
@@ -862,9 +861,9 @@ internal partial class Module1
         {
             // The counter is decremented before the domain exits. Only the domain that brings it
             // to zero goes on to call LastDomainCleanup after ExitAppDomain.
-            var g = System.Threading.Interlocked.Decrement(ref domainCount) == 0;
+            var lastDomain = System.Threading.Interlocked.Decrement(ref domainCount) == 0;
             ExitAppDomain();
-            if (g)
+            if (lastDomain)
             {
                 LastDomainCleanup();
             }
@@ -880,9 +879,9 @@ internal partial class Module1
         // the original one are both wrapped in a nested load exception.
         try
         {
-            var f = System.Threading.Interlocked.Decrement(ref domainCount) == 0;
+            var lastDomain = System.Threading.Interlocked.Decrement(ref domainCount) == 0;
             ExitAppDomain();
-            if (f)
+            if (lastDomain)
             {
                 LastDomainCleanup();
             }
@@ -1066,14 +1065,14 @@ internal partial class Module1
     {
         // Enters only if the lock object exists. The result tells the caller whether a matching
         // exit is needed.
-        var g = false;
+        var entered = false;
         if (IsLockCreated())
         {
             EnterLock();
-            g = true;
+            entered = true;
         }
 
-        return g;
+        return entered;
     }
 
     [System.Diagnostics.DebuggerStepThrough]
@@ -1082,14 +1081,14 @@ internal partial class Module1
     internal static bool TryExitLock()
     {
         // Exits only if the lock object exists, and returns whether it did.
-        var g = false;
+        var exited = false;
         if (IsLockCreated())
         {
             ExitLock();
-            g = true;
+            exited = true;
         }
 
-        return g;
+        return exited;
     }
 
     [System.Diagnostics.DebuggerStepThrough]

@@ -377,18 +377,9 @@ internal unsafe static partial class Module1
 
   internal static void DateTimeCtrlExInitState(CBCGPDateTimeCtrlEx* self)
   {
-    int flags2;
-    int flags3;
-    int flags4;
-    int flags5;
-    int flags;
+    int flags = *bop | *bos | *bou | *boo | *bot;
 
-    flags = *(int*)bot;
-    flags5 = *(int*)boo;
-    flags4 = *(int*)bou;
-    flags3 = *(int*)bos;
-    flags2 = *(int*)bop;
-    DateTimeCtrlSetState((CBCGPDateTimeCtrl*)(self), (uint)(flags2 | flags3 | flags4 | flags5 | flags), (uint)(*(int*)bov | *(int*)bor | *(int*)boq | flags2 | flags3 | flags4 | flags5 | flags | *(int*)bow));
+    DateTimeCtrlSetState((CBCGPDateTimeCtrl*)self, (uint)flags, (uint)(*bov | *bor | *boq | flags | *bow));
   }
 
   internal static void* GdiObjectGetSafeHandle(CGdiObject* self)
