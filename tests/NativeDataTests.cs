@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using Xunit;
 
-public unsafe class JobTests
+public unsafe class NativeDataTests
 {
     // The archive stand-in over a memory buffer: mode +24, start +28, position +32, end +36.
     private static CArchive* Archive(byte[] data, bool load)
